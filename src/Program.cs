@@ -250,7 +250,7 @@ internal sealed class WizardForm : Form
         Go(1);
     }
 
-    internal void ShowStatus(string text, bool speak)
+    internal void ShowStatus(string text, bool speak = false)
     {
         _status.Text = text;
         _status.AccessibleName = text;

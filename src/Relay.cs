@@ -290,7 +290,7 @@ static class Relay
                 {
                     Wire.PingAnswer.HostHere => new CheckResult(true, true,
                         IsChannel(t.Name) ? $"The relay {voice} is reachable, and a PC is hosting on it with this password." : $"The relay {voice} is reachable, and {t.Name} is connected to it."),
-                    Wire.PingAnswer.HostNotHere => new CheckResult(true, false,
+                    Wire.PingAnswer.HostAbsent => new CheckResult(true, false,
                         IsChannel(t.Name) ? $"The relay {voice} is reachable, but no PC is hosting on it with this password right now." : $"The relay {voice} is reachable, but no PC called {t.Name} is connected to it right now."),
                     _ => new CheckResult(true, null, $"The relay {voice} is reachable."),
                 };

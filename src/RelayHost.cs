@@ -92,9 +92,9 @@ internal sealed class RelayHost : IDisposable
                     body[name.Length + 1] = (byte)public_.Length;
                     public_.CopyTo(body, name.Length + 2);
                     proof.CopyTo(body, name.Length + 2 + public_.Length);
-                    Wire.WriteFrame(s, Wire.RegisterHost, body);
+                    Wire.WriteFrame(s, Wire.Register, body);
                     var (type, reply) = Wire.ReadFrame(s);
-                    if (type == Wire.Refuse && reply.Length >= 1)
+                    if (type == Wire.Refused && reply.Length >= 1)
                     {
                         var why = (Wire.Reason)reply[0];
                         // Only these refusals are about the name itself and get the fixed 30 s
@@ -104,14 +104,14 @@ internal sealed class RelayHost : IDisposable
                     }
                     // The 8 bytes of RegOk become bytes 2..9 of the UDP announce datagram, after
                     // the Melvofen1 marker and 'R'.
-                    if (type != Wire.RegOk || reply.Length != 8)
+                    if (type != Wire.Ok || reply.Length != 8)
                         throw new InvalidOperationException("The relay answered with something Melvofen does not understand. Update Melvofen Relay.");
                     _relay = relay;
                     // Mapped, or the socket, which is dual-mode, sends these without a word.
                     _relayUdp = relay.AddressFamily == AddressFamily.InterNetwork
                         ? new IPEndPoint(relay.Address.MapToIPv6(), relay.Port) : relay;
                     var announce = new byte[10];
-                    announce[0] = Wire.Melvofen1; announce[1] = (byte)'R';
+                    announce[0] = Wire.Udp0; announce[1] = (byte)'R';
                     reply.CopyTo(announce, 2);
                     _announce = announce;
                     AnnounceUdp();
@@ -255,7 +255,7 @@ internal sealed class RelayHost : IDisposable
         long lastHeard = Environment.TickCount64;
         bool answers = false;
         int beats = 0;
-        using var beat = new Timer(_ =>
+        using var beat = new System.Threading.Timer(_ =>
         {
             long silent = Environment.TickCount64 - Volatile.Read(ref lastHeard);
             // Until the relay has answered a heartbeat with 2 it is given 35 s of silence; once it
@@ -270,7 +270,7 @@ internal sealed class RelayHost : IDisposable
             }
             // The lock stops heartbeat frames from the timer thread interleaving with any other
             // write on the same stream.
-            try { lock (writeGate) Wire.WriteFrame(s, Wire.Heartbeat, Probe); }
+            try { lock (writeGate) Wire.WriteFrame(s, Wire.KeepAlive, Probe); }
             catch { try { tcp.Dispose(); } catch { } }
             // Every other beat, remind the relay of this host's UDP address.
             if (Interlocked.Increment(ref beats) % 2 == 0) AnnounceUdp();
@@ -281,8 +281,8 @@ internal sealed class RelayHost : IDisposable
             Volatile.Write(ref lastHeard, Environment.TickCount64);
             // A heartbeat body of 2 marks a relay that answers heartbeats; any frame at all,
             // heartbeats included, resets the silence clock.
-            if (type == Wire.Heartbeat) { if (body.Length >= 1 && body[0] == 2) Volatile.Write(ref answers, true); continue; }
-            if (type == Wire.Refuse && body.Length >= 1 && (Wire.Reason)body[0] == Wire.Reason.Replaced)
+            if (type == Wire.KeepAlive) { if (body.Length >= 1 && body[0] == 2) Volatile.Write(ref answers, true); continue; }
+            if (type == Wire.Refused && body.Length >= 1 && (Wire.Reason)body[0] == Wire.Reason.Replaced)
                 throw new ReplacedException();
             // Incoming body: 8-byte id, 16-byte token, a one-byte length n, then n ASCII bytes of
             // the client's real address, with n at most 64.
@@ -328,11 +328,11 @@ internal sealed class RelayHost : IDisposable
             tcp = t;
             byte[] body = new byte[24];
             id.CopyTo(body, 0); token.CopyTo(body, 8);
-            Wire.WriteFrame(s, Wire.Connection, body);
+            Wire.WriteFrame(s, Wire.Accept, body);
             var (type, _) = Wire.ReadFrame(s);
             // Any answer but Linked means the relay would not pair this line; the finally clause
             // frees the id so a retry can be offered.
-            if (type != Wire.Linked) { tcp.Dispose(); return; }
+            if (type != Wire.Ok) { tcp.Dispose(); return; }
             answered = true;
             // From here the line is the client's and may stay idle.
             s.ReadTimeout = Timeout.Infinite;
@@ -372,7 +372,7 @@ internal sealed class RelayHost : IDisposable
         // per-thread buffer.
         if (r == null || length > 1500) return;     // never as IP fragments
         var f = _udpOut ?? (_udpOut = new byte[1510]);
-        f[0] = Wire.Melvofen1; f[1] = (byte)'R';
+        f[0] = Wire.Udp0; f[1] = (byte)'R';
         // The id is written in the machine's byte order, the same order Unwrap reads it back with
         // BitConverter.ToUInt64.
         BitConverter.TryWriteBytes(f.AsSpan(2), id);
@@ -398,7 +398,7 @@ internal sealed class RelayHost : IDisposable
         if (!farEnd) return true;                   // not from the relay: dispatch as always
         // A datagram from the relay's address that is not a tunnel frame with data after the
         // header is swallowed, not dispatched.
-        if (d.Length <= 10 || d[0] != Wire.Melvofen1 || d[1] != (byte)'R') return false;
+        if (d.Length <= 10 || d[0] != Wire.Udp0 || d[1] != (byte)'R') return false;
         var key = Relay.RouteOfId(BitConverter.ToUInt64(d, 2));
         if (key == null) return false;              // Still a tunnel packet whatever it was bound for.
         from = new IPEndPoint(key.Value.Item2, 1);

@@ -92,8 +92,8 @@ static class SecTestNvda {
       if (line.Length < 13 || !line.Contains("remote NVDA:") || !TimeSpan.TryParseExact(line.Substring(0, 12), @"hh\:mm\:ss\.fff", null, out TimeSpan heard)) continue;
       int at = 0;
       while ((at = line.IndexOf("melvofen latency ", at, StringComparison.Ordinal)) >= 0) {
-        // 13 is the length of "melvofen latency ", so at now points at the 12-character send time.
-        at += 13;
+        // 17 is the length of "melvofen latency ", so at now points at the 12-character send time.
+        at += 17;
         // Times of day are compared, so a run across midnight gives negative values.
         if (at + 12 <= line.Length && TimeSpan.TryParseExact(line.Substring(at, 12), @"hh\:mm\:ss\.fff", null, out TimeSpan said))
           ms.Add((heard - said).TotalMilliseconds);

@@ -15,10 +15,10 @@ internal static class TunnelWizard
         Func<int, Task<string?>> probe, Func<int, int?> already)
     {
         var (remoteLabel, remoteBox) = WizardForm.Field("&Port on the remote PC", "",
-            hint: "the number the program there listens on, for example 8888 for Resilio Sync's web page.");
+            help: "the number the program there listens on, for example 8888 for Resilio Sync's web page.");
         var localNote = WizardForm.Note("");
         var (localLabel, localBox) = WizardForm.Field("Port on &this PC", "",
-            hint: "where it opens here, as localhost and this number. Only this PC can use it.");
+            help: "where it opens here, as localhost and this number. Only this PC can use it.");
         var keep = new CheckBox { Text = "Open it a&gain each time I connect", AutoSize = true, Visible = saved };
         WizardForm? form = null;
         var remote = 0;

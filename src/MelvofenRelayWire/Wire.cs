@@ -178,6 +178,8 @@ namespace MelvofenRelayWire
             HostDidNotAnswer = 6, // host was offered and said nothing by the deadline
             BadSignature = 7,   // REGISTER could not be proven to be from whoever owns that name
             TooManyNames = 8,   // this connection is holding its cap
+            NameReserved = 10,  // that name is kept for the relay's own use
+            WrongVersion = 11,  // the request came in a form this relay does not speak
             Replaced = 9        // (sent to the displaced helper only, on its way out, not to the one that took the name)
         }
     }

@@ -1,0 +1,39 @@
+using System.Net;
+
+namespace ValdaLia.Tests;
+
+public class IdentityAndWakeTests
+{
+    [Fact]
+    public void OnlyTheIssuingIdentityTakesItsTicketsAndSignatures()
+    {
+        using var host = HostIdentity.Create();
+        using var again = HostIdentity.FromPkcs8(host.ExportPkcs8());
+        using var other = HostIdentity.Create();
+        var ticket = host.NewTicket();
+        Assert.True(again!.TicketOk(ticket));
+        Assert.False(other.TicketOk(ticket));
+        ticket[31] ^= 1;
+        Assert.False(host.TicketOk(ticket));
+
+        var signed = host.Sign("hello"u8);
+        Assert.True(HostIdentity.Verify(again.Public, "hello"u8, signed));
+        Assert.False(HostIdentity.Verify(other.Public, "hello"u8, signed));
+        Assert.Null(HostIdentity.FromPkcs8([1, 2, 3]));
+        Assert.Matches("^[0-9A-F]{4} [0-9A-F]{4} [0-9A-F]{4} [0-9A-F]{4}$", HostIdentity.Fingerprint(host.Public));
+    }
+
+    [Fact]
+    public void WakeCardsGetADirectedBroadcastOnlyOnAPrivateNetwork()
+    {
+        var many = Wake.Parse(string.Join("\n", Enumerable.Range(0, 200).Select(i => "0A1B2C3D" + (i & 255).ToString("X2") + "5F 8.8." + (i & 255) + ".1/30")));
+        Assert.Equal(8, many.Count);
+        Assert.All(many, c => Assert.Null(c.directed));
+        var nets = Wake.Parse("0A1B2C3D4E5F 192.168.1.20/24\n0A1B2C3D4E60 172.20.0.5/16\n0A1B2C3D4E61 100.64.1.2/24\nZZ 10.1.2.3/8\n0A1B2C3D4E62 10.1.2.3/31");
+        Assert.Equal(["192.168.1.255", "172.20.255.255", null, null], nets.Select(c => c.directed?.ToString()));
+        var packet = Wake.MagicPacket(nets[0].mac);
+        Assert.Equal(102, packet.Length);
+        Assert.Equal(nets[0].mac, packet[96..]);
+        Assert.False(Wake.IsPrivate(IPAddress.Parse("172.32.0.1")));
+    }
+}

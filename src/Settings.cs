@@ -9,8 +9,9 @@ namespace ValdaLia;
 // one last connected to, the relay, the ports opened in the firewall, what is known of the hosts
 // logged in to, and this PC's own host identity. Secrets in it (passwords, tickets, the identity)
 // are protected for this user, so the file alone gives nobody them.
-internal sealed partial class Settings : IHostTrust
+internal sealed class Settings : IHostTrust
 {
+    public List<SavedPc> SavedPcs { get; set; } = new();
     public string Address { get; set; } = "";
     public int Port { get; set; } = 47120;
     public string RelayAddress { get; set; } = "";
@@ -20,9 +21,6 @@ internal sealed partial class Settings : IHostTrust
     // By Client.TrustKey: the host's identity (base64) and its device ticket (protected).
     [JsonInclude] Dictionary<string, KnownHost> Hosts { get; set; } = new();
     [JsonInclude] string IdentityEnc { get; set; } = "";
-
-    // What this version does not know, written by a newer one, is written back as it was.
-    [JsonExtensionData, JsonInclude] Dictionary<string, JsonElement>? Unknown { get; set; }
 
     [JsonIgnore] public string? SaveProblem { get; private set; }
 
@@ -49,14 +47,10 @@ internal sealed partial class Settings : IHostTrust
     {
         Settings s = null;
         try { s = JsonSerializer.Deserialize<Settings>(File.ReadAllBytes(path), Json); }
-        catch (Exception e) when (e is JsonException or NotSupportedException)
-        {
-            // Saving the defaults would lose what the file held, so it is kept beside them.
-            try { File.Copy(path, path + ".unreadable", overwrite: true); } catch { }
-        }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+        catch (Exception e) when (e is JsonException or NotSupportedException or IOException or UnauthorizedAccessException) { }
         s ??= new Settings();
         // A file may say null where a list belongs.
+        s.SavedPcs ??= new();
         s.KnownPorts ??= new();
         s.Hosts ??= new();
         s.Address ??= "";

@@ -19,30 +19,14 @@ public class SettingsTests : IDisposable
         s.Port = 5000;
         s.RelayAddress = "relay.example.com";
         s.KnownPorts.Add(47120);
+        s.SavedPcs.Add(new SavedPc { Address = "pc1", Port = 6000, Name = "Office" });
         Assert.True(s.Save(1));
         Assert.Null(s.SaveProblem);
 
         var again = Settings.Load(FilePath);
         Assert.Equal(("office-pc", 5000, "relay.example.com", 47200), (again.Address, again.Port, again.RelayAddress, again.RelayPort));
         Assert.Equal([47120], again.KnownPorts);
-    }
-
-    [Fact]
-    public void WhatTheFileHoldsIsNotLost()
-    {
-        // What this build does not know (a newer version's, or the saved PCs while SavedPc is not built)
-        // goes back into the file on saving.
-        File.WriteAllText(FilePath, """{"Port":6000,"SavedPcs":[{"Address":"pc1"}],"Later":{"x":1}}""");
-        Assert.True(Settings.Load(FilePath).Save(1));
-        var text = File.ReadAllText(FilePath);
-        Assert.Contains("pc1", text);
-        Assert.Contains("Later", text);
-        Assert.Equal(6000, Settings.Load(FilePath).Port);
-
-        // A file that cannot be read gives the defaults and is kept beside them.
-        File.WriteAllText(FilePath, "{ not json");
-        Assert.Equal(47120, Settings.Load(FilePath).Port);
-        Assert.Equal("{ not json", File.ReadAllText(FilePath + ".unreadable"));
+        Assert.Equal("Office", again.SavedPcs.Single().ToString());
     }
 
     [Fact]

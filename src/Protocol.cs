@@ -1,0 +1,81 @@
+using System.Security.Cryptography;
+
+namespace ValdaLia;
+
+// What a host and a controller agree on before anything is sent. The host speaks first: "TRM",
+// the protocol's version, two nonces, an ephemeral P-256 key for this connection alone, the host's
+// identity, its signature over all of that, and a check of the whole. The controller answers only
+// once the signature holds and the identity is the one it knows: its own ephemeral key and a nonce.
+// Both then derive the keys of the connection's SecureLink from the two keys and the whole hello.
+internal static class Protocol
+{
+    public const byte Version = 1;
+    public const int NonceBytes = 16;
+    public const int KeyBytes = 65;          // an uncompressed P-256 point
+    const int SignedBytes = 4 + 2 * NonceBytes + 2 * KeyBytes;
+    const int CheckBytes = 8;
+    public const int HelloBytes = SignedBytes + HostIdentity.SignatureBytes + CheckBytes;
+    public const int AnswerBytes = KeyBytes + NonceBytes;
+    public static ReadOnlySpan<byte> Greeting => "TRM"u8;
+
+    public static ECDiffieHellman NewExchange() => ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
+
+    public static byte[] MakeHello(byte[] nonce, byte[] salt, ECDiffieHellman exchange, HostIdentity identity)
+    {
+        var h = new byte[HelloBytes];
+        Greeting.CopyTo(h);
+        h[3] = Version;
+        nonce.CopyTo(h, 4);
+        salt.CopyTo(h, 4 + NonceBytes);
+        Point(exchange).CopyTo(h, 4 + 2 * NonceBytes);
+        identity.Public.CopyTo(h, 4 + 2 * NonceBytes + KeyBytes);
+        identity.Sign(h.AsSpan(0, SignedBytes)).CopyTo(h, SignedBytes);
+        AddCheck(h);
+        return h;
+    }
+
+    // The last eight bytes: the start of the SHA-256 of all before them, so a hello damaged on the
+    // way is told from one signed by someone else.
+    public static void AddCheck(byte[] hello) =>
+        SHA256.HashData(hello.AsSpan(0, hello.Length - CheckBytes)).AsSpan(0, CheckBytes).CopyTo(hello.AsSpan(hello.Length - CheckBytes));
+
+    public sealed record Hello(byte[] Nonce, byte[] Salt, byte[] Exchange, byte[] Identity, byte[] Bytes);
+
+    // A hello as the controller takes it; what is wrong with it throws.
+    public static Hello ReadHello(byte[] h)
+    {
+        if (h.Length != HelloBytes || !h.AsSpan(0, 3).SequenceEqual(Greeting))
+            throw new InvalidOperationException("That is not a PC hosting Melvofen, or its port is wrong.");
+        if (h[3] != Version)
+            throw new InvalidOperationException("That PC runs a Melvofen this one cannot talk to. Update Melvofen on both PCs.");
+        var check = h[^CheckBytes..];
+        AddCheck(h);
+        if (!check.AsSpan().SequenceEqual(h.AsSpan(h.Length - CheckBytes)))
+            throw new InvalidOperationException("The PC's greeting was damaged on the way. Try again.");
+        var identity = h[(SignedBytes - KeyBytes)..SignedBytes];
+        if (!HostIdentity.Verify(identity, h.AsSpan(0, SignedBytes), h.AsSpan(SignedBytes, HostIdentity.SignatureBytes)))
+            throw new InvalidOperationException("The PC's greeting was not signed properly, so nothing was sent to it. Something may be pretending to be that PC.");
+        return new Hello(h[4..20], h[20..36], h[36..(36 + KeyBytes)], identity, h);
+    }
+
+    public static byte[] Point(ECDiffieHellman key)
+    {
+        var q = key.ExportParameters(false).Q;
+        return [4, .. q.X!, .. q.Y!];
+    }
+
+    // The keys of a connection, the same on both ends: controller to host, host to controller, and
+    // the key its lanes are proven with. The transcript is the hello and the controller's answer.
+    public static (byte[] Up, byte[] Down, byte[] Lanes) Keys(ECDiffieHellman mine, byte[] theirs, byte[] transcript)
+    {
+        using var other = ECDiffieHellman.Create(new ECParameters
+        {
+            Curve = ECCurve.NamedCurves.nistP256,
+            Q = new ECPoint { X = theirs[1..33], Y = theirs[33..65] },
+        });
+        var secret = mine.DeriveRawSecretAgreement(other.PublicKey);
+        var all = HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, 96, SHA256.HashData(transcript), "Melvofen session 1"u8.ToArray());
+        CryptographicOperations.ZeroMemory(secret);
+        return (all[..32], all[32..64], all[64..]);
+    }
+}

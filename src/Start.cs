@@ -6,6 +6,7 @@ internal static class Program
 {
     const string Usage = """
         usage: melvofen securitytest nvda [live speak [COUNT [GAP_MS]] | live latency [LOG]]
+               melvofen host
         """;
 
     [STAThread]
@@ -21,11 +22,27 @@ internal static class Program
                     _ => "no such check: " + args[1],
                 };
                 break;
+            case "host":
+                return HostAlone();
             default:
                 Console.WriteLine(Usage);
                 return args.Length == 0 ? 0 : 1;
         }
         Console.WriteLine(failed == null ? "passed" : "FAILED: " + failed);
         return failed == null ? 0 : 1;
+    }
+
+    // A host by itself, from the service's settings, the way the Windows service runs one.
+    static int HostAlone()
+    {
+        var config = ServiceHost.LoadConfig();
+        if (config == null)
+        {
+            Console.WriteLine("No service settings that only an administrator can change were found, so there is nothing to host with.");
+            return 1;
+        }
+        using var host = new Host(config.Port, config.Password, config.ListenPassword, Console.WriteLine);
+        Thread.Sleep(Timeout.Infinite);
+        return 0;
     }
 }

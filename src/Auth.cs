@@ -11,6 +11,13 @@ internal static class Auth
 {
     public enum Role : byte { Controller = 1, Listener = 2 }
 
+    // What a lane may ask for after its port. A tunnel asks for nothing more, so a lane carrying a
+    // flag is no tunnel.
+    public enum LaneFlag : byte { None = 0, Key = 1 }
+
+    // What a host offers the one logging in, told with its welcome.
+    [Flags] public enum Offer : byte { None = 0, Tunnels = 1 }
+
     const byte Login = 1, Welcome = 1, Refusal = 0;
     const int Iterations = 20_000;
     public const int ProofBytes = 32;
@@ -37,20 +44,20 @@ internal static class Auth
         return (m.Slice(1, ProofBytes).ToArray(), t == 0 ? null : m[(2 + ProofBytes)..].ToArray());
     }
 
-    public static byte[] WelcomeMessage(Role role, byte[]? ticket, string version) =>
-        [Welcome, (byte)role, (byte)(ticket?.Length ?? 0), .. ticket ?? [], .. Encoding.UTF8.GetBytes(version)];
+    public static byte[] WelcomeMessage(Role role, Offer offers, byte[]? ticket, string version) =>
+        [Welcome, (byte)role, (byte)offers, (byte)(ticket?.Length ?? 0), .. ticket ?? [], .. Encoding.UTF8.GetBytes(version)];
 
     public static byte[] RefusalMessage(string why) => [Refusal, .. Encoding.UTF8.GetBytes(why)];
 
-    // What the host answered: its role, a new ticket or null, and its version; a refusal throws
-    // with the host's own words.
-    public static (Role Role, byte[]? Ticket, string Version) ReadAnswer(ReadOnlySpan<byte> m)
+    // What the host answered: the role, its offers, a new ticket or null, and its version; a
+    // refusal throws with the host's own words.
+    public static (Role Role, Offer Offers, byte[]? Ticket, string Version) ReadAnswer(ReadOnlySpan<byte> m)
     {
         if (m.Length >= 1 && m[0] == Refusal) throw new InvalidOperationException(Encoding.UTF8.GetString(m[1..]));
-        if (m.Length < 3 || m[0] != Welcome || m[1] is not ((byte)Role.Controller or (byte)Role.Listener)
-            || m[2] is not (0 or HostIdentity.TicketBytes) || m.Length < 3 + m[2])
+        if (m.Length < 4 || m[0] != Welcome || m[1] is not ((byte)Role.Controller or (byte)Role.Listener)
+            || m[3] is not (0 or HostIdentity.TicketBytes) || m.Length < 4 + m[3])
             throw new InvalidOperationException("The PC answered with something this Melvofen does not understand. Update Melvofen on both PCs.");
-        return ((Role)m[1], m[2] == 0 ? null : m.Slice(3, m[2]).ToArray(), Encoding.UTF8.GetString(m[(3 + m[2])..]));
+        return ((Role)m[1], (Offer)m[2], m[3] == 0 ? null : m.Slice(4, m[3]).ToArray(), Encoding.UTF8.GetString(m[(4 + m[3])..]));
     }
 
     // Wrong passwords by where they came from: an IPv4 address, or the first half of an IPv6 one,

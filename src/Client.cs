@@ -14,16 +14,26 @@ internal sealed class Client : IDisposable
     readonly SecureLink _link;
     readonly Player _player;
     readonly Action<string> _status;
+    readonly Func<TcpClient> _dial;
+    readonly int _timeout;
+    readonly byte[] _identity;
+    readonly byte[] _laneKey;
+    readonly ulong _id;
     volatile bool _closed;
 
     public string? HostVersion { get; }
     public bool ListenOnly { get; }
+    public bool CanTunnel { get; }
     public bool Closed => _closed;
+    internal byte[] TestLaneKey => _laneKey;
 
-    Client(TcpClient tcp, NetworkStream stream, SecureLink link, Player player, Action<string> status, Auth.Role role, string version)
+    Client(TcpClient tcp, NetworkStream stream, SecureLink link, Player player, Action<string> status, Func<TcpClient> dial,
+        int timeout, byte[] identity, (byte[] Key, ulong Id) lanes, Auth.Role role, Auth.Offer offers, string version)
     {
         _tcp = tcp; _stream = stream; _link = link; _player = player; _status = status;
+        _dial = dial; _timeout = timeout; _identity = identity; (_laneKey, _id) = lanes;
         ListenOnly = role == Auth.Role.Listener;
+        CanTunnel = offers.HasFlag(Auth.Offer.Tunnels);
         HostVersion = version;
         new Thread(Read) { IsBackground = true, Name = "Melvofen connection" }.Start();
     }
@@ -37,7 +47,8 @@ internal sealed class Client : IDisposable
         trust ??= Settings.Load();
         address = address.Trim();
         var shown = port == 47120 ? address : address + ", port " + port;
-        var tcp = Dial(address, port, timeout, shown);
+        TcpClient dial() => Dial(address, port, timeout, shown);
+        var tcp = dial();
         try
         {
             var s = tcp.GetStream();
@@ -54,17 +65,17 @@ internal sealed class Client : IDisposable
             byte[] answer = [.. Protocol.Point(exchange), .. RandomNumberGenerator.GetBytes(Protocol.NonceBytes)];
             s.Write(answer);
             byte[] transcript = [.. raw, .. answer];
-            var (up, down, _) = Protocol.Keys(exchange, hello.Exchange, transcript);
+            var (up, down, lanes, id) = Protocol.Keys(exchange, hello.Exchange, transcript);
             var link = new SecureLink(up, down);
             try
             {
                 link.Send(s, Auth.LoginMessage(Auth.Proof(password, hello.Salt, transcript), known != null ? ticket : null));
-                var (role, newTicket, version) = Auth.ReadAnswer(link.Receive(s));
+                var (role, offers, newTicket, version) = Auth.ReadAnswer(link.Receive(s));
                 trust.Remember(key, hello.Identity, newTicket);
                 s.ReadTimeout = s.WriteTimeout = Timeout.Infinite;
                 tcp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
                 status(role == Auth.Role.Listener ? $"Listening to {shown}." : $"Controlling {shown}.");
-                return new Client(tcp, s, link, player, status, role, version);
+                return new Client(tcp, s, link, player, status, dial, timeout, hello.Identity, (lanes, id), role, offers, version);
             }
             catch { link.Dispose(); throw; }
         }
@@ -97,6 +108,66 @@ internal sealed class Client : IDisposable
         }
         catch { tcp.Dispose(); throw; }
     }
+
+    // A lane of this session: a connection of its own to the same host, proven for its kind. Null
+    // when it could not be opened. change, for tests, alters the request after it is made.
+    (TcpClient, SecureLink)? Lane(byte[] magic, char kind, byte[] what, Action<byte[], byte[]>? change)
+    {
+        TcpClient? tcp = null;
+        try
+        {
+            tcp = _dial();
+            var s = tcp.GetStream();
+            s.ReadTimeout = s.WriteTimeout = _timeout;
+            var raw = new byte[Protocol.HelloBytes];
+            s.ReadExactly(raw);
+            var hello = Protocol.ReadHello(raw);
+            if (!hello.Identity.AsSpan().SequenceEqual(_identity)) throw new InvalidOperationException("another host answered");
+            var n = new byte[Protocol.LaneBytes];
+            magic.CopyTo(n, 0);
+            BitConverter.TryWriteBytes(n.AsSpan(4), _id);
+            what.CopyTo(n, 12);
+            RandomNumberGenerator.Fill(n.AsSpan(28, 16));
+            Protocol.LaneProof(_laneKey, hello.Nonce, n.AsSpan(12, 16), n.AsSpan(28, 16), kind).CopyTo(n, 44);
+            change?.Invoke(n, hello.Nonce);
+            s.Write(n);
+            var (up, down) = Protocol.LaneKeys(_laneKey, hello.Nonce, n.AsSpan(28, 16), kind);
+            return (tcp, new SecureLink(up, down));
+        }
+        catch { tcp?.Dispose(); return null; }
+    }
+
+    // A lane to a port of the host's; port 0 is not even tried.
+    public (TcpClient, SecureLink)? OpenTunnelLane(int port) => TestTunnelLane(port);
+
+    internal (TcpClient, SecureLink)? TestTunnelLane(int port, Action<byte[], byte[]>? change = null)
+    {
+        if (port is < 1 or > 65535) return null;
+        var what = new byte[16];
+        BitConverter.TryWriteBytes(what, (ushort)port);
+        return Lane(Protocol.TunnelMagic, 'T', what, change);
+    }
+
+    // Null when something answers at that port of the host's, else what the host said.
+    public Task<string?> ProbeTunnelAsync(int port) => Task.Run(() =>
+    {
+        if (OpenTunnelLane(port) is not var (tcp, link)) return "The remote PC did not answer. Try again in a moment.";
+        using (tcp)
+        using (link)
+        {
+            try
+            {
+                var f = link.Receive(tcp.GetStream());
+                if (f.Length < 2 || f[0] != (byte)FileChannel.Status.Tunnel) return "The remote PC answered with something this Melvofen does not understand.";
+                return f[1] == (byte)FileChannel.Status.Ok ? null : Theirs(System.Text.Encoding.UTF8.GetString(f, 2, f.Length - 2), port);
+            }
+            catch { return "The remote PC did not answer. Try again in a moment."; }
+        }
+    });
+
+    // The host's words for a port it did not reach, or ours when it gave none.
+    public static string Theirs(string why, int port) =>
+        why.Trim().Length > 0 ? why.Trim() : $"The remote PC did not reach its port {port}.";
 
     // Reads what the host sends until the connection ends.
     void Read()

@@ -13,6 +13,9 @@ internal sealed class Host : IDisposable
     // How long a wrong password waits for its refusal, so passwords cannot be tried quickly.
     public static int WrongPasswordDelayMs = 2000;
     public static string Version => typeof(Host).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
+    // Null: whether this PC's screen is locked is asked of the system.
+    public static bool? TestLocked;
+    public const int MaxTunnels = 48;
 
     readonly string _password;
     readonly string? _listenPassword;
@@ -21,10 +24,13 @@ internal sealed class Host : IDisposable
     readonly bool _ownIdentity;
     readonly TcpListener _listener;
     readonly Auth.Failures _failures = new();
-    readonly ConcurrentDictionary<Session, byte> _sessions = new();
+    readonly ConcurrentDictionary<ulong, Session> _sessions = new();
     volatile bool _stop;
+    int _tunnels;
 
     public int ListeningPort { get; }
+    // Connections to this PC's ports carried for controllers right now.
+    public int TestTunnels => Volatile.Read(ref _tunnels);
 
     public Host(int port, string password, string? listenPassword, Action<string> status,
         Settings? settings = null, HostIdentity? identity = null, bool relayOnly = false)
@@ -58,7 +64,8 @@ internal sealed class Host : IDisposable
         }
     }
 
-    // One connection, from greeting to its end. proven is called once it has logged in.
+    // One connection, from greeting to its end: a login, or a lane of a logged-in controller's.
+    // proven is called once it has logged in.
     public void Serve(TcpClient tcp, IPAddress from, Action? proven)
     {
         using (tcp)
@@ -69,13 +76,16 @@ internal sealed class Host : IDisposable
                 var s = tcp.GetStream();
                 s.ReadTimeout = s.WriteTimeout = 15000;
                 using var exchange = Protocol.NewExchange();
+                var nonce = RandomNumberGenerator.GetBytes(Protocol.NonceBytes);
                 var salt = RandomNumberGenerator.GetBytes(Protocol.NonceBytes);
-                var hello = Protocol.MakeHello(RandomNumberGenerator.GetBytes(Protocol.NonceBytes), salt, exchange, _identity);
+                var hello = Protocol.MakeHello(nonce, salt, exchange, _identity);
                 s.Write(hello);
                 var answer = new byte[Protocol.AnswerBytes];
-                s.ReadExactly(answer);
+                s.ReadExactly(answer, 0, 1);
+                if (answer[0] == Protocol.TunnelMagic[0]) { Lane(tcp, s, nonce, answer[0]); return; }
+                s.ReadExactly(answer, 1, answer.Length - 1);
                 byte[] transcript = [.. hello, .. answer];
-                var (up, down, _) = Protocol.Keys(exchange, answer[..Protocol.KeyBytes], transcript);
+                var (up, down, lanes, id) = Protocol.Keys(exchange, answer[..Protocol.KeyBytes], transcript);
                 link = new SecureLink(down, up);
                 if (Auth.ReadLogin(link.Receive(s)) is not var (proof, ticket)) return;
 
@@ -86,17 +96,22 @@ internal sealed class Host : IDisposable
                     link.Send(s, Auth.RefusalMessage(why));
                     return;
                 }
-                link.Send(s, Auth.WelcomeMessage(role.Value, _identity.NewTicket(), Version));
-                proven?.Invoke();
-                s.ReadTimeout = s.WriteTimeout = Timeout.Infinite;
-                tcp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
-                var session = new Session(tcp, s, link);
-                _sessions.TryAdd(session, 0);
-                _status(role == Auth.Role.Controller ? $"{Shown(from)} is controlling this PC." : $"{Shown(from)} is listening to this PC.");
-                try { session.Run(); }
+                var offers = role == Auth.Role.Controller ? Auth.Offer.Tunnels : Auth.Offer.None;
+                var session = new Session(tcp, s, link, role.Value, lanes);
+                _sessions[id] = session;
+                try
+                {
+                    link.Send(s, Auth.WelcomeMessage(role.Value, offers, _identity.NewTicket(), Version));
+                    proven?.Invoke();
+                    s.ReadTimeout = s.WriteTimeout = Timeout.Infinite;
+                    tcp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
+                    _status(role == Auth.Role.Controller ? $"{Shown(from)} is controlling this PC." : $"{Shown(from)} is listening to this PC.");
+                    session.Run();
+                }
                 finally
                 {
-                    _sessions.TryRemove(session, out _);
+                    _sessions.TryRemove(id, out _);
+                    session.End();
                     if (!_stop) _status($"{Shown(from)} disconnected.");
                 }
             }
@@ -104,6 +119,52 @@ internal sealed class Host : IDisposable
             finally { link?.Dispose(); }
         }
     }
+
+    // A lane: carried only when its proof was made for its kind with the key of a session that
+    // is still logged in; anything else is closed without a word.
+    void Lane(TcpClient tcp, NetworkStream s, byte[] nonce, byte first)
+    {
+        var n = new byte[Protocol.LaneBytes];
+        n[0] = first;
+        s.ReadExactly(n, 1, n.Length - 1);
+        char kind = n.AsSpan(0, 4).SequenceEqual(Protocol.TunnelMagic) ? 'T' : n.AsSpan(0, 4).SequenceEqual(Protocol.FileMagic) ? 'L' : '\0';
+        if (kind == '\0' || !_sessions.TryGetValue(BitConverter.ToUInt64(n, 4), out var session)) return;
+        var proof = Protocol.LaneProof(session.LaneKey, nonce, n.AsSpan(12, 16), n.AsSpan(28, 16), kind);
+        if (!CryptographicOperations.FixedTimeEquals(proof, n.AsSpan(44))) return;
+        var (up, down) = Protocol.LaneKeys(session.LaneKey, nonce, n.AsSpan(28, 16), kind);
+        using var link = new SecureLink(down, up);
+        if (kind == 'T') Tunnel(session, tcp, s, link, n);
+    }
+
+    // Only a controller's tunnel reaches a port, and only to a port of this PC's own loopback.
+    void Tunnel(Session session, TcpClient tcp, NetworkStream s, SecureLink link, byte[] n)
+    {
+        int port = BitConverter.ToUInt16(n, 12);
+        if (session.Role != Auth.Role.Controller || port == 0 || n.AsSpan(14, 14).IndexOfAnyExcept((byte)0) >= 0) return;
+        try
+        {
+            if (Interlocked.Increment(ref _tunnels) > MaxTunnels)
+            {
+                link.Send(s, Answer(FileChannel.Status.TooMany, "This PC is carrying too many connections to its ports at once. Close some and try again."));
+                return;
+            }
+            var local = TunnelPipe.ConnectHere(port);
+            if (local == null)
+            {
+                link.Send(s, Answer(FileChannel.Status.NotReached, $"Nothing answers at port {port} on the remote PC. Check that the program there is running."));
+                return;
+            }
+            var pipe = new TunnelPipe(local, tcp, link);
+            link.Send(s, Answer(FileChannel.Status.Ok, ""));
+            if (!session.Carry(pipe)) { pipe.Close(); return; }
+            try { pipe.Run(null); }
+            finally { session.Drop(pipe); }
+        }
+        finally { Interlocked.Decrement(ref _tunnels); }
+    }
+
+    static byte[] Answer(FileChannel.Status status, string words) =>
+        [(byte)FileChannel.Status.Tunnel, (byte)status, .. System.Text.Encoding.UTF8.GetBytes(words)];
 
     // Who the proof shows the controller to be, or null and why not. A blocked address gets in
     // only with a ticket this host gave, and still needs the password.
@@ -134,13 +195,18 @@ internal sealed class Host : IDisposable
     {
         _stop = true;
         try { _listener.Stop(); } catch { }
-        foreach (var s in _sessions.Keys) s.End();
+        foreach (var s in _sessions.Values) s.End();
         if (_ownIdentity) _identity.Dispose();
     }
 
-    // One logged-in connection.
-    sealed class Session(TcpClient tcp, NetworkStream stream, SecureLink link)
+    // One logged-in connection, and the tunnels it opened, which end with it.
+    sealed class Session(TcpClient tcp, NetworkStream stream, SecureLink link, Auth.Role role, byte[] laneKey)
     {
+        public readonly Auth.Role Role = role;
+        public readonly byte[] LaneKey = laneKey;
+        readonly ConcurrentDictionary<TunnelPipe, byte> _pipes = new();
+        volatile bool _ended;
+
         // Reads the controller's messages until the connection ends.
         public void Run()
         {
@@ -148,6 +214,22 @@ internal sealed class Host : IDisposable
             for (;;) link.Receive(stream, ref m);
         }
 
-        public void End() { try { tcp.Dispose(); } catch { } }
+        // False once the session has ended: a pipe arriving then is not carried.
+        public bool Carry(TunnelPipe pipe)
+        {
+            _pipes.TryAdd(pipe, 0);
+            if (!_ended) return true;
+            _pipes.TryRemove(pipe, out _);
+            return false;
+        }
+
+        public void Drop(TunnelPipe pipe) => _pipes.TryRemove(pipe, out _);
+
+        public void End()
+        {
+            _ended = true;
+            try { tcp.Dispose(); } catch { }
+            foreach (var p in _pipes.Keys) p.Close();
+        }
     }
 }

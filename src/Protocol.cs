@@ -64,9 +64,10 @@ internal static class Protocol
         return [4, .. q.X!, .. q.Y!];
     }
 
-    // The keys of a connection, the same on both ends: controller to host, host to controller, and
-    // the key its lanes are proven with. The transcript is the hello and the controller's answer.
-    public static (byte[] Up, byte[] Down, byte[] Lanes) Keys(ECDiffieHellman mine, byte[] theirs, byte[] transcript)
+    // The keys of a connection, the same on both ends: controller to host, host to controller, the
+    // key its lanes are proven with, and the id its lanes name it by. The transcript is the hello
+    // and the controller's answer.
+    public static (byte[] Up, byte[] Down, byte[] Lanes, ulong Id) Keys(ECDiffieHellman mine, byte[] theirs, byte[] transcript)
     {
         using var other = ECDiffieHellman.Create(new ECParameters
         {
@@ -74,8 +75,30 @@ internal static class Protocol
             Q = new ECPoint { X = theirs[1..33], Y = theirs[33..65] },
         });
         var secret = mine.DeriveRawSecretAgreement(other.PublicKey);
-        var all = HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, 96, SHA256.HashData(transcript), "Melvofen session 1"u8.ToArray());
+        var all = HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, 104, SHA256.HashData(transcript), "Melvofen session 1"u8.ToArray());
         CryptographicOperations.ZeroMemory(secret);
-        return (all[..32], all[32..64], all[64..]);
+        return (all[..32], all[32..64], all[64..96], BitConverter.ToUInt64(all, 96));
     }
+
+    // A lane is another connection of a logged-in controller's, for one job: a tunnel to a port,
+    // the files, the screen. It answers the host's hello with a request instead of a login: the
+    // lane's magic, its session's id, 16 bytes saying what it is for, 16 of its own nonce, and a
+    // proof over those and the hello's nonce, made with the session's lane key for that kind.
+    public const int LaneBytes = 76;
+    public static readonly byte[] TunnelMagic = "TRMT"u8.ToArray();
+    public static readonly byte[] FileMagic = "TRML"u8.ToArray();
+
+    public static byte[] LaneProof(byte[] key, byte[] nonce, ReadOnlySpan<byte> what, ReadOnlySpan<byte> mine, char kind)
+    {
+        byte[] all = [(byte)kind, .. nonce, .. what, .. mine];
+        return HMACSHA256.HashData(key, all);
+    }
+
+    // The lane's own keys, controller to host and back.
+    public static (byte[] Up, byte[] Down) LaneKeys(byte[] key, byte[] nonce, ReadOnlySpan<byte> mine, char kind)
+    {
+        var all = HKDF.DeriveKey(HashAlgorithmName.SHA256, key, 64, [.. nonce, .. mine], [(byte)kind]);
+        return (all[..32], all[32..]);
+    }
+
 }

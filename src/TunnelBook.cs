@@ -146,6 +146,31 @@ internal sealed class TunnelBook : IDisposable
         catch { return 0; }
     }
 
+    /// <summary>Opens localPort here for the PC's remotePort: listening on IPv4 and IPv6 localhost,
+    /// each connection carried over a lane of the PC's. A local port already taken throws
+    /// InvalidOperationException, in words to show the person.</summary>
+    public Tunnel Open(string pc, string name, int remotePort, int localPort)
+    {
+        var t = new Tunnel { Pc = pc, Name = name, RemotePort = remotePort, LocalPort = localPort };
+        lock (_gate)
+        {
+            if (_all.Count >= MaxTunnels) throw new InvalidOperationException($"{MaxTunnels} ports of other PCs are open here already. Close one first.");
+            try
+            {
+                t.Listeners.Add(Listen(IPAddress.Loopback, localPort));
+                // IPv6 localhost only where this PC has it; IPv4 is enough to be reached.
+                if (Socket.OSSupportsIPv6) try { t.Listeners.Add(Listen(IPAddress.IPv6Loopback, localPort)); } catch (SocketException) { }
+            }
+            catch (SocketException) { Shut(t); throw new InvalidOperationException(Taken(localPort)); }
+            _all.Add(t);
+            if (!_watching) { _watching = true; _watch.Change(5000, 5000); }
+        }
+        foreach (var l in t.Listeners)
+            new Thread(() => Accept(t, l)) { IsBackground = true, Name = "Melvofen tunnel door" }.Start();
+        DiagLog.Write($"tunnels: localhost {localPort} is {name}'s port {remotePort}");
+        return t;
+    }
+
     /// <summary>Takes one tunnel down: its door is closed, its connections are dropped,
     /// and its localhost port stops answering. Asking again for the same
     /// PC port afterwards opens it anew.</summary>

@@ -8,7 +8,7 @@ namespace ValdaLia.Tests;
 // Connecting and logging in, between a Host and a Client on this machine.
 public class LoginTests
 {
-    sealed class MemoryTrust : IHostTrust
+    internal sealed class MemoryTrust : IHostTrust
     {
         readonly ConcurrentDictionary<string, (byte[] Identity, byte[] Ticket)> _all = new();
         public (byte[] Identity, byte[] Ticket) Known(string pc) => _all.TryGetValue(pc, out var k) ? k : (null, null);

@@ -16,7 +16,7 @@ internal static class Auth
     public enum LaneFlag : byte { None = 0, Key = 1 }
 
     // What a host offers the one logging in, told with its welcome.
-    [Flags] public enum Offer : byte { None = 0, Tunnels = 1 }
+    [Flags] public enum Offer : byte { None = 0, Tunnels = 1, Nvda = 2 }
 
     const byte Login = 1, Welcome = 1, Refusal = 0;
     const int Iterations = 20_000;

@@ -20,10 +20,28 @@ internal sealed class Client : IDisposable
     readonly byte[] _laneKey;
     readonly ulong _id;
     volatile bool _closed;
+    volatile bool _nvdaText, _soundOff, _helperThere, _secure, _paused;
 
     public string? HostVersion { get; }
     public bool ListenOnly { get; }
     public bool CanTunnel { get; }
+    public bool CanNvda { get; }
+
+    // What the host's NVDA says, as events and as lines, and what this PC is told about it.
+    public event Action<NvdaEvent>? NvdaEventArrived;
+    public event Action<string[]>? NvdaSpoke;
+    public event Action<bool>? NvdaHelperThere;
+    public event Action<string>? NvdaNote;
+
+    // Whether the host's NVDA is wanted, and whether its sound is not: both together are text-only,
+    // in which the sound waits while the add-on speaks, but not on a secure screen, where it cannot.
+    public bool NvdaText
+    {
+        get => _nvdaText;
+        set { _nvdaText = value; Send([Protocol.NvdaTextWanted, (byte)(value ? 1 : 0)]); Pause(); }
+    }
+    public bool SoundOff { get => _soundOff; set { _soundOff = value; Pause(); } }
+    internal bool SoundPausedForTest => _paused;
     public bool Closed => _closed;
     internal byte[] TestLaneKey => _laneKey;
 
@@ -34,6 +52,7 @@ internal sealed class Client : IDisposable
         _dial = dial; _timeout = timeout; _identity = identity; (_laneKey, _id) = lanes;
         ListenOnly = role == Auth.Role.Listener;
         CanTunnel = offers.HasFlag(Auth.Offer.Tunnels);
+        CanNvda = offers.HasFlag(Auth.Offer.Nvda);
         HostVersion = version;
         new Thread(Read) { IsBackground = true, Name = "Melvofen connection" }.Start();
     }
@@ -169,15 +188,49 @@ internal sealed class Client : IDisposable
     public static string Theirs(string why, int port) =>
         why.Trim().Length > 0 ? why.Trim() : $"The remote PC did not reach its port {port}.";
 
+    void Send(byte[] m)
+    {
+        try { _link.Send(_stream, m); } catch { }
+    }
+
+    void Pause() => _paused = _nvdaText && _soundOff && _helperThere && !_secure;
+
     // Reads what the host sends until the connection ends.
     void Read()
     {
         byte[]? m = null;
-        try { for (;;) _link.Receive(_stream, ref m); }
+        try
+        {
+            for (;;)
+            {
+                int n = _link.Receive(_stream, ref m);
+                if (n == 0) continue;
+                if (m[0] == 144 && NvdaEvent.Decode(m.AsSpan(1, n - 1)) is { } ev) Nvda(ev);
+                else if (m[0] == Protocol.HelperState && n == 2) HelperState((m[1] & 1) != 0, (m[1] & 2) != 0);
+            }
+        }
         catch { }
         if (!_closed) _status("The connection to the remote PC ended.");
         _closed = true;
         _link.Dispose();
+    }
+
+    void Nvda(NvdaEvent ev)
+    {
+        NvdaEventArrived?.Invoke(ev);
+        if (ev.Kind == NvdaEventKind.Speak) NvdaSpoke?.Invoke([.. ev.Parts.Select(p => p.Text)]);
+        // NVDA's own sounds are made here only while the host's sound is not heard.
+        NvdaEvent.Perform(ev, _soundOff || _paused);
+    }
+
+    void HelperState(bool there, bool secure)
+    {
+        // Told once as a secure screen starts, when it brings back a sound that text-only held.
+        if (secure && !_secure && _paused) NvdaNote?.Invoke("The remote PC is showing a secure screen, so you hear its sound.");
+        _helperThere = there;
+        _secure = secure;
+        Pause();
+        NvdaHelperThere?.Invoke(there);
     }
 
     public void Dispose()

@@ -28,6 +28,12 @@ internal sealed class Host : IDisposable
     volatile bool _stop;
     int _tunnels;
 
+    // The add-on's connection and the secure screen as this PC sees them, unless a test says.
+    public bool? TestHelperConnected { get => _testHelper; set { _testHelper = value; TellHelperState(); } }
+    public bool? TestSecureScreen { get; set; }
+    bool? _testHelper;
+    volatile bool _helperConnected, _secure;
+
     public int ListeningPort { get; }
     // Connections to this PC's ports carried for controllers right now.
     public int TestTunnels => Volatile.Read(ref _tunnels);
@@ -96,8 +102,8 @@ internal sealed class Host : IDisposable
                     link.Send(s, Auth.RefusalMessage(why));
                     return;
                 }
-                var offers = role == Auth.Role.Controller ? Auth.Offer.Tunnels : Auth.Offer.None;
-                var session = new Session(tcp, s, link, role.Value, lanes);
+                var offers = role == Auth.Role.Controller ? Auth.Offer.Tunnels | Auth.Offer.Nvda : Auth.Offer.Nvda;
+                var session = new Session(this, tcp, s, link, role.Value, lanes);
                 _sessions[id] = session;
                 try
                 {
@@ -166,6 +172,58 @@ internal sealed class Host : IDisposable
     static byte[] Answer(FileChannel.Status status, string words) =>
         [(byte)FileChannel.Status.Tunnel, (byte)status, .. System.Text.Encoding.UTF8.GetBytes(words)];
 
+    // A message from a logged-in controller or listener.
+    void Heard(Session session, byte[] m, int n)
+    {
+        switch (m[0])
+        {
+            case Protocol.NvdaTextWanted when n == 2:
+                session.NvdaText = m[1] == 1 && session.Role == Auth.Role.Controller;
+                if (session.NvdaText) session.Queue(HelperState());
+                break;
+        }
+    }
+
+    // What this PC's NVDA said, as lines, to the controllers that asked for it.
+    public void NvdaLines(IReadOnlyList<string> lines)
+    {
+        var parts = lines.Where(l => l.Length > 0).Select(l => new NvdaSpeechPart(l.Length > NvdaEvent.MaxText ? l[..NvdaEvent.MaxText] : l)).ToList();
+        for (int at = 0; at < parts.Count;)
+        {
+            // As many whole lines as one event holds.
+            int take = 0, text = 0;
+            while (at + take < parts.Count && take < NvdaEvent.MaxParts && text + parts[at + take].Text.Length <= NvdaEvent.MaxText)
+                text += parts[at + take++].Text.Length;
+            NvdaEventNow(NvdaEvent.Speak([.. parts.GetRange(at, take)]));
+            at += take;
+        }
+    }
+
+    // One event from this PC's NVDA, queued at once for every controller that asked for NVDA.
+    public void NvdaEventNow(NvdaEvent ev)
+    {
+        var m = NvdaEvent.Message(ev);
+        foreach (var s in _sessions.Values) if (s.NvdaText) s.Queue(m);
+    }
+
+    // What a slow controller's queue may lose: single NVDA events, never a cut-off or the state.
+    public static bool IsDroppableNvda(byte[] m) => m.Length >= 2 && m[0] == 144 && m[1] != (byte)NvdaEventKind.Cancel;
+
+    public void SetSecureScreen(bool secure)
+    {
+        _secure = secure;
+        TellHelperState();
+    }
+
+    byte[] HelperState() =>
+        [Protocol.HelperState, (byte)(((_testHelper ?? _helperConnected) ? 1 : 0) | (_secure ? 2 : 0))];
+
+    void TellHelperState()
+    {
+        var m = HelperState();
+        foreach (var s in _sessions.Values) if (s.NvdaText) s.Queue(m);
+    }
+
     // Who the proof shows the controller to be, or null and why not. A blocked address gets in
     // only with a ticket this host gave, and still needs the password.
     Auth.Role? Role(byte[] proof, byte[] salt, byte[] transcript, byte[]? ticket, IPAddress from, out string why)
@@ -199,19 +257,61 @@ internal sealed class Host : IDisposable
         if (_ownIdentity) _identity.Dispose();
     }
 
-    // One logged-in connection, and the tunnels it opened, which end with it.
-    sealed class Session(TcpClient tcp, NetworkStream stream, SecureLink link, Auth.Role role, byte[] laneKey)
+    // One logged-in connection, and the tunnels it opened, which end with it. What is sent to it
+    // goes through one queue, so NVDA's bursts are merged and nothing overtakes anything.
+    sealed class Session(Host host, TcpClient tcp, NetworkStream stream, SecureLink link, Auth.Role role, byte[] laneKey)
     {
+        // Past this much waiting, a slow controller loses single NVDA events rather than falling behind.
+        const int MaxQueued = 4 << 20;
         public readonly Auth.Role Role = role;
         public readonly byte[] LaneKey = laneKey;
+        public volatile bool NvdaText;
         readonly ConcurrentDictionary<TunnelPipe, byte> _pipes = new();
+        readonly List<byte[]> _out = new();
+        int _queued;
+        bool _sending;
         volatile bool _ended;
 
         // Reads the controller's messages until the connection ends.
         public void Run()
         {
             byte[]? m = null;
-            for (;;) link.Receive(stream, ref m);
+            for (;;)
+            {
+                int n = link.Receive(stream, ref m);
+                if (n > 0) host.Heard(this, m, n);
+            }
+        }
+
+        public void Queue(byte[] m)
+        {
+            lock (_out)
+            {
+                if (_ended || (_queued > MaxQueued && IsDroppableNvda(m))) return;
+                _out.Add(m);
+                _queued += m.Length;
+                if (_sending) return;
+                _sending = true;
+            }
+            ThreadPool.QueueUserWorkItem(_ => Send());
+        }
+
+        // Everything queued goes out, merged; more that comes meanwhile goes next.
+        void Send()
+        {
+            for (;;)
+            {
+                List<byte[]> batch;
+                lock (_out)
+                {
+                    if (_out.Count == 0 || _ended) { _sending = false; return; }
+                    batch = [.. _out];
+                    _out.Clear();
+                    _queued = 0;
+                }
+                try { foreach (var m in NvdaEvent.Merge(batch)) link.Send(stream, m); }
+                catch { End(); }
+            }
         }
 
         // False once the session has ended: a pipe arriving then is not carried.

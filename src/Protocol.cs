@@ -94,6 +94,10 @@ internal static class Protocol
         return HMACSHA256.HashData(key, all);
     }
 
+    // The first byte of a message on a session's link, besides an NVDA event's 144.
+    public const byte NvdaTextWanted = 2;   // controller to host: 1 to be sent the host's NVDA, 0 to stop
+    public const byte HelperState = 145;    // host to controller: 1 the add-on is there, 2 a secure screen shows
+
     // The lane's own keys, controller to host and back.
     public static (byte[] Up, byte[] Down) LaneKeys(byte[] key, byte[] nonce, ReadOnlySpan<byte> mine, char kind)
     {

@@ -164,6 +164,8 @@ internal sealed class TunnelPipe
         while ((win = Win(ref tries)) is null && tries.Any(t => !t.Task.IsCompleted) && Environment.TickCount64 < give)
             try { Task.WaitAny(tries.Where(t => !t.Task.IsCompleted).Select(t => t.Task).ToArray(), 50); }
             catch { }
+        // A try that connected between the loop's two checks still wins.
+        win ??= Win(ref tries);
         foreach (var (socket, task) in tries) if (!ReferenceEquals(socket, win))
         {
             try { socket.Dispose(); } catch { }

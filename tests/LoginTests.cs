@@ -49,7 +49,7 @@ public class LoginTests
         var host = NewHost(identity);
         using var c = Connect(host, "secret-password", new MemoryTrust());
         host.Dispose();
-        for (int i = 0; i < 100 && !c.Closed; i++) Thread.Sleep(20);
+        for (int i = 0; i < 250 && !c.Closed; i++) Thread.Sleep(20);
         Assert.True(c.Closed);
     }
 

@@ -78,4 +78,10 @@ internal static class Protocol
         CryptographicOperations.ZeroMemory(secret);
         return (all[..32], all[32..64], all[64..]);
     }
+
+    // The Opus bitrates a microphone's sound may be sent at, in bits per second. A listener that
+    // starves steps up, to a lower bitrate that a crowded line carries in time; one that plays
+    // cleanly steps back down to Step 4, good speech in stereo. The richer steps below 4 are for
+    // sound that is more than speech.
+    public static readonly int[] OpusSteps = [128_000, 96_000, 64_000, 48_000, 32_000, 24_000, 16_000, 12_000];
 }

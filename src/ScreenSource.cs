@@ -57,7 +57,7 @@ sealed class ScreenSource : IDisposable
     {
         // Awareness is per thread. The previous context is kept so finally can restore it, even
         // when capture throws.
-        var old = SetThreadDpiAwarenessContext(PerMonitorV2);
+        var old = OperatingSystem.IsWindows() ? SetThreadDpiAwarenessContext(PerMonitorV2) : 0; // user32 is Windows' alone
         try
         {
             if (Native.FollowInputDesktop) Native.FollowInputDesktopNow(); // refreshed here, before a duplication session maps its output
@@ -81,7 +81,7 @@ sealed class ScreenSource : IDisposable
             // GDI fallback, paced at a frame every 33 ms at best, widening to 500 ms while nothing changes.
             return FromGdi(maxWidth, screen.Main ? null : area, out changed);
         }
-        finally { SetThreadDpiAwarenessContext(old); }
+        finally { if (OperatingSystem.IsWindows()) SetThreadDpiAwarenessContext(old); }
     }
 
     private Frame? FromGdi(int maxWidth, Rectangle? area, out bool changed)

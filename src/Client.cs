@@ -1,3 +1,5 @@
+using Concentus;
+using Concentus.Enums;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -21,6 +23,21 @@ internal sealed class Client : IDisposable
     readonly ulong _id;
     volatile bool _closed;
     volatile bool _nvdaText, _soundOff, _helperThere, _secure, _paused;
+    // Datagrams: pings each second both ways, and the microphone.
+    readonly Socket _udp;
+    readonly IPEndPoint _udpTo;
+    readonly AesGcm _udpKey;
+    readonly System.Threading.Timer _pinger;
+    readonly System.Diagnostics.Stopwatch _clock = System.Diagnostics.Stopwatch.StartNew();
+    long _udpSent, _udpBytes, _lastPing = -1;
+    Microphone? _mic;
+    IOpusEncoder? _encoder;
+    uint _micSeq;
+    volatile int _micStep = 4;
+
+    public long UdpBytesReceived => Interlocked.Read(ref _udpBytes);
+    // The last round trip of a ping, or -1 before one came back.
+    public long LastPingMs => Interlocked.Read(ref _lastPing);
 
     public string? HostVersion { get; }
     public bool ListenOnly { get; }
@@ -46,10 +63,16 @@ internal sealed class Client : IDisposable
     internal byte[] TestLaneKey => _laneKey;
 
     Client(TcpClient tcp, NetworkStream stream, SecureLink link, Player player, Action<string> status, Func<TcpClient> dial,
-        int timeout, byte[] identity, (byte[] Key, ulong Id) lanes, Auth.Role role, Auth.Offer offers, string version)
+        int timeout, byte[] identity, (byte[] Key, ulong Id) lanes, byte[] udpKey, Auth.Role role, Auth.Offer offers, string version)
     {
         _tcp = tcp; _stream = stream; _link = link; _player = player; _status = status;
         _dial = dial; _timeout = timeout; _identity = identity; (_laneKey, _id) = lanes;
+        _udpKey = new AesGcm(udpKey, Protocol.DatagramTag);
+        _udpTo = (IPEndPoint)tcp.Client.RemoteEndPoint!;
+        _udp = new Socket(AddressFamily.InterNetworkV6, SocketType.Dgram, ProtocolType.Udp) { DualMode = true };
+        _udp.Bind(new IPEndPoint(IPAddress.IPv6Any, 0));
+        new Thread(Datagrams) { IsBackground = true, Name = "Melvofen datagrams" }.Start();
+        _pinger = new System.Threading.Timer(_ => Datagram([Protocol.Ping, .. BitConverter.GetBytes(_clock.ElapsedMilliseconds)]), null, 0, 1000);
         ListenOnly = role == Auth.Role.Listener;
         CanTunnel = offers.HasFlag(Auth.Offer.Tunnels);
         CanNvda = offers.HasFlag(Auth.Offer.Nvda);
@@ -84,7 +107,7 @@ internal sealed class Client : IDisposable
             byte[] answer = [.. Protocol.Point(exchange), .. RandomNumberGenerator.GetBytes(Protocol.NonceBytes)];
             s.Write(answer);
             byte[] transcript = [.. raw, .. answer];
-            var (up, down, lanes, id) = Protocol.Keys(exchange, hello.Exchange, transcript);
+            var (up, down, lanes, id, udp) = Protocol.Keys(exchange, hello.Exchange, transcript);
             var link = new SecureLink(up, down);
             try
             {
@@ -94,7 +117,7 @@ internal sealed class Client : IDisposable
                 s.ReadTimeout = s.WriteTimeout = Timeout.Infinite;
                 tcp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
                 status(role == Auth.Role.Listener ? $"Listening to {shown}." : $"Controlling {shown}.");
-                return new Client(tcp, s, link, player, status, dial, timeout, hello.Identity, (lanes, id), role, offers, version);
+                return new Client(tcp, s, link, player, status, dial, timeout, hello.Identity, (lanes, id), udp, role, offers, version);
             }
             catch { link.Dispose(); throw; }
         }
@@ -130,7 +153,7 @@ internal sealed class Client : IDisposable
 
     // A lane of this session: a connection of its own to the same host, proven for its kind. Null
     // when it could not be opened. change, for tests, alters the request after it is made.
-    (TcpClient, SecureLink)? Lane(byte[] magic, char kind, byte[] what, Action<byte[], byte[]>? change)
+    (TcpClient, SecureLink)? Lane(byte[] magic, char kind, byte[] what, Action<byte[], byte[]>? change, int max = SecureLink.MainMax)
     {
         TcpClient? tcp = null;
         try
@@ -151,7 +174,7 @@ internal sealed class Client : IDisposable
             change?.Invoke(n, hello.Nonce);
             s.Write(n);
             var (up, down) = Protocol.LaneKeys(_laneKey, hello.Nonce, n.AsSpan(28, 16), kind);
-            return (tcp, new SecureLink(up, down));
+            return (tcp, new SecureLink(up, down, max));
         }
         catch { tcp?.Dispose(); return null; }
     }
@@ -188,6 +211,67 @@ internal sealed class Client : IDisposable
     public static string Theirs(string why, int port) =>
         why.Trim().Length > 0 ? why.Trim() : $"The remote PC did not reach its port {port}.";
 
+    // The host's screen, as pictures over a lane of its own, dialled again whenever it drops.
+    public VideoStream? WatchScreen() =>
+        _closed ? null : new VideoStream(() => Lane(Protocol.ScreenMagic, 'V', new byte[16], null, Protocol.ScreenMax));
+
+    public void SendKey(ushort vk, ushort scan, bool up, bool extended) =>
+        Send([Protocol.Key, .. BitConverter.GetBytes(vk), .. BitConverter.GetBytes(scan), (byte)((up ? 1 : 0) | (extended ? 2 : 0))]);
+
+    // This PC's microphone, played on the host, as Opus at the step the host asks for.
+    public void SetMic(bool on)
+    {
+        lock (_udpKey)
+        {
+            _mic?.Dispose();
+            _mic = null;
+            if (!on || _closed) return;
+            _encoder = OpusCodecFactory.CreateEncoder(48000, 2, OpusApplication.OPUS_APPLICATION_AUDIO);
+            _mic = new Microphone(Heard);
+        }
+    }
+
+    void Heard(short[] pcm)
+    {
+        var opus = new byte[1275];
+        int n;
+        uint seq;
+        lock (_udpKey)
+        {
+            if (_encoder == null) return;
+            _encoder.Bitrate = Protocol.OpusSteps[_micStep];
+            n = _encoder.Encode(pcm, Microphone.FrameSamples, opus, opus.Length);
+            seq = _micSeq;
+            _micSeq += Microphone.FrameSamples / 240;
+        }
+        if (n > 0) Datagram([Protocol.Mic, .. BitConverter.GetBytes(seq), (byte)(Microphone.FrameSamples / 240), .. opus.AsSpan(0, n)]);
+    }
+
+    void Datagram(byte[] what)
+    {
+        byte[] d;
+        lock (_udpKey) d = Protocol.Seal(_udpKey, _id, (ulong)Interlocked.Increment(ref _udpSent), false, what);
+        try { _udp.SendTo(d, _udpTo); } catch (Exception e) when (e is SocketException or ObjectDisposedException) { }
+    }
+
+    void Datagrams()
+    {
+        var buf = new byte[2048];
+        while (!_closed)
+        {
+            int n;
+            try { n = _udp.Receive(buf); }
+            catch (SocketException) { continue; }
+            catch { return; }
+            byte[]? what;
+            lock (_udpKey) what = Protocol.Open(_udpKey, buf.AsSpan(0, n), true);
+            if (what == null) continue;
+            Interlocked.Add(ref _udpBytes, n);
+            if (what[0] == Protocol.Pong && what.Length == 9)
+                Interlocked.Exchange(ref _lastPing, _clock.ElapsedMilliseconds - BitConverter.ToInt64(what, 1));
+        }
+    }
+
     void Send(byte[] m)
     {
         try { _link.Send(_stream, m); } catch { }
@@ -207,6 +291,8 @@ internal sealed class Client : IDisposable
                 if (n == 0) continue;
                 if (m[0] == 144 && NvdaEvent.Decode(m.AsSpan(1, n - 1)) is { } ev) Nvda(ev);
                 else if (m[0] == Protocol.HelperState && n == 2) HelperState((m[1] & 1) != 0, (m[1] & 2) != 0);
+                else if (m[0] == Protocol.Told) _status(System.Text.Encoding.UTF8.GetString(m, 1, n - 1));
+                else if (m[0] == Protocol.MicStep && n == 2 && m[1] < Protocol.OpusSteps.Length) _micStep = m[1];
             }
         }
         catch { }
@@ -236,6 +322,9 @@ internal sealed class Client : IDisposable
     public void Dispose()
     {
         _closed = true;
+        SetMic(false);
+        _pinger.Dispose();
+        try { _udp.Dispose(); } catch { }
         try { _tcp.Dispose(); } catch { }
         _player.Dispose();
     }

@@ -33,6 +33,11 @@ internal sealed class Host : IDisposable
     public bool? TestSecureScreen { get; set; }
     bool? _testHelper;
     volatile bool _helperConnected, _secure;
+    readonly NvdaHelper.Server _nvda;
+    readonly System.Threading.Timer _secureWatch;
+    readonly NativeService.SecureScreenSettle _settle = new();
+    readonly Socket _udp;
+    readonly Lazy<ScreenSource> _screen = new(() => new ScreenSource());
 
     public int ListeningPort { get; }
     // Connections to this PC's ports carried for controllers right now.
@@ -53,7 +58,20 @@ internal sealed class Host : IDisposable
         else _listener = new TcpListener(IPAddress.Any, port);
         _listener.Start();
         ListeningPort = ((IPEndPoint)_listener.LocalEndpoint).Port;
+        // Datagrams (pings, the microphone) come to the same port number.
+        _udp = new Socket(relayOnly || Socket.OSSupportsIPv6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        if (_udp.AddressFamily == AddressFamily.InterNetworkV6 && !relayOnly) _udp.DualMode = true;
+        _udp.Bind(new IPEndPoint(relayOnly ? IPAddress.IPv6Loopback : _udp.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, ListeningPort));
+        new Thread(Datagrams) { IsBackground = true, Name = "Melvofen host datagrams" }.Start();
         new Thread(Accept) { IsBackground = true, Name = "Melvofen host" }.Start();
+        // This PC's NVDA, through the Melvofen Helper add-on, and whether the secure screen shows.
+        _nvda = new NvdaHelper.Server(DiagLog.Write);
+        _nvda.Event += NvdaEventNow;
+        _nvda.ConnectedChanged += on => { _helperConnected = on; TellHelperState(); };
+        _secureWatch = new System.Threading.Timer(_ =>
+        {
+            if (_settle.Next(TestSecureScreen ?? NativeService.InputDesktopIsSecure()) is bool secure) SetSecureScreen(secure);
+        }, null, 500, 500);
         if (!relayOnly) status($"Hosting on port {ListeningPort}. Other PCs can connect with this PC's address and the password.");
     }
 
@@ -91,7 +109,7 @@ internal sealed class Host : IDisposable
                 if (answer[0] == Protocol.TunnelMagic[0]) { Lane(tcp, s, nonce, answer[0]); return; }
                 s.ReadExactly(answer, 1, answer.Length - 1);
                 byte[] transcript = [.. hello, .. answer];
-                var (up, down, lanes, id) = Protocol.Keys(exchange, answer[..Protocol.KeyBytes], transcript);
+                var (up, down, lanes, id, udp) = Protocol.Keys(exchange, answer[..Protocol.KeyBytes], transcript);
                 link = new SecureLink(down, up);
                 if (Auth.ReadLogin(link.Receive(s)) is not var (proof, ticket)) return;
 
@@ -103,7 +121,7 @@ internal sealed class Host : IDisposable
                     return;
                 }
                 var offers = role == Auth.Role.Controller ? Auth.Offer.Tunnels | Auth.Offer.Nvda : Auth.Offer.Nvda;
-                var session = new Session(this, tcp, s, link, role.Value, lanes);
+                var session = new Session(this, tcp, s, link, role.Value, lanes, id, udp);
                 _sessions[id] = session;
                 try
                 {
@@ -133,13 +151,79 @@ internal sealed class Host : IDisposable
         var n = new byte[Protocol.LaneBytes];
         n[0] = first;
         s.ReadExactly(n, 1, n.Length - 1);
-        char kind = n.AsSpan(0, 4).SequenceEqual(Protocol.TunnelMagic) ? 'T' : n.AsSpan(0, 4).SequenceEqual(Protocol.FileMagic) ? 'L' : '\0';
+        char kind = n.AsSpan(0, 4).SequenceEqual(Protocol.TunnelMagic) ? 'T' : n.AsSpan(0, 4).SequenceEqual(Protocol.FileMagic) ? 'L'
+            : n.AsSpan(0, 4).SequenceEqual(Protocol.ScreenMagic) ? 'V' : '\0';
         if (kind == '\0' || !_sessions.TryGetValue(BitConverter.ToUInt64(n, 4), out var session)) return;
         var proof = Protocol.LaneProof(session.LaneKey, nonce, n.AsSpan(12, 16), n.AsSpan(28, 16), kind);
         if (!CryptographicOperations.FixedTimeEquals(proof, n.AsSpan(44))) return;
         var (up, down) = Protocol.LaneKeys(session.LaneKey, nonce, n.AsSpan(28, 16), kind);
-        using var link = new SecureLink(down, up);
+        using var link = new SecureLink(down, up, kind == 'V' ? Protocol.ScreenMax : SecureLink.MainMax);
         if (kind == 'T') Tunnel(session, tcp, s, link, n);
+        else if (kind == 'V') Screen(session, tcp, s, link);
+    }
+
+    // This PC's screen as pictures, for as long as the viewer wants them: a picture goes when the
+    // screen changed, at most two on the way at once; the viewer may pause, ask again, or choose
+    // another screen.
+    void Screen(Session session, TcpClient tcp, NetworkStream s, SecureLink link)
+    {
+        var source = _screen.Value;
+        int screen = 0, onTheWay = 0, asked = -1;
+        bool paused = false, again = true;
+        uint number = 0;
+        var gate = new object();
+        s.ReadTimeout = Timeout.Infinite;
+        void Tell(bool refused = false)
+        {
+            var told = new ScreenChoice { Screens = source.Screens(), Shown = screen, Asked = asked, Refused = refused };
+            link.Send(s, [132, .. told.Body()]);
+        }
+        new Thread(() =>
+        {
+            byte[]? m = null;
+            try
+            {
+                for (;;)
+                {
+                    int n = link.Receive(s, ref m);
+                    lock (gate)
+                    {
+                        if (m[0] == 2 && n == 5) onTheWay = Math.Max(0, onTheWay - 1);
+                        else if (m[0] == 3) again = true;
+                        else if (m[0] == 4 && n == 2) paused = m[1] == 1;
+                        else if (m[0] == 6 && n == 2)
+                        {
+                            asked = m[1];
+                            bool there = asked < source.Screens().Count;
+                            if (there) { screen = asked; again = true; }
+                            Tell(!there);
+                        }
+                        Monitor.PulseAll(gate);
+                    }
+                }
+            }
+            catch { try { tcp.Dispose(); } catch { } }
+        }) { IsBackground = true, Name = "Melvofen screen asks" }.Start();
+        try
+        {
+            lock (gate) Tell();
+            while (!session.Ended && tcp.Connected)
+            {
+                int which;
+                bool force;
+                lock (gate)
+                {
+                    if (paused || onTheWay >= 2) { Monitor.Wait(gate, 500); continue; }
+                    which = screen; force = again; again = false;
+                }
+                var frame = source.Take(1920, which, 100, out bool changed);
+                if (frame == null || !(changed || force)) { if (!changed) Thread.Sleep(30); continue; }
+                byte[] picture = [129, .. BitConverter.GetBytes(++number), .. VideoCanvas.Still(frame)];
+                lock (gate) onTheWay++;
+                link.Send(s, picture);
+            }
+        }
+        catch { }
     }
 
     // Only a controller's tunnel reaches a port, and only to a port of this PC's own loopback.
@@ -177,10 +261,34 @@ internal sealed class Host : IDisposable
     {
         switch (m[0])
         {
+            case Protocol.Key when n == 6 && session.Role == Auth.Role.Controller:
+                Native.Send(new Native.Key(BitConverter.ToUInt16(m, 1), BitConverter.ToUInt16(m, 3), (m[5] & 1) != 0, (m[5] & 2) != 0));
+                break;
             case Protocol.NvdaTextWanted when n == 2:
                 session.NvdaText = m[1] == 1 && session.Role == Auth.Role.Controller;
                 if (session.NvdaText) session.Queue(HelperState());
                 break;
+        }
+    }
+
+    // Datagrams of logged-in sessions: pings answered, the controller's microphone played.
+    void Datagrams()
+    {
+        var buf = new byte[2048];
+        EndPoint any = new IPEndPoint(_udp.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
+        while (!_stop)
+        {
+            int n;
+            EndPoint from = any;
+            try { n = _udp.ReceiveFrom(buf, ref from); }
+            catch (SocketException) { continue; }
+            catch { return; }
+            if (n < Protocol.DatagramHead || !_sessions.TryGetValue(BitConverter.ToUInt64(buf, 0), out var session)) continue;
+            if (session.Open(buf.AsSpan(0, n)) is not { } what) continue;
+            session.UdpTo = (IPEndPoint)from;
+            if (what[0] == Protocol.Ping && what.Length == 9) session.Datagram(_udp, [Protocol.Pong, .. what[1..]]);
+            else if (what[0] == Protocol.Mic && what.Length > 6 && session.Role == Auth.Role.Controller)
+                session.Mic.Push(BitConverter.ToUInt32(what, 1), what[5], what.AsSpan(6), session.Tell);
         }
     }
 
@@ -254,23 +362,66 @@ internal sealed class Host : IDisposable
         _stop = true;
         try { _listener.Stop(); } catch { }
         foreach (var s in _sessions.Values) s.End();
+        _secureWatch.Dispose();
+        _nvda.Dispose();
+        try { _udp.Dispose(); } catch { }
+        if (_screen.IsValueCreated) _screen.Value.Dispose();
         if (_ownIdentity) _identity.Dispose();
     }
 
     // One logged-in connection, and the tunnels it opened, which end with it. What is sent to it
     // goes through one queue, so NVDA's bursts are merged and nothing overtakes anything.
-    sealed class Session(Host host, TcpClient tcp, NetworkStream stream, SecureLink link, Auth.Role role, byte[] laneKey)
+    sealed class Session(Host host, TcpClient tcp, NetworkStream stream, SecureLink link, Auth.Role role, byte[] laneKey, ulong id, byte[] udpKey)
     {
         // Past this much waiting, a slow controller loses single NVDA events rather than falling behind.
         const int MaxQueued = 4 << 20;
         public readonly Auth.Role Role = role;
         public readonly byte[] LaneKey = laneKey;
         public volatile bool NvdaText;
+        public volatile IPEndPoint? UdpTo;
+        readonly AesGcm _udpKey = new(udpKey, Protocol.DatagramTag);
+        long _udpSent;
         readonly ConcurrentDictionary<TunnelPipe, byte> _pipes = new();
         readonly List<byte[]> _out = new();
         int _queued;
         bool _sending;
         volatile bool _ended;
+        MicIn? _mic;
+        System.Threading.Timer? _micTick;
+
+        public bool Ended => _ended;
+
+        public byte[]? Open(ReadOnlySpan<byte> d) { lock (_udpKey) return Protocol.Open(_udpKey, d, false); }
+
+        public void Datagram(Socket udp, byte[] what)
+        {
+            var to = UdpTo;
+            if (to == null) return;
+            byte[] d;
+            lock (_udpKey) d = Protocol.Seal(_udpKey, id, (ulong)Interlocked.Increment(ref _udpSent), true, what);
+            try { udp.SendTo(d, to); } catch (SocketException) { }
+        }
+
+        public void Tell(string words) => Queue([Protocol.Told, .. System.Text.Encoding.UTF8.GetBytes(words)]);
+
+        // The controller's microphone, played here from its first packet; twice a second the
+        // controller is told the step that suits the line.
+        public MicIn Mic
+        {
+            get
+            {
+                lock (_out)
+                {
+                    if (_mic != null) return _mic;
+                    _mic = new MicIn(Wasapi.DefaultOutputId, DiagLog.Write);
+                    _micTick = new System.Threading.Timer(_ =>
+                    {
+                        if (_mic.Tick(Tell) is int step and >= 0) Queue([Protocol.MicStep, (byte)step]);
+                    }, null, 500, 500);
+                    return _mic;
+                }
+            }
+        }
 
         // Reads the controller's messages until the connection ends.
         public void Run()
@@ -328,6 +479,8 @@ internal sealed class Host : IDisposable
         public void End()
         {
             _ended = true;
+            _micTick?.Dispose();
+            _mic?.Dispose();
             try { tcp.Dispose(); } catch { }
             foreach (var p in _pipes.Keys) p.Close();
         }

@@ -65,9 +65,9 @@ internal static class Protocol
     }
 
     // The keys of a connection, the same on both ends: controller to host, host to controller, the
-    // key its lanes are proven with, and the id its lanes name it by. The transcript is the hello
-    // and the controller's answer.
-    public static (byte[] Up, byte[] Down, byte[] Lanes, ulong Id) Keys(ECDiffieHellman mine, byte[] theirs, byte[] transcript)
+    // key its lanes are proven with, the id its lanes and datagrams name it by, and its datagrams'
+    // key. The transcript is the hello and the controller's answer.
+    public static (byte[] Up, byte[] Down, byte[] Lanes, ulong Id, byte[] Udp) Keys(ECDiffieHellman mine, byte[] theirs, byte[] transcript)
     {
         using var other = ECDiffieHellman.Create(new ECParameters
         {
@@ -75,9 +75,9 @@ internal static class Protocol
             Q = new ECPoint { X = theirs[1..33], Y = theirs[33..65] },
         });
         var secret = mine.DeriveRawSecretAgreement(other.PublicKey);
-        var all = HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, 104, SHA256.HashData(transcript), "Melvofen session 1"u8.ToArray());
+        var all = HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, 136, SHA256.HashData(transcript), "Melvofen session 1"u8.ToArray());
         CryptographicOperations.ZeroMemory(secret);
-        return (all[..32], all[32..64], all[64..96], BitConverter.ToUInt64(all, 96));
+        return (all[..32], all[32..64], all[64..96], BitConverter.ToUInt64(all, 96), all[104..]);
     }
 
     // A lane is another connection of a logged-in controller's, for one job: a tunnel to a port,
@@ -87,6 +87,9 @@ internal static class Protocol
     public const int LaneBytes = 76;
     public static readonly byte[] TunnelMagic = "TRMT"u8.ToArray();
     public static readonly byte[] FileMagic = "TRML"u8.ToArray();
+    public static readonly byte[] ScreenMagic = "TRMV"u8.ToArray();
+    // A picture of a whole screen may be far bigger than a session's messages.
+    public const int ScreenMax = (1 << 25) + (1 << 20);
 
     public static byte[] LaneProof(byte[] key, byte[] nonce, ReadOnlySpan<byte> what, ReadOnlySpan<byte> mine, char kind)
     {
@@ -97,6 +100,41 @@ internal static class Protocol
     // The first byte of a message on a session's link, besides an NVDA event's 144.
     public const byte NvdaTextWanted = 2;   // controller to host: 1 to be sent the host's NVDA, 0 to stop
     public const byte HelperState = 145;    // host to controller: 1 the add-on is there, 2 a secure screen shows
+    public const byte Key = 3;              // controller to host: vk, scan (two bytes each), 1 up | 2 extended
+    public const byte Told = 146;           // host to controller: words for the person
+    public const byte MicStep = 147;        // host to controller: the OpusSteps step to send the microphone at
+
+    // A datagram of a session, either way: its id, a counter, then what it carries sealed with the
+    // session's datagram key (the counter and the way it goes are the nonce).
+    public const byte Ping = 1, Pong = 2, Mic = 3;
+    public const int DatagramHead = 16, DatagramTag = 16;
+
+    public static byte[] Seal(AesGcm key, ulong id, ulong counter, bool fromHost, ReadOnlySpan<byte> what)
+    {
+        var d = new byte[DatagramHead + what.Length + DatagramTag];
+        BitConverter.TryWriteBytes(d, id);
+        BitConverter.TryWriteBytes(d.AsSpan(8), counter);
+        key.Encrypt(Nonce(counter, fromHost), what, d.AsSpan(DatagramHead, what.Length), d.AsSpan(d.Length - DatagramTag), d.AsSpan(0, DatagramHead));
+        return d;
+    }
+
+    // What a datagram carries, or null when it was not sealed with this key that way.
+    public static byte[]? Open(AesGcm key, ReadOnlySpan<byte> d, bool fromHost)
+    {
+        if (d.Length < DatagramHead + 1 + DatagramTag) return null;
+        var what = new byte[d.Length - DatagramHead - DatagramTag];
+        try { key.Decrypt(Nonce(BitConverter.ToUInt64(d[8..]), fromHost), d[DatagramHead..^DatagramTag], d[^DatagramTag..], what, d[..DatagramHead]); }
+        catch (CryptographicException) { return null; }
+        return what;
+    }
+
+    static byte[] Nonce(ulong counter, bool fromHost)
+    {
+        var n = new byte[12];
+        BitConverter.TryWriteBytes(n, counter);
+        n[8] = (byte)(fromHost ? 1 : 0);
+        return n;
+    }
 
     // The lane's own keys, controller to host and back.
     public static (byte[] Up, byte[] Down) LaneKeys(byte[] key, byte[] nonce, ReadOnlySpan<byte> mine, char kind)

@@ -59,7 +59,11 @@ internal static class Speech
                 if (NativeLibrary.TryGetExport(lib, "nvdaController_brailleMessage", out var braille))
                     _brailleMessage = (delegate* unmanaged<char*, int>)braille;
                 if (NativeLibrary.TryGetExport(lib, "nvdaController_cancelSpeech", out var cancel))
+                {
                     _cancelSpeech = (delegate* unmanaged<int>)cancel;
+                    // The remote PC's cut-offs cut off what this PC's NVDA is saying of it.
+                    NvdaEvent.RemoteCancel = () => { unsafe { _cancelSpeech(); } };
+                }
             }
             _held = held;
         }

@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 namespace ValdaLia.Tests;
 
 // Connecting and logging in, between a Host and a Client on this machine.
+[Collection("static switches")]
 public class LoginTests
 {
     internal sealed class MemoryTrust : IHostTrust

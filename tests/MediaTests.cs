@@ -8,6 +8,7 @@ namespace ValdaLia.Tests;
 
 // Sound, the microphone, the remote screen's pictures and the screens they come from, through the
 // real classes and the device stand-ins. One class, so the static test hooks are set one at a time.
+[Collection("static switches")]
 public class MediaTests
 {
     static short[] Ticks(int count, int first)

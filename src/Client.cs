@@ -3,6 +3,7 @@ using Concentus.Enums;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using MelvofenRelayWire;
 
 namespace ValdaLia;
 
@@ -27,6 +28,7 @@ internal sealed class Client : IDisposable
     readonly Socket _udp;
     readonly IPEndPoint _udpTo;
     readonly AesGcm _udpKey;
+    readonly byte[]? _relayHead;
     readonly System.Threading.Timer _pinger;
     readonly System.Diagnostics.Stopwatch _clock = System.Diagnostics.Stopwatch.StartNew();
     long _udpSent, _udpBytes, _lastPing = -1;
@@ -40,6 +42,7 @@ internal sealed class Client : IDisposable
     public long LastPingMs => Interlocked.Read(ref _lastPing);
 
     public string? HostVersion { get; }
+    public string? MovedTo { get; private set; }
     public bool ListenOnly { get; }
     public bool CanTunnel { get; }
     public bool CanNvda { get; }
@@ -63,11 +66,13 @@ internal sealed class Client : IDisposable
     internal byte[] TestLaneKey => _laneKey;
 
     Client(TcpClient tcp, NetworkStream stream, SecureLink link, Player player, Action<string> status, Func<TcpClient> dial,
-        int timeout, byte[] identity, (byte[] Key, ulong Id) lanes, byte[] udpKey, Auth.Role role, Auth.Offer offers, string version)
+        int timeout, byte[] identity, (byte[] Key, ulong Id) lanes, (byte[] Key, byte[]? RelayLink) udp, Auth.Role role, Auth.Offer offers, string version)
     {
         _tcp = tcp; _stream = stream; _link = link; _player = player; _status = status;
         _dial = dial; _timeout = timeout; _identity = identity; (_laneKey, _id) = lanes;
-        _udpKey = new AesGcm(udpKey, Protocol.DatagramTag);
+        _udpKey = new AesGcm(udp.Key, Protocol.DatagramTag);
+        // Through a relay, datagrams go to the relay with the link's id in front.
+        _relayHead = udp.RelayLink is { } l ? [Wire.Udp0, Wire.Udp1, .. l] : null;
         _udpTo = (IPEndPoint)tcp.Client.RemoteEndPoint!;
         _udp = new Socket(AddressFamily.InterNetworkV6, SocketType.Dgram, ProtocolType.Udp) { DualMode = true };
         _udp.Bind(new IPEndPoint(IPAddress.IPv6Any, 0));
@@ -83,20 +88,55 @@ internal sealed class Client : IDisposable
     // What a host is known by in the trust store.
     public static string TrustKey(string address, int port) => address.Trim().ToLowerInvariant() + ":" + port;
 
+    // A PC at an address, or through a Melvofen Relay: "name@relay[:port]", or "@relay[:port]"
+    // for the PC hosting there with this password. A PC saved at an address that turns out to be
+    // a relay's is reached through it by password, and MovedTo says where it is now.
     public static Client Connect(string address, int port, string password, Player player, Action<string> status,
         IHostTrust? trust = null, int timeout = 15000)
     {
         trust ??= Settings.Load();
         address = address.Trim();
-        var shown = port == 47120 ? address : address + ", port " + port;
-        TcpClient dial() => Dial(address, port, timeout, shown);
-        var tcp = dial();
+        if (!address.Contains('@'))
+        {
+            var shownHere = port == 47120 ? address : address + ", port " + port;
+            try { return Login(address, port, password, player, status, trust, timeout, shownHere, () => (Dial(address, port, timeout, shownHere), null)); }
+            catch (RelayAnswered)
+            {
+                var relayAt = (address.Contains(':') ? "[" + address + "]" : address) + ":" + port;
+                var moved = Relay.Tagged(relayAt, password);
+                var c = Connect(moved, Wire.DefaultPort, password, player, status, trust, timeout);
+                c.MovedTo = moved;
+                status($"That PC is now reached through the Melvofen Relay at {relayAt}.");
+                return c;
+            }
+        }
+        bool byPassword = Relay.IsByPassword(address);
+        var t = Relay.Parse(byPassword ? Relay.Channel(password) + "@" + Relay.Shown(address) : address, Wire.DefaultPort, out var why)
+            ?? throw new InvalidOperationException(why ?? "That address cannot be used.");
+        var relay = Relay.Resolve(t);
+        var shown = byPassword ? "the PC through the relay " + Relay.Shown(address) : t.Name;
+        return Login(address, port, password, player, status, trust, timeout, shown, () =>
+        {
+            var tcp = Relay.Dial(relay, t.Name, timeout, out var link);
+            return (tcp, link);
+        });
+    }
+
+    // What a relay answers with is not a PC's hello.
+    sealed class RelayAnswered : Exception { }
+
+    static Client Login(string address, int port, string password, Player player, Action<string> status,
+        IHostTrust trust, int timeout, string shown, Func<(TcpClient Tcp, byte[]? RelayLink)> dialLink)
+    {
+        var (tcp, relayLink) = dialLink();
         try
         {
             var s = tcp.GetStream();
             s.ReadTimeout = s.WriteTimeout = timeout;
             var raw = new byte[Protocol.HelloBytes];
-            s.ReadExactly(raw);
+            s.ReadExactly(raw, 0, 4);
+            if (relayLink == null && raw.AsSpan(0, 4).SequenceEqual(Wire.Magic)) throw new RelayAnswered();
+            s.ReadExactly(raw, 4, raw.Length - 4);
             var hello = Protocol.ReadHello(raw);
             var key = TrustKey(address, port);
             var (known, ticket) = trust.Known(key);
@@ -117,7 +157,7 @@ internal sealed class Client : IDisposable
                 s.ReadTimeout = s.WriteTimeout = Timeout.Infinite;
                 tcp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
                 status(role == Auth.Role.Listener ? $"Listening to {shown}." : $"Controlling {shown}.");
-                return new Client(tcp, s, link, player, status, dial, timeout, hello.Identity, (lanes, id), udp, role, offers, version);
+                return new Client(tcp, s, link, player, status, () => dialLink().Tcp, timeout, hello.Identity, (lanes, id), (udp, relayLink), role, offers, version);
             }
             catch { link.Dispose(); throw; }
         }
@@ -251,6 +291,7 @@ internal sealed class Client : IDisposable
     {
         byte[] d;
         lock (_udpKey) d = Protocol.Seal(_udpKey, _id, (ulong)Interlocked.Increment(ref _udpSent), false, what);
+        if (_relayHead != null) d = [.. _relayHead, .. d];
         try { _udp.SendTo(d, _udpTo); } catch (Exception e) when (e is SocketException or ObjectDisposedException) { }
     }
 
@@ -263,8 +304,9 @@ internal sealed class Client : IDisposable
             try { n = _udp.Receive(buf); }
             catch (SocketException) { continue; }
             catch { return; }
+            int at = _relayHead != null && n > _relayHead.Length && buf.AsSpan(0, 2).SequenceEqual(_relayHead.AsSpan(0, 2)) ? _relayHead.Length : 0;
             byte[]? what;
-            lock (_udpKey) what = Protocol.Open(_udpKey, buf.AsSpan(0, n), true);
+            lock (_udpKey) what = Protocol.Open(_udpKey, buf.AsSpan(at, n - at), true);
             if (what == null) continue;
             Interlocked.Add(ref _udpBytes, n);
             if (what[0] == Protocol.Pong && what.Length == 9)

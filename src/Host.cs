@@ -38,8 +38,22 @@ internal sealed class Host : IDisposable
     readonly NativeService.SecureScreenSettle _settle = new();
     readonly Socket _udp;
     readonly Lazy<ScreenSource> _screen = new(() => new ScreenSource());
+    readonly List<RelayHost> _relays = new();
 
     public int ListeningPort { get; }
+    public bool RelayRegistered { get { lock (_relays) return _relays.Count > 0 && _relays.All(r => r.Registered); } }
+
+    // Hosting through a Melvofen Relay as well: by a name, or by the channels of the passwords.
+    public void UseRelay(Relay.Target? target, Relay.Target? listenTarget = null)
+    {
+        lock (_relays)
+        {
+            foreach (var r in _relays) r.Dispose();
+            _relays.Clear();
+            foreach (var t in new[] { target, listenTarget })
+                if (t != null) _relays.Add(new RelayHost(t, this, _identity, (d, n, to) => _udp.SendTo(d, 0, n, SocketFlags.None, to), _status));
+        }
+    }
     // Connections to this PC's ports carried for controllers right now.
     public int TestTunnels => Volatile.Read(ref _tunnels);
 
@@ -58,10 +72,12 @@ internal sealed class Host : IDisposable
         else _listener = new TcpListener(IPAddress.Any, port);
         _listener.Start();
         ListeningPort = ((IPEndPoint)_listener.LocalEndpoint).Port;
-        // Datagrams (pings, the microphone) come to the same port number.
-        _udp = new Socket(relayOnly || Socket.OSSupportsIPv6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-        if (_udp.AddressFamily == AddressFamily.InterNetworkV6 && !relayOnly) _udp.DualMode = true;
-        _udp.Bind(new IPEndPoint(relayOnly ? IPAddress.IPv6Loopback : _udp.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, ListeningPort));
+        // Datagrams (pings, the microphone) come to the same port number; a relay-only host's come
+        // only through the relay, to a port of its own.
+        bool v6 = Socket.OSSupportsIPv6;
+        _udp = new Socket(v6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        if (v6) _udp.DualMode = true;
+        _udp.Bind(new IPEndPoint(v6 ? IPAddress.IPv6Any : IPAddress.Any, relayOnly ? 0 : ListeningPort));
         new Thread(Datagrams) { IsBackground = true, Name = "Melvofen host datagrams" }.Start();
         new Thread(Accept) { IsBackground = true, Name = "Melvofen host" }.Start();
         // This PC's NVDA, through the Melvofen Helper add-on, and whether the secure screen shows.
@@ -283,9 +299,15 @@ internal sealed class Host : IDisposable
             try { n = _udp.ReceiveFrom(buf, ref from); }
             catch (SocketException) { continue; }
             catch { return; }
-            if (n < Protocol.DatagramHead || !_sessions.TryGetValue(BitConverter.ToUInt64(buf, 0), out var session)) continue;
-            if (session.Open(buf.AsSpan(0, n)) is not { } what) continue;
-            session.UdpTo = (IPEndPoint)from;
+            var d = buf[..n];
+            var sender = (IPEndPoint)from;
+            // What came through a relay comes from a controller's stand-in address.
+            RelayHost[] relays;
+            lock (_relays) relays = [.. _relays];
+            if (relays.Any(r => !r.Unwrap(ref d, ref sender))) continue;
+            if (d.Length < Protocol.DatagramHead || !_sessions.TryGetValue(BitConverter.ToUInt64(d, 0), out var session)) continue;
+            if (session.Open(d) is not { } what) continue;
+            session.UdpTo = sender;
             if (what[0] == Protocol.Ping && what.Length == 9) session.Datagram(_udp, [Protocol.Pong, .. what[1..]]);
             else if (what[0] == Protocol.Mic && what.Length > 6 && session.Role == Auth.Role.Controller)
                 session.Mic.Push(BitConverter.ToUInt32(what, 1), what[5], what.AsSpan(6), session.Tell);
@@ -362,6 +384,7 @@ internal sealed class Host : IDisposable
         _stop = true;
         try { _listener.Stop(); } catch { }
         foreach (var s in _sessions.Values) s.End();
+        lock (_relays) foreach (var r in _relays) r.Dispose();
         _secureWatch.Dispose();
         _nvda.Dispose();
         try { _udp.Dispose(); } catch { }
@@ -399,7 +422,8 @@ internal sealed class Host : IDisposable
             if (to == null) return;
             byte[] d;
             lock (_udpKey) d = Protocol.Seal(_udpKey, id, (ulong)Interlocked.Increment(ref _udpSent), true, what);
-            try { udp.SendTo(d, to); } catch (SocketException) { }
+            if (Relay.RouteOf(to.Address) is var (via, link)) via.SendUdp(link, d, d.Length);
+            else try { udp.SendTo(d, to); } catch (SocketException) { }
         }
 
         public void Tell(string words) => Queue([Protocol.Told, .. System.Text.Encoding.UTF8.GetBytes(words)]);

@@ -335,7 +335,7 @@ internal sealed class NvdaEvent
 	}
 
 
-	internal static string Ssml(IReadOnlyList<NvdaSpeechPart> parts)
+	internal static string Ssml(params IReadOnlyList<NvdaSpeechPart> parts)
 	{
 		var sb = new StringBuilder("<speak>");
 		foreach (var p in parts)

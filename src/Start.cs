@@ -6,6 +6,8 @@ internal static class Program
 {
     const string Usage = """
         usage: melvofen securitytest nvda [live speak [COUNT [GAP_MS]] | live latency [LOG]]
+               melvofen securitytest nvdahelper [live state|install|update|remove|listen [SECONDS]]
+               melvofen securitytest media
                melvofen host
         """;
 
@@ -19,6 +21,8 @@ internal static class Program
                 failed = args[1] switch
                 {
                     "nvda" => SecTestNvda.Run(),
+                    "nvdahelper" => SecTestNvdaHelper.Run(),
+                    "media" => SecTestMedia.Run(),
                     _ => "no such check: " + args[1],
                 };
                 break;

@@ -212,7 +212,8 @@ print('done')
                 if (client == null) return false;
                 // The server may close the pipe as soon as it refuses or drops a connection. A
                 // write error is expected then, and it still counts as having connected.
-                try { client.Write(bytes); client.Flush(); if (holdMs > 0) Thread.Sleep(holdMs); client.WaitForPipeDrain(); }
+                // Off Windows there is no draining to wait for: a pipe there is a socket.
+                try { client.Write(bytes); client.Flush(); if (holdMs > 0) Thread.Sleep(holdMs); if (OperatingSystem.IsWindows()) client.WaitForPipeDrain(); }
                 catch (System.IO.IOException) { }
                 return true;
             }

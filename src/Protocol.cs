@@ -18,6 +18,14 @@ internal static class Protocol
     public const int AnswerBytes = KeyBytes + NonceBytes;
     public static ReadOnlySpan<byte> Greeting => "TRM"u8;
 
+    // What is wrong with a port typed as text, or null when it is one.
+    public static string? PortProblem(string text, out int port)
+    {
+        if (int.TryParse(text.Trim(), out port) && port is >= 1 and <= 65535) return null;
+        port = 0;
+        return "A port is a number from 1 to 65535.";
+    }
+
     public static ECDiffieHellman NewExchange() => ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
 
     public static byte[] MakeHello(byte[] nonce, byte[] salt, ECDiffieHellman exchange, HostIdentity identity)

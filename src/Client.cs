@@ -47,6 +47,15 @@ internal sealed class Client : IDisposable
     public bool CanTunnel { get; }
     public bool CanNvda { get; }
 
+    // A controller's files and clipboard, over a lane dialled again whenever it drops; a listener
+    // has none.
+    public FileChannel? Files { get; }
+    public event Action<string>? ClipboardReceived;
+    public event Action<string[]>? ClipboardFilesReceived;
+    public void SendClipboard(string text) => Files?.SendClipboard(text);
+    public Task<string> ListFolderAsync(string path) =>
+        Files?.ListFolder(path) ?? Task.FromResult("E\tListening only, this PC cannot get files from the remote PC.");
+
     // What the host's NVDA says, as events and as lines, and what this PC is told about it.
     public event Action<NvdaEvent>? NvdaEventArrived;
     public event Action<string[]>? NvdaSpoke;
@@ -66,7 +75,7 @@ internal sealed class Client : IDisposable
     internal byte[] TestLaneKey => _laneKey;
 
     Client(TcpClient tcp, NetworkStream stream, SecureLink link, Player player, Action<string> status, Func<TcpClient> dial,
-        int timeout, byte[] identity, (byte[] Key, ulong Id) lanes, (byte[] Key, byte[]? RelayLink) udp, Auth.Role role, Auth.Offer offers, string version)
+        int timeout, byte[] identity, (byte[] Key, ulong Id) lanes, (byte[] Key, byte[]? RelayLink) udp, Auth.Role role, Auth.Offer offers, string version, string shown)
     {
         _tcp = tcp; _stream = stream; _link = link; _player = player; _status = status;
         _dial = dial; _timeout = timeout; _identity = identity; (_laneKey, _id) = lanes;
@@ -81,6 +90,13 @@ internal sealed class Client : IDisposable
         ListenOnly = role == Auth.Role.Listener;
         CanTunnel = offers.HasFlag(Auth.Offer.Tunnels);
         CanNvda = offers.HasFlag(Auth.Offer.Nvda);
+        if (!ListenOnly)
+        {
+            Files = new FileChannel(false, shown, status);
+            Files.ClipboardReceived += t => ClipboardReceived?.Invoke(t);
+            Files.ClipboardFilesReceived += p => ClipboardFilesReceived?.Invoke(p);
+            new Thread(FileLane) { IsBackground = true, Name = "Melvofen files" }.Start();
+        }
         HostVersion = version;
         new Thread(Read) { IsBackground = true, Name = "Melvofen connection" }.Start();
     }
@@ -157,7 +173,7 @@ internal sealed class Client : IDisposable
                 s.ReadTimeout = s.WriteTimeout = Timeout.Infinite;
                 tcp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
                 status(role == Auth.Role.Listener ? $"Listening to {shown}." : $"Controlling {shown}.");
-                return new Client(tcp, s, link, player, status, () => dialLink().Tcp, timeout, hello.Identity, (lanes, id), (udp, relayLink), role, offers, version);
+                return new Client(tcp, s, link, player, status, () => dialLink().Tcp, timeout, hello.Identity, (lanes, id), (udp, relayLink), role, offers, version, shown);
             }
             catch { link.Dispose(); throw; }
         }
@@ -217,6 +233,18 @@ internal sealed class Client : IDisposable
             return (tcp, new SecureLink(up, down, max));
         }
         catch { tcp?.Dispose(); return null; }
+    }
+
+    void FileLane()
+    {
+        while (!_closed)
+        {
+            if (Lane(Protocol.FileMagic, 'L', new byte[16], null) is var (tcp, link))
+                using (tcp)
+                using (link)
+                    Files!.Attach(tcp, link);
+            if (!_closed) Thread.Sleep(1000);
+        }
     }
 
     // A lane to a port of the host's; port 0 is not even tried.
@@ -365,6 +393,7 @@ internal sealed class Client : IDisposable
     {
         _closed = true;
         SetMic(false);
+        Files?.Dispose();
         _pinger.Dispose();
         try { _udp.Dispose(); } catch { }
         try { _tcp.Dispose(); } catch { }

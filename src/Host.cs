@@ -41,6 +41,14 @@ internal sealed class Host : IDisposable
     readonly List<RelayHost> _relays = new();
 
     public int ListeningPort { get; }
+
+    // The files and clipboard of the controller logged in last, once its lane for them is there.
+    public FileChannel? ControllerFiles =>
+        _sessions.Values.Where(s => s.Files is { Connected: true }).OrderBy(s => s.Since).LastOrDefault()?.Files;
+    public event Action<string>? ClipboardReceived;
+    public event Action<string[]>? ClipboardFilesReceived;
+    public void SendClipboard(string text) => ControllerFiles?.SendClipboard(text);
+    static bool Locked => TestLocked ?? NativeService.InputDesktopIsSecure() == true;
     public bool RelayRegistered { get { lock (_relays) return _relays.Count > 0 && _relays.All(r => r.Registered); } }
 
     // Hosting through a Melvofen Relay as well: by a name, or by the channels of the passwords.
@@ -138,6 +146,12 @@ internal sealed class Host : IDisposable
                 }
                 var offers = role == Auth.Role.Controller ? Auth.Offer.Tunnels | Auth.Offer.Nvda : Auth.Offer.Nvda;
                 var session = new Session(this, tcp, s, link, role.Value, lanes, id, udp);
+                if (role == Auth.Role.Controller)
+                {
+                    session.Files = new FileChannel(true, Shown(from), _status, () => Locked);
+                    session.Files.ClipboardReceived += t => ClipboardReceived?.Invoke(t);
+                    session.Files.ClipboardFilesReceived += p => ClipboardFilesReceived?.Invoke(p);
+                }
                 _sessions[id] = session;
                 try
                 {
@@ -176,6 +190,8 @@ internal sealed class Host : IDisposable
         using var link = new SecureLink(down, up, kind == 'V' ? Protocol.ScreenMax : SecureLink.MainMax);
         if (kind == 'T') Tunnel(session, tcp, s, link, n);
         else if (kind == 'V') Screen(session, tcp, s, link);
+        // A file lane asks for nothing more than to be one.
+        else if (kind == 'L' && session.Files is { } files && n.AsSpan(12, 16).IndexOfAnyExcept((byte)0) < 0) files.Attach(tcp, link);
     }
 
     // This PC's screen as pictures, for as long as the viewer wants them: a picture goes when the
@@ -401,6 +417,8 @@ internal sealed class Host : IDisposable
         public readonly Auth.Role Role = role;
         public readonly byte[] LaneKey = laneKey;
         public volatile bool NvdaText;
+        public FileChannel? Files;
+        public readonly long Since = Environment.TickCount64;
         public volatile IPEndPoint? UdpTo;
         readonly AesGcm _udpKey = new(udpKey, Protocol.DatagramTag);
         long _udpSent;
@@ -505,6 +523,7 @@ internal sealed class Host : IDisposable
             _ended = true;
             _micTick?.Dispose();
             _mic?.Dispose();
+            Files?.Dispose();
             try { tcp.Dispose(); } catch { }
             foreach (var p in _pipes.Keys) p.Close();
         }

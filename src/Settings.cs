@@ -31,7 +31,7 @@ internal sealed class Settings : IHostTrust
     }
 
     static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
-    static readonly Lazy<Settings> Mine = new(() => Load(Path.Combine(
+    static Lazy<Settings> Mine = new(() => Load(Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Melvofen", "settings.json")));
 
     readonly object _gate = new();
@@ -41,6 +41,10 @@ internal sealed class Settings : IHostTrust
 
     // This process's settings, read at first use.
     public static Settings Load() => Mine.Value;
+
+    // The program's own checks make hosts of fresh identities under the same names run after run,
+    // so they keep what they learn in settings of their own, never in the user's.
+    internal static void ForChecks() => Mine = new(() => Load(Path.Combine(Path.GetTempPath(), "melvofen-checks-" + Guid.NewGuid().ToString("N")[..8], "settings.json")));
 
     // A settings object of its own bound to path: a missing or unreadable file gives the defaults.
     public static Settings Load(string path)

@@ -7,7 +7,8 @@ internal static class Program
     const string Usage = """
         usage: melvofen securitytest nvda [live speak [COUNT [GAP_MS]] | live latency [LOG]]
                melvofen securitytest nvdahelper [live state|install|update|remove|listen [SECONDS]]
-               melvofen securitytest media
+               melvofen securitytest lead|media|tunnels
+               melvofen relaytest RELAYPORT HOSTPORT
                melvofen host
         """;
 
@@ -15,6 +16,7 @@ internal static class Program
     static int Main(string[] args)
     {
         string? failed;
+        if (args.FirstOrDefault() is "securitytest" or "relaytest") Settings.ForChecks();
         switch (args.FirstOrDefault())
         {
             case "securitytest" when args.Length > 1:
@@ -23,9 +25,18 @@ internal static class Program
                     "nvda" => SecTestNvda.Run(),
                     "nvdahelper" => SecTestNvdaHelper.Run(),
                     "media" => SecTestMedia.Run(),
+                    "lead" => SecTestLead.Run(),
+                    "tunnels" => SecTestTunnels.Run(),
                     _ => "no such check: " + args[1],
                 };
                 break;
+            case "relaytest" when args.Length == 3 && int.TryParse(args[1], out var relayPort) && int.TryParse(args[2], out var hostPort):
+            {
+                // Its report is a file; it is shown here as well.
+                int result = RelayTest.Run(relayPort, hostPort);
+                Console.WriteLine(File.ReadAllText(Path.Combine(Path.GetTempPath(), "melvofen-relaytest.txt")));
+                return result;
+            }
             case "host":
                 return HostAlone();
             default:

@@ -8,6 +8,7 @@ namespace ValdaLia.Tests;
 
 // Files and the clipboard between the host's end and the controller's, over a loopback lane
 // wrapped in a SecureLink pair with random keys, landing in folders of the test's own.
+[Collection("static switches")]
 public sealed class FileChannelTests : IDisposable
 {
     readonly string _root = Path.Combine(Path.GetTempPath(), "melvofen-files-" + Guid.NewGuid().ToString("N")[..8]);

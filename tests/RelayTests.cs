@@ -5,6 +5,7 @@ using System.Net.Sockets;
 namespace ValdaLia.Tests;
 
 // Hosting through the relay stand-in, and reaching the host through it, on this machine.
+[Collection("static switches")]
 public sealed class RelayTests : IDisposable
 {
     readonly Process _relay;
@@ -53,6 +54,15 @@ public sealed class RelayTests : IDisposable
         // A PC saved at the relay's own port is reached through it by password.
         using (var moved = Connect("127.0.0.1", _port, "relay-listen"))
             Assert.True(moved.MovedTo is string to && Relay.IsByPassword(to));
+    }
+
+    // The program's own relay check, end to end; its host takes four ports in a row.
+    [Fact]
+    public void TheRelayChecksPass()
+    {
+        int hostPort = Enumerable.Range(0, 100).Select(_ => Random.Shared.Next(20000, 30000))
+            .First(p => Enumerable.Range(p, 4).All(TunnelBook.LocalFree));
+        Assert.True(RelayTest.Run(_port, hostPort) == 0, File.ReadAllText(Path.Combine(Path.GetTempPath(), "melvofen-relaytest.txt")));
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 namespace ValdaLia.Tests;
 
 // What the controller says of the remote PC's NVDA: cleaned, split and held to its flood limit.
+[Collection("static switches")]
 public class SpeechTests
 {
     [Fact]

@@ -28,7 +28,7 @@ public sealed class RelayTests : IDisposable
         Client.Connect(address, port, password, new Player("-", _ => { }), _ => { }, new LoginTests.MemoryTrust(), 8000);
 
     [Fact]
-    public void AHostIsReachedThroughTheRelayByNameAndByPassword()
+    public async Task AHostIsReachedThroughTheRelayByNameAndByPassword()
     {
         using var identity = HostIdentity.Create();
         using var host = new Host(0, "relay-password", "relay-listen", _ => { }, null, identity, true);
@@ -44,7 +44,7 @@ public sealed class RelayTests : IDisposable
             // Datagrams come back through the relay, and a lane goes through it too.
             Assert.True(TunnelTest.Until(() => c.LastPingMs >= 0, 5000));
             using var echo = new TunnelTest.Echo();
-            Assert.Null(c.ProbeTunnelAsync(echo.Port).GetAwaiter().GetResult());
+            Assert.Null(await c.ProbeTunnelAsync(echo.Port));
         }
         using (var l = Connect("@127.0.0.1:" + _port, 47120, "relay-listen")) Assert.True(l.ListenOnly);
         var e = Assert.Throws<InvalidOperationException>(() => Connect("@127.0.0.1:" + _port, 47120, "nobody-uses-this"));

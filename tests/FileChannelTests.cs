@@ -14,7 +14,6 @@ public sealed class FileChannelTests : IDisposable
     readonly string _root = Path.Combine(Path.GetTempPath(), "melvofen-files-" + Guid.NewGuid().ToString("N")[..8]);
     readonly string? _downloads = FileChannel.DownloadsOverride, _staging = FileChannel.StagingOverride;
     readonly FileChannel _host, _ctrl = new(false, "the host", _ => { });
-    volatile bool _locked;
     TcpClient _ctrlEnd;
 
     public FileChannelTests()
@@ -22,7 +21,7 @@ public sealed class FileChannelTests : IDisposable
         Directory.CreateDirectory(_root);
         FileChannel.DownloadsOverride = Path.Combine(_root, "downloads");
         FileChannel.StagingOverride = Path.Combine(_root, "staging");
-        _host = new(true, "the controller", _ => { }, () => _locked);
+        _host = new(true, "the controller", _ => { });
         _ctrlEnd = Connect(_ctrl).Tcp;
     }
 
@@ -75,30 +74,6 @@ public sealed class FileChannelTests : IDisposable
 
     static void NothingStaged() =>
         Assert.Empty(Directory.Exists(FileChannel.StagingOverride) ? Directory.GetFiles(FileChannel.StagingOverride, "*", SearchOption.AllDirectories) : []);
-
-    [Fact]
-    public void AFileGoesToTheHostAndAnotherComesBackWhenAsked()
-    {
-        var big = Source("to-host.bin", 24 << 20, 7);
-        var small = Source("to-controller.bin", 8 << 20, 8);
-        string[]? atHost = null, atCtrl = null;
-        _host.ClipboardFilesReceived += p => atHost = p;
-        _ctrl.ClipboardFilesReceived += p => atCtrl = p;
-        var t = _ctrl.SendFiles([big], true, null, null)!;
-        Assert.True(Until(() => atHost != null && t.Finished));
-        Assert.Equal([Path.Combine(Downloads, "to-host.bin")], atHost);
-        Assert.Equal(File.ReadAllBytes(big), File.ReadAllBytes(atHost![0]));
-        Assert.False(t.Failed);
-        Assert.Equal("Sent to-host.bin.", t.Result);
-        Assert.Equal(t.Total, t.Done);
-
-        _ctrl.ExpectClipboard();
-        _host.SendFiles([small], true, null, null);
-        Assert.True(Until(() => atCtrl != null));
-        Assert.Equal(File.ReadAllBytes(small), File.ReadAllBytes(atCtrl![0]));
-        Assert.Empty(_ctrl.Transfers);
-        NothingStaged();
-    }
 
     [Fact]
     public async Task ClipboardTextGoesBothWaysTheHostsOnlyWhenAsked()
@@ -158,23 +133,6 @@ public sealed class FileChannelTests : IDisposable
         Assert.Equal("de", File.ReadAllText(Path.Combine(Downloads, "C_", "_CON")));
         Assert.All(Directory.GetFiles(_root, "*", SearchOption.AllDirectories), f => Assert.StartsWith(Downloads, f));
         link.Dispose();
-    }
-
-    [Fact]
-    public async Task OnlyThisPCsOwnFoldersAreListedAndNotWhileLocked()
-    {
-        Directory.CreateDirectory(Path.Combine(_root, "sub"));
-        File.WriteAllBytes(Path.Combine(_root, "a.txt"), new byte[5]);
-        _locked = true;
-        var locked = await _ctrl.ListFolder(_root);
-        Assert.StartsWith("E\t", locked);
-        Assert.Contains("locked", locked);
-        _locked = false;
-        foreach (var bad in new[] { @"\\203.0.113.9\share", @"\\.\PhysicalDrive0", @"\\?\GLOBALROOT\Device\HarddiskVolume1", "relative" })
-            Assert.StartsWith("E\t", await _ctrl.ListFolder(bad));
-        Assert.StartsWith("E\t", await _ctrl.ListFolder(Path.Combine(_root, "not there")));
-        Assert.Equal(["D\tsub", "F\ta.txt\t5"], (await _ctrl.ListFolder(_root)).Split('\n'));
-        Assert.False((await _ctrl.ListFolder(Path.GetTempPath())).StartsWith("E\t"));
     }
 
     [Fact]

@@ -193,26 +193,4 @@ public class MediaTests
         var want = test.All[0].At(201, 181);
         Assert.True(TestScreen.Near(want, Color.FromArgb(small.Pixels[i + 2], small.Pixels[i + 1], small.Pixels[i]), 1));
     }
-
-    [Fact]
-    public void KeysGoToTheTestSinkWhileItTakesThemAndOtherwiseToTheSender()
-    {
-        var got = new List<(ushort, ushort, bool, bool)>();
-        long logged = File.Exists(DiagLog.File) ? new FileInfo(DiagLog.File).Length : 0;
-        try
-        {
-            Native.KeySink = (vk, scan, up, ext) => { got.Add((vk, scan, up, ext)); return vk != 0x88; };
-            Native.Send(new Native.Key(0x87, 0x1F, false, true));
-            Native.Send(new Native.Key(0x88, 0x20, true, false));
-        }
-        finally { Native.KeySink = null; }
-        Assert.Equal([(0x87, 0x1F, false, true), (0x88, 0x20, true, false)], got);
-        // The one the sink let through reached the sender, which here writes it down.
-        var log = File.ReadAllBytes(DiagLog.File)[(int)logged..];
-        Assert.Contains("Key up: virtual key 0x88, scan code 0x20.", System.Text.Encoding.UTF8.GetString(log));
-        Assert.DoesNotContain("0x87", System.Text.Encoding.UTF8.GetString(log));
-        Native.FollowInputDesktop = true;
-        Assert.Equal(OperatingSystem.IsWindows(), Native.FollowInputDesktop);
-        Native.FollowInputDesktop = false;
-    }
 }

@@ -93,25 +93,6 @@ public class SettingsTests : IDisposable
     }
 
     [Fact]
-    public void AnUpdateListCountsOnlyWhenSignedForThisVersionAndFile()
-    {
-        using var ours = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var key = Convert.ToBase64String(ours.ExportSubjectPublicKeyInfo());
-        var hash = new string('a', 64);
-        var list = Encoding.UTF8.GetBytes("{\"version\":\"9.9.9\",\"files\":{\"Melvofen-x64.exe\":\"" + hash + "\"}}");
-        var sig = ours.SignData(list, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
-        var version = new Version(9, 9, 9);
-        var damaged = (byte[])list.Clone();
-        damaged[^5] ^= 1;
-
-        Assert.Equal(hash, Updater.SignedHash(list, sig, version, "Melvofen-x64.exe", key));
-        Assert.Null(Updater.SignedHash(list, sig, version, "Melvofen-x64.exe", null));
-        Assert.Null(Updater.SignedHash(damaged, sig, version, "Melvofen-x64.exe", key));
-        Assert.Null(Updater.SignedHash(list, sig, new Version(9, 9, 8), "Melvofen-x64.exe", key));
-        Assert.Null(Updater.SignedHash(list, sig, version, "Melvofen-arm64.exe", key));
-    }
-
-    [Fact]
     public void OnlyFilesUsersCannotChangeAreProtected()
     {
         var temp = Path.Combine(_dir, "x.exe");

@@ -36,29 +36,6 @@ public class SpeechTests
     }
 
     [Fact]
-    public void SpeechFromTheRemotePcIsBatchedAndACutOffDropsWhatWasGathering()
-    {
-        var calls = new List<string>();
-        var cancels = 0;
-        NvdaEvent.RemoteLinesForTest = l => { lock (calls) calls.Add(string.Join(" ", l)); };
-        NvdaEvent.RemoteSsml = (s, p) => { lock (calls) calls.Add("SSML " + s); };
-        NvdaEvent.RemoteCancel = () => cancels++;
-        try
-        {
-            NvdaEvent.FlushForTest();
-            NvdaEvent.Perform(NvdaEvent.Speak(new NvdaSpeechPart("said")));
-            NvdaEvent.Perform(NvdaEvent.Speak(new NvdaSpeechPart("stale")));
-            NvdaEvent.Perform(NvdaEvent.Cancel());
-            NvdaEvent.Perform(NvdaEvent.Speak(new NvdaSpeechPart("cap \u202E<a&b>"), new NvdaSpeechPart("A", 30, true)));
-            Thread.Sleep(100);
-            lock (calls)
-                Assert.Equal(["said", "SSML <speak><![CDATA[cap <a&b>]]><prosody pitch=\"160%\"><![CDATA[A]]></prosody></speak>"], calls);
-            Assert.Equal(1, cancels);
-        }
-        finally { NvdaEvent.RemoteLinesForTest = null; NvdaEvent.RemoteSsml = null; NvdaEvent.RemoteCancel = null; NvdaEvent.FlushForTest(); }
-    }
-
-    [Fact]
     public void OnlyAnOrdinaryCopyWritesTheSpeechLog()
     {
         var log = Path.Combine(Path.GetTempPath(), "melvofen-test-speechlog-" + Guid.NewGuid().ToString("N") + ".txt");

@@ -62,6 +62,7 @@ internal sealed class Host : IDisposable
                 if (t != null) _relays.Add(new RelayHost(t, this, _identity, (d, n, to) => _udp.SendTo(d, 0, n, SocketFlags.None, to), _status));
         }
     }
+
     // Connections to this PC's ports carried for controllers right now.
     public int TestTunnels => Volatile.Read(ref _tunnels);
 

@@ -283,6 +283,9 @@ internal sealed class Client : IDisposable
     public VideoStream? WatchScreen() =>
         _closed ? null : new VideoStream(() => Lane(Protocol.ScreenMagic, 'V', new byte[16], null, Protocol.ScreenMax));
 
+    // The host installs the Melvofen Helper in its own NVDA; what came of it comes back as its words.
+    public void InstallNvdaHelper() => Send([Protocol.InstallHelper]);
+
     public void SendKey(ushort vk, ushort scan, bool up, bool extended) =>
         Send([Protocol.Key, .. BitConverter.GetBytes(vk), .. BitConverter.GetBytes(scan), (byte)((up ? 1 : 0) | (extended ? 2 : 0))]);
 

@@ -300,6 +300,12 @@ internal sealed class Host : IDisposable
                 session.NvdaText = m[1] == 1 && session.Role == Auth.Role.Controller;
                 if (session.NvdaText) session.Queue(HelperState());
                 break;
+            // Only a controller may change this PC's NVDA. Installing writes files and restarts
+            // NVDA, so it is not done on the thread reading the controller's messages.
+            case Protocol.InstallHelper when n == 1 && session.Role == Auth.Role.Controller:
+                _status("The controlling PC asked for the Melvofen Helper NVDA add-on to be installed here.");
+                ThreadPool.QueueUserWorkItem(_ => NvdaHelper.Apply(NvdaHelperAction.Install, true, session.Tell));
+                break;
         }
     }
 

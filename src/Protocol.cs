@@ -109,6 +109,7 @@ internal static class Protocol
     public const byte NvdaTextWanted = 2;   // controller to host: 1 to be sent the host's NVDA, 0 to stop
     public const byte HelperState = 145;    // host to controller: 1 the add-on is there, 2 a secure screen shows
     public const byte Key = 3;              // controller to host: vk, scan (two bytes each), 1 up | 2 extended
+    public const byte InstallHelper = 4;    // controller to host: install the Melvofen Helper in the host's NVDA; answered by Told
     public const byte Told = 146;           // host to controller: words for the person
     public const byte MicStep = 147;        // host to controller: the OpusSteps step to send the microphone at
 

@@ -1,7 +1,9 @@
+using MelvofenRelayWire;
+
 namespace ValdaLia;
 
-// The start. Each command mode runs one of the program's own checks, prints what it found and
-// exits 0 when it passed, 1 when it did not.
+// The start. With no arguments on Windows, the main window. Each command mode runs one of the
+// program's own checks, prints what it found and exits 0 when it passed, 1 when it did not.
 internal static class Program
 {
     const string Usage = """
@@ -11,14 +13,39 @@ internal static class Program
                melvofen relaytest RELAYPORT HOSTPORT
                melvofen host
         """;
+#if WINDOWS
+    // Only the Windows build soaks: it counts Windows' own handles.
+    const string WindowsUsage = "\n       melvofen soaktest MINUTES";
+#else
+    const string WindowsUsage = "";
+#endif
 
     [STAThread]
     static int Main(string[] args)
     {
         string? failed;
-        if (args.FirstOrDefault() is "securitytest" or "relaytest") Settings.ForChecks();
+        if (args.FirstOrDefault() is "securitytest" or "relaytest" or "soaktest") Settings.ForChecks();
         switch (args.FirstOrDefault())
         {
+#if WINDOWS
+            case null when OperatingSystem.IsWindows():
+                Application.EnableVisualStyles();
+                Application.Run(new MainForm());
+                return 0;
+            case "soaktest" when args.Length == 2 && int.TryParse(args[1], out var minutes):
+                // Its report is a file; its first line, the verdict, is shown here as well.
+                try
+                {
+                    int soaked = SoakTest.Run(minutes);
+                    Console.WriteLine(File.ReadLines(Path.Combine(Path.GetTempPath(), "melvofen-soaktest.txt")).First());
+                    return soaked;
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("FAILED: " + e.GetType().Name + ": " + e.Message);
+                    return 1;
+                }
+#endif
             case "securitytest" when args.Length > 1:
                 failed = args[1] switch
                 {
@@ -40,7 +67,7 @@ internal static class Program
             case "host":
                 return HostAlone();
             default:
-                Console.WriteLine(Usage);
+                Console.WriteLine(Usage + WindowsUsage);
                 return args.Length == 0 ? 0 : 1;
         }
         Console.WriteLine(failed == null ? "passed" : "FAILED: " + failed);
@@ -57,6 +84,19 @@ internal static class Program
             return 1;
         }
         using var host = new Host(config.Port, config.Password, config.ListenPassword, Console.WriteLine);
+        if (!string.IsNullOrWhiteSpace(config.Relay))
+        {
+            // "@relay[:port]" hosts there by the channels of its passwords, as the controllers
+            // that know only the relay and a password look for it; "name@relay[:port]" by name.
+            if (Relay.IsByPassword(config.Relay))
+            {
+                var at = Relay.Shown(config.Relay);
+                host.UseRelay(Relay.Parse(Relay.Channel(config.Password) + "@" + at, Wire.DefaultPort, out _),
+                    string.IsNullOrEmpty(config.ListenPassword) ? null : Relay.Parse(Relay.Channel(config.ListenPassword) + "@" + at, Wire.DefaultPort, out _));
+            }
+            else if (Relay.Parse(config.Relay, Wire.DefaultPort, out var why) is { } target) host.UseRelay(target);
+            else Console.WriteLine($"The relay in the service's settings cannot be used ({why ?? "it names no PC"}), so this PC is reached only on its port.");
+        }
         Thread.Sleep(Timeout.Infinite);
         return 0;
     }

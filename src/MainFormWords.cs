@@ -1,0 +1,18 @@
+namespace ValdaLia;
+
+// The main window's words that need no window, kept apart from it so that the Linux build and the
+// tests have them too.
+internal sealed partial class MainForm
+{
+    // How long, as a person says it: "45 seconds", "2 minutes 5 seconds", "1 hour 20 minutes",
+    // "3 days 4 hours": the largest unit and the one after it, leaving out a nought. Seconds are
+    // rounded up, so a little time left never reads as none.
+    public static string Duration(TimeSpan span)
+    {
+        long s = (long)Math.Ceiling(Math.Max(0, span.TotalSeconds));
+        (long N, string Unit)[] all = [(s / 86400, "day"), (s / 3600 % 24, "hour"), (s / 60 % 60, "minute"), (s % 60, "second")];
+        int first = Array.FindIndex(all, u => u.N > 0);
+        if (first < 0) return "0 seconds";
+        return string.Join(" ", all.Skip(first).Take(2).Where(u => u.N > 0).Select(u => u.N + " " + u.Unit + (u.N == 1 ? "" : "s")));
+    }
+}

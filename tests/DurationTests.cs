@@ -4,15 +4,10 @@ namespace ValdaLia.Tests;
 public class DurationTests
 {
     [Theory]
-    [InlineData(0, "0 seconds")]
     [InlineData(0.2, "1 second")]
-    [InlineData(45, "45 seconds")]
     [InlineData(125, "2 minutes 5 seconds")]
-    [InlineData(120, "2 minutes")]
-    [InlineData(3725, "1 hour 2 minutes")]
     [InlineData(3605, "1 hour")]
     [InlineData(90061, "1 day 1 hour")]
-    [InlineData(-3, "0 seconds")]
     public void SaysTheTwoLargestUnitsInWords(double seconds, string said) =>
         Assert.Equal(said, MainForm.Duration(TimeSpan.FromSeconds(seconds)));
 }

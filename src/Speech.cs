@@ -30,6 +30,7 @@ internal static class Speech
     static IDisposable? _held;
     static unsafe delegate* unmanaged<char*, int> _speakText, _brailleMessage;
     static unsafe delegate* unmanaged<int> _cancelSpeech;
+    static unsafe delegate* unmanaged<char*, int, int, int, int> _speakSsml;
 
     // Null: ask the system whether this copy is elevated.
     internal static bool? PrivilegedForTest;
@@ -58,6 +59,17 @@ internal static class Speech
                     _speakText = (delegate* unmanaged<char*, int>)speak;
                 if (NativeLibrary.TryGetExport(lib, "nvdaController_brailleMessage", out var braille))
                     _brailleMessage = (delegate* unmanaged<char*, int>)braille;
+                if (NativeLibrary.TryGetExport(lib, "nvdaController_speakSsml", out var ssml))
+                {
+                    _speakSsml = (delegate* unmanaged<char*, int, int, int, int>)ssml;
+                    // The remote PC's pitched and spelled speech keeps its pitch and its spelling:
+                    // symbols as NVDA is set, normal priority, without waiting.
+                    NvdaEvent.RemoteSsml = (markup, plain) =>
+                    {
+                        Log("remote NVDA: " + plain);
+                        unsafe { fixed (char* p = markup) _speakSsml(p, -1, 0, 1); }
+                    };
+                }
                 if (NativeLibrary.TryGetExport(lib, "nvdaController_cancelSpeech", out var cancel))
                 {
                     _cancelSpeech = (delegate* unmanaged<int>)cancel;

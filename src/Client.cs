@@ -379,7 +379,7 @@ internal sealed class Client : IDisposable
         NvdaEventArrived?.Invoke(ev);
         if (ev.Kind == NvdaEventKind.Speak) NvdaSpoke?.Invoke([.. ev.Parts.Select(p => p.Text)]);
         // NVDA's own sounds are made here only while the host's sound is not heard.
-        NvdaEvent.Perform(ev, _soundOff || _paused);
+        NvdaEvent.Perform(ev, _soundOff);
     }
 
     void HelperState(bool there, bool secure)

@@ -32,7 +32,7 @@ internal sealed class Host : IDisposable
     public bool? TestHelperConnected { get => _testHelper; set { _testHelper = value; TellHelperState(); } }
     public bool? TestSecureScreen { get; set; }
     bool? _testHelper;
-    volatile bool _helperConnected, _secure;
+    volatile bool _secure;
     readonly NvdaHelper.Server _nvda;
     readonly System.Threading.Timer _secureWatch;
     readonly NativeService.SecureScreenSettle _settle = new();
@@ -92,7 +92,7 @@ internal sealed class Host : IDisposable
         // This PC's NVDA, through the Melvofen Helper add-on, and whether the secure screen shows.
         _nvda = new NvdaHelper.Server(DiagLog.Write);
         _nvda.Event += NvdaEventNow;
-        _nvda.ConnectedChanged += on => { _helperConnected = on; TellHelperState(); };
+        _nvda.ConnectedChanged += _ => TellHelperState();
         _secureWatch = new System.Threading.Timer(_ =>
         {
             if (_settle.Next(TestSecureScreen ?? NativeService.InputDesktopIsSecure()) is bool secure) SetSecureScreen(secure);
@@ -353,9 +353,10 @@ internal sealed class Host : IDisposable
     }
 
     // One event from this PC's NVDA, queued at once for every controller that asked for NVDA.
-    public void NvdaEventNow(NvdaEvent ev)
+    public void NvdaEventNow(NvdaEvent ev) => ToNvdaText(NvdaEvent.Message(ev));
+
+    void ToNvdaText(byte[] m)
     {
-        var m = NvdaEvent.Message(ev);
         foreach (var s in _sessions.Values) if (s.NvdaText) s.Queue(m);
     }
 
@@ -369,13 +370,9 @@ internal sealed class Host : IDisposable
     }
 
     byte[] HelperState() =>
-        [Protocol.HelperState, (byte)(((_testHelper ?? _helperConnected) ? 1 : 0) | (_secure ? 2 : 0))];
+        [Protocol.HelperState, (byte)(((_testHelper ?? _nvda.Connected) ? 1 : 0) | (_secure ? 2 : 0))];
 
-    void TellHelperState()
-    {
-        var m = HelperState();
-        foreach (var s in _sessions.Values) if (s.NvdaText) s.Queue(m);
-    }
+    void TellHelperState() => ToNvdaText(HelperState());
 
     // Who the proof shows the controller to be, or null and why not. A blocked address gets in
     // only with a ticket this host gave, and still needs the password.

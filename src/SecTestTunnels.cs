@@ -46,6 +46,15 @@ internal static class SecTestTunnels
 
     private static Player Silent() => new("-", _ => { });
 
+    /// <summary>The echo counts a connection on its own thread, a moment after the host has answered for
+    /// it, so a count taken after a proven lane is read once it holds still.</summary>
+    private static int Settled(TunnelTest.Echo echo)
+    {
+        int n;
+        do { n = Volatile.Read(ref echo.Accepted); Thread.Sleep(100); } while (n != Volatile.Read(ref echo.Accepted));
+        return n;
+    }
+
     /// <summary>The tunnel answer to a lane, or -1 if it was not answered.</summary>
     private static int Answer((TcpClient Data, SecureLink Link)? lane)
     {
@@ -85,7 +94,7 @@ internal static class SecTestTunnels
         if (listener.CanTunnel) return "a listen-only connection was offered tunnels";
         // Answers alone cannot show whether a refused lane still dialled the echo port. The echo's
         // accept count is read before each refused lane and compared after it.
-        int atListener = Volatile.Read(ref echo.Accepted);
+        int atListener = Settled(echo);
         if (Answer(listener.TestTunnelLane(echo.Port)) != -1) return "a listen-only connection's tunnel lane was answered";
         if (Volatile.Read(ref echo.Accepted) != atListener) return "a listen-only connection reached a port on the host";
 
@@ -114,7 +123,7 @@ internal static class SecTestTunnels
             return "a tunnel lane with its proof made again was not carried (check 4 proves nothing)";
         // The proven lane above was accepted by the echo, so the baseline is read again here. The
         // same happens after the lock check.
-        atListener = Volatile.Read(ref echo.Accepted);
+        atListener = Settled(echo);
 
         // A file lane's proof, made about the same port with the same key, does not open a tunnel.
         if (Answer(c.TestTunnelLane(echo.Port, (n, nonce) =>
@@ -140,7 +149,7 @@ internal static class SecTestTunnels
                 return "a tunnel lane was refused while the remote PC was locked";
         }
         finally { Host.TestLocked = false; }
-        atListener = Volatile.Read(ref echo.Accepted);
+        atListener = Settled(echo);
 
         // A lane to port 0 is not even tried by the client, and not answered by the host even when properly proven.
         if (c.TestTunnelLane(0) is not null) return "a tunnel lane to port 0 was even tried";

@@ -42,6 +42,9 @@ internal sealed class Client : IDisposable
     public long LastPingMs => Interlocked.Read(ref _lastPing);
 
     public string? HostVersion { get; }
+    // The host's wake cards, once it has told them (it tells a controller after logging in).
+    public Task<string> WakeCards => _wakeCards.Task;
+    readonly TaskCompletionSource<string> _wakeCards = new(TaskCreationOptions.RunContinuationsAsynchronously);
     public string? MovedTo { get; private set; }
     public bool ListenOnly { get; }
     public bool CanTunnel { get; }
@@ -366,6 +369,7 @@ internal sealed class Client : IDisposable
                 else if (m[0] == Protocol.HelperState && n == 2) HelperState((m[1] & 1) != 0, (m[1] & 2) != 0);
                 else if (m[0] == Protocol.Told) _status(System.Text.Encoding.UTF8.GetString(m, 1, n - 1));
                 else if (m[0] == Protocol.MicStep && n == 2 && m[1] < Protocol.OpusSteps.Length) _micStep = m[1];
+                else if (m[0] == Protocol.WakeCards) _wakeCards.TrySetResult(System.Text.Encoding.UTF8.GetString(m, 1, n - 1));
             }
         }
         catch { }

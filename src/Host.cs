@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using MelvofenRelayWire;
 
 namespace ValdaLia;
 
@@ -51,7 +52,8 @@ internal sealed class Host : IDisposable
     static bool Locked => TestLocked ?? NativeService.InputDesktopIsSecure() == true;
     public bool RelayRegistered { get { lock (_relays) return _relays.Count > 0 && _relays.All(r => r.Registered); } }
 
-    // Hosting through a Melvofen Relay as well: by a name, or by the channels of the passwords.
+    // Hosting through a Melvofen Relay as well: by a name, or by the channels of the passwords;
+    // not once this host is closed.
     public void UseRelay(Relay.Target? target, Relay.Target? listenTarget = null)
     {
         lock (_relays)
@@ -59,8 +61,20 @@ internal sealed class Host : IDisposable
             foreach (var r in _relays) r.Dispose();
             _relays.Clear();
             foreach (var t in new[] { target, listenTarget })
-                if (t != null) _relays.Add(new RelayHost(t, this, _identity, (d, n, to) => _udp.SendTo(d, 0, n, SocketFlags.None, to), _status));
+                if (t != null && !_stop) _relays.Add(new RelayHost(t, this, _identity, (d, n, to) => _udp.SendTo(d, 0, n, SocketFlags.None, to), _status));
         }
+    }
+
+    // Hosting through the relay a setting names: "@relay[:port]" by the channels of the passwords,
+    // as the controllers that know only the relay and a password look for it; "name@relay[:port]"
+    // by name. Null, or why it cannot be used.
+    public string? UseRelay(string relay)
+    {
+        bool byPassword = Relay.IsByPassword(relay);
+        string Channel(string password) => Relay.Channel(password) + "@" + Relay.Shown(relay);
+        if (Relay.Parse(byPassword ? Channel(_password) : relay, Wire.DefaultPort, out var why) is not { } target) return why ?? "it names no PC";
+        UseRelay(target, byPassword && _listenPassword != null ? Relay.Parse(Channel(_listenPassword), Wire.DefaultPort, out _) : null);
+        return null;
     }
 
     // Connections to this PC's ports carried for controllers right now.
@@ -157,6 +171,8 @@ internal sealed class Host : IDisposable
                 try
                 {
                     link.Send(s, Auth.WelcomeMessage(role.Value, offers, _identity.NewTicket(), Version));
+                    // A controller keeps them, to wake this PC when it does not answer.
+                    if (role == Auth.Role.Controller) session.Queue([Protocol.WakeCards, .. System.Text.Encoding.UTF8.GetBytes(Wake.Describe())]);
                     proven?.Invoke();
                     s.ReadTimeout = s.WriteTimeout = Timeout.Infinite;
                     tcp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
@@ -397,7 +413,8 @@ internal sealed class Host : IDisposable
         return role;
     }
 
-    static string Shown(IPAddress a) => (a.IsIPv4MappedToIPv6 ? a.MapToIPv4() : a).ToString();
+    // A relayed controller by the real address the relay told, not by its stand-in.
+    static string Shown(IPAddress a) => RelayHost.RealAddress(a) ?? (a.IsIPv4MappedToIPv6 ? a.MapToIPv4() : a).ToString();
 
     public void Dispose()
     {

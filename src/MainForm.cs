@@ -129,7 +129,7 @@ internal sealed partial class MainForm : Form
 
     async void ConnectPc()
     {
-        var answer = ConnectWizard.Run(this, _settings, () => SaveSettings());
+        var answer = ConnectWizard.Run(this, _settings, SavedChanged());
         if (answer == null) return;
         if (_client != null) Disconnect();
         // Named as the list of saved PCs would name it.
@@ -142,6 +142,7 @@ internal sealed partial class MainForm : Form
         catch (Exception e)
         {
             player.Dispose();
+            if (e is TimeoutException && Woken(answer.Saved)) { Say($"No answer from {shown}, so it was sent a wake-up. Try again in a minute."); return; }
             // Melvofen's own refusals are whole sentences; anything else is named as a failure.
             Say(e is InvalidOperationException or TimeoutException ? e.Message : $"Could not connect to {shown}: {e.Message}");
             return;
@@ -169,11 +170,41 @@ internal sealed partial class MainForm : Form
         _pcName = pc?.ToString() ?? shown;
         c.ClipboardReceived += text => OnUi(() => PutOnClipboard(text, null, _pcName));
         c.ClipboardFilesReceived += paths => OnUi(() => PutOnClipboard(null, paths, _pcName));
+        if (pc != null) KeepWake(c, pc);
         if (!c.CanTunnel) return;
         // Ports already open for this PC go over the new connection; those it keeps open again.
         _tunnels.Attach(_pc, c);
         foreach (var kept in pc?.Tunnels ?? [])
             if (_tunnels.Find(_pc, kept.RemotePort) == null) OpenTunnel(kept.RemotePort, kept.LocalPort);
+    }
+
+    // What the wizard calls when it changed the saved PCs: they are saved, and the ports kept open
+    // for a PC that is no longer saved close.
+    Action SavedChanged()
+    {
+        var saved = _settings.SavedPcs.Select(p => Client.TrustKey(p.Address, p.Port)).ToHashSet();
+        return () =>
+        {
+            SaveSettings();
+            _tunnels.CloseWhere(pc => saved.Contains(pc) && SavedFor(pc) == null);
+        };
+    }
+
+    // The wake cards the host tells are kept with its saved PC, to wake it when it does not answer.
+    async void KeepWake(Client c, SavedPc pc)
+    {
+        var cards = await c.WakeCards;
+        if (cards == pc.Wake) return;
+        pc.Wake = cards;
+        SaveSettings();
+    }
+
+    // Wakes a saved PC by the cards it told, if it told any.
+    static bool Woken(SavedPc? pc)
+    {
+        var cards = Wake.Parse(pc?.Wake ?? "");
+        foreach (var (mac, directed) in cards) Wake.Send(mac, directed is { } d ? [d] : []);
+        return cards.Count > 0;
     }
 
     bool OpenTunnel(int remote, int local)
@@ -292,16 +323,18 @@ internal sealed partial class MainForm : Form
         var (portLabel, portBox) = WizardForm.Field("&Port", "47120", help: "the number other PCs connect to, usually 47120.");
         var (pwLabel, pwBox) = WizardForm.Field("Pass&word", "", true, "what a PC types to control this one.");
         var (listenLabel, listenBox) = WizardForm.Field("&Listen password", "", true, "optional: what a PC types to only listen.");
+        var (relayLabel, relayBox) = WizardForm.Field("&Relay", _settings.HostRelay, help: "optional: a Melvofen Relay to host through as well, for PCs that cannot reach this one. Add a colon and the port number only if it is not the usual one.");
         int port = 0;
         var page = new WizardForm.Page
         {
             Question = "Host this PC",
-            Controls = [portLabel, portBox, pwLabel, pwBox, listenLabel, listenBox, WizardForm.ShowPassword(pwBox, listenBox)],
+            Controls = [portLabel, portBox, pwLabel, pwBox, listenLabel, listenBox, WizardForm.ShowPassword(pwBox, listenBox), relayLabel, relayBox],
             NextText = () => "&Start hosting",
             Check = () => Task.FromResult<(string, bool)?>(
                 Protocol.PortProblem(portBox.Text, out port) is { } problem ? (problem, false)
                 : pwBox.Text.Length == 0 ? ("Choose the password that other PCs control this one with.", false)
                 : listenBox.Text == pwBox.Text ? ("The listen password has to differ from the password.", false)
+                : _settings.KeepRelay(relayBox.Text) is { } relayProblem ? (relayProblem, false)
                 : null),
         };
         string password, listen;
@@ -313,6 +346,10 @@ internal sealed partial class MainForm : Form
         try { _host = new Host(port, password, listen, Say); }
         catch (Exception e) { Say($"This PC could not host on port {port}: {e.Message}"); return; }
         _hostPort = port;
+        SaveSettings();
+        // Through the relay by the passwords' channels, as the connect wizard finds it; working
+        // them out takes a moment, so not on the window's thread.
+        if (_settings.HostRelay is { Length: > 0 } relay) { var host = _host; Task.Run(() => host.UseRelay("@" + relay)); }
         _host.ClipboardReceived += text => OnUi(() => PutOnClipboard(text, null, "the controlling PC"));
         _host.ClipboardFilesReceived += paths => OnUi(() => PutOnClipboard(null, paths, "the controlling PC"));
         AddClipboardFormatListener(Handle);
@@ -341,14 +378,17 @@ internal sealed partial class MainForm : Form
         ports.Speak(why, true);
     }
 
-    // What is copied on this PC while it hosts goes to the controller, which takes it only when it
-    // asked for it (Get the remote clipboard). Text only: files it did not ask for are refused
-    // there with words on both PCs.
+    // What is copied on this PC while it hosts, text or files, goes to the controller, which takes
+    // it only when it asked for it (Get the remote clipboard).
     protected override void WndProc(ref Message m)
     {
         if (m.Msg == WM_CLIPBOARDUPDATE && _host?.ControllerFiles is { } files && GetClipboardSequenceNumber() != _clipboardFromPeer)
         {
-            try { if (Clipboard.GetText() is { Length: > 0 } text) files.SendClipboard(text); }
+            try
+            {
+                if (Clipboard.ContainsFileDropList()) files.SendFiles([.. Clipboard.GetFileDropList().Cast<string>()], true);
+                else if (Clipboard.GetText() is { Length: > 0 } text) files.SendClipboard(text);
+            }
             catch (ExternalException) { }
         }
         base.WndProc(ref m);

@@ -76,8 +76,12 @@ internal static class NvdaSounds
         lock (Waves)
             if (!Waves.TryGetValue(name, out sound))
             {
-                var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "NVDA", "waves", name + ".wav");
-                try { sound = File.Exists(file) ? ParseWav(File.ReadAllBytes(file)) : null; } catch (IOException) { sound = null; }
+                // Beside NVDA in either Program Files folder, as NvdaTrust takes it: 32-bit NVDA is
+                // in Program Files (x86).
+                var file = new[] { Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86 }
+                    .Select(Environment.GetFolderPath).Where(root => root.Length > 0)
+                    .Select(root => Path.Combine(root, "NVDA", "waves", name + ".wav")).FirstOrDefault(File.Exists);
+                try { sound = file != null ? ParseWav(File.ReadAllBytes(file)) : null; } catch (IOException) { sound = null; }
                 Waves[name] = sound;
             }
         if (sound != null) Wasapi.Play(sound.Samples, sound.Rate);

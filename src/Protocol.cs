@@ -112,6 +112,7 @@ internal static class Protocol
     public const byte InstallHelper = 4;    // controller to host: install the Melvofen Helper in the host's NVDA; answered by Told
     public const byte Told = 146;           // host to controller: words for the person
     public const byte MicStep = 147;        // host to controller: the OpusSteps step to send the microphone at
+    public const byte WakeCards = 148;      // host to controller: its wake cards, as Wake.Describe() gives them
 
     // A datagram of a session, either way: its id, a counter, then what it carries sealed with the
     // session's datagram key (the counter and the way it goes are the nonce).

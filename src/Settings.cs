@@ -18,6 +18,18 @@ internal sealed class Settings : IHostTrust
     public int RelayPort { get; set; } = 47200;
     public List<int> KnownPorts { get; set; } = new();
 
+    // The relay this PC hosts through, as it is typed: relay[:port], or "" for none.
+    [JsonIgnore] public string HostRelay => RelayAddress.Length == 0 ? "" : new Relay.Target("x", RelayAddress, RelayPort).ToString()[2..];
+
+    // Keeps the relay typed to host through, or says why it cannot be one.
+    public string? KeepRelay(string typed)
+    {
+        if (typed.Trim().Length == 0) { RelayAddress = ""; return null; }
+        if (Relay.Parse("x@" + typed, MelvofenRelayWire.Wire.DefaultPort, out var why) is not { } at) return why;
+        (RelayAddress, RelayPort) = (at.RelayHost, at.RelayPort);
+        return null;
+    }
+
     // By Client.TrustKey: the host's identity (base64) and its device ticket (protected).
     [JsonInclude] Dictionary<string, KnownHost> Hosts { get; set; } = new();
     [JsonInclude] string IdentityEnc { get; set; } = "";

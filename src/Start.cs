@@ -1,5 +1,3 @@
-using MelvofenRelayWire;
-
 namespace ValdaLia;
 
 // The start. With no arguments on Windows, the main window. Each command mode runs one of the
@@ -83,20 +81,11 @@ internal static class Program
             Console.WriteLine("No service settings that only an administrator can change were found, so there is nothing to host with.");
             return 1;
         }
+        // As the service, the host follows the input desktop onto the sign-in and UAC screens.
+        Native.FollowInputDesktop = true;
         using var host = new Host(config.Port, config.Password, config.ListenPassword, Console.WriteLine);
-        if (!string.IsNullOrWhiteSpace(config.Relay))
-        {
-            // "@relay[:port]" hosts there by the channels of its passwords, as the controllers
-            // that know only the relay and a password look for it; "name@relay[:port]" by name.
-            if (Relay.IsByPassword(config.Relay))
-            {
-                var at = Relay.Shown(config.Relay);
-                host.UseRelay(Relay.Parse(Relay.Channel(config.Password) + "@" + at, Wire.DefaultPort, out _),
-                    string.IsNullOrEmpty(config.ListenPassword) ? null : Relay.Parse(Relay.Channel(config.ListenPassword) + "@" + at, Wire.DefaultPort, out _));
-            }
-            else if (Relay.Parse(config.Relay, Wire.DefaultPort, out var why) is { } target) host.UseRelay(target);
-            else Console.WriteLine($"The relay in the service's settings cannot be used ({why ?? "it names no PC"}), so this PC is reached only on its port.");
-        }
+        if (!string.IsNullOrWhiteSpace(config.Relay) && host.UseRelay(config.Relay) is { } why)
+            Console.WriteLine($"The relay in the service's settings cannot be used ({why}), so this PC is reached only on its port.");
         Thread.Sleep(Timeout.Infinite);
         return 0;
     }

@@ -36,4 +36,18 @@ public class IdentityAndWakeTests
         Assert.Equal(nets[0].mac, packet[96..]);
         Assert.False(Wake.IsPrivate(IPAddress.Parse("172.32.0.1")));
     }
+
+    // A controller is told the host's wake cards once it has logged in; a listener is not.
+    [Fact]
+    public async Task AControllerIsToldTheHostsWakeCards()
+    {
+        using var identity = HostIdentity.Create();
+        using var host = new Host(0, "secret-password", "listen-password", _ => { }, null, identity);
+        Client Connect(string password) => Client.Connect("127.0.0.1", host.ListeningPort, password, new Player("-", _ => { }), _ => { }, new LoginTests.MemoryTrust(), 5000);
+        using var c = Connect("secret-password");
+        using var l = Connect("listen-password");
+        Assert.Equal(Wake.Describe(), await c.WakeCards.WaitAsync(TimeSpan.FromSeconds(5)));
+        await Task.Delay(200);
+        Assert.False(l.WakeCards.IsCompleted);
+    }
 }

@@ -36,4 +36,35 @@ public sealed class RelayTests : IDisposable
         Assert.True(RelayTest.Run(_port, hostPort) == 0, File.ReadAllText(Path.Combine(Path.GetTempPath(), "melvofen-relaytest.txt")));
     }
 
+    // The relay typed in Host this PC is kept in the settings the connect wizard reads, and the
+    // host is reached through it by each password; it names a relayed controller by its real address.
+    [Fact]
+    public void AHostThroughTheRelayOfItsSettingsIsReachedByItsPasswords()
+    {
+        var dir = Directory.CreateTempSubdirectory("melvofen-settings-").FullName;
+        try
+        {
+            var file = Path.Combine(dir, "settings.json");
+            var s = Settings.Load(file);
+            Assert.NotNull(s.KeepRelay("127.0.0.1:port"));
+            Assert.Null(s.KeepRelay(" 127.0.0.1:" + _port));
+            Assert.True(s.Save(1));
+            s = Settings.Load(file);
+            Assert.Equal(["127.0.0.1:" + _port], Route.KnownRelays(s));
+
+            using var identity = HostIdentity.Create();
+            var said = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            using var host = new Host(0, "secret-password", "listen-password", said.Enqueue, null, identity);
+            Assert.Null(host.UseRelay("@" + s.HostRelay));
+            for (int i = 0; i < 250 && !host.RelayRegistered; i++) Thread.Sleep(20);
+            using (var l = Connect("@" + s.HostRelay, 47120, "listen-password")) Assert.True(l.ListenOnly);
+            using var c = Connect("@" + s.HostRelay, 47120, "secret-password");
+            Assert.False(c.ListenOnly);
+            for (int i = 0; i < 100 && !said.Contains("127.0.0.1 is controlling this PC."); i++) Thread.Sleep(20);
+            Assert.Contains("127.0.0.1 is controlling this PC.", said);
+            Assert.DoesNotContain(said, line => line.StartsWith("fd6c"));
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
 }

@@ -11,4 +11,31 @@ public class TunnelTests
         using var c = Client.Connect("127.0.0.1", host.ListeningPort, "secret-password", new Player("-", _ => { }), _ => { }, new LoginTests.MemoryTrust(), 5000);
         Assert.Null(TunnelTest.Full(c, () => host.TestTunnels, 2));
     }
+
+    // The connect wizard's deleted PC takes the ports kept open for it along; another PC's stay.
+    [Fact]
+    public void ADeletedSavedPcsTunnelsClose()
+    {
+        SavedPc gone = new() { Address = "pc1" }, kept = new() { Address = "pc2" };
+        List<SavedPc> savedPcs = [gone, kept];
+        using var book = new TunnelBook();
+        var closing = book.Open(Client.TrustKey(gone.Address, gone.Port), "pc1", 80, FreePort());
+        var staying = book.Open(Client.TrustKey(kept.Address, kept.Port), "pc2", 80, FreePort());
+        // As the main window does when the wizard says the saved PCs changed.
+        var saved = savedPcs.Select(p => Client.TrustKey(p.Address, p.Port)).ToHashSet();
+        savedPcs.Remove(gone);
+        book.CloseWhere(pc => saved.Contains(pc) && !savedPcs.Any(p => Client.TrustKey(p.Address, p.Port) == pc));
+        Assert.Equal([staying], book.All);
+        Assert.True(TunnelBook.LocalFree(closing.LocalPort));
+        Assert.False(TunnelBook.LocalFree(staying.LocalPort));
+    }
+
+    static int FreePort()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
 }

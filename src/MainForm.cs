@@ -45,6 +45,7 @@ internal sealed partial class MainForm : Form
             Item("Send &files...", SendFiles),
             Item("Send c&lipboard", SendClipboard),
             Item("&Get the remote clipboard", GetClipboard),
+            Item("Take or give &back control", Control),
             Item("&Disconnect", Disconnect),
             new ToolStripSeparator(),
             Item("E&xit", Close),
@@ -84,6 +85,7 @@ internal sealed partial class MainForm : Form
             _tunnels.Dispose();
         };
         _tunnels.Said += Say;
+        ServeKeysAndCommands();
         Say("Not connected. Alt opens the menus; File, Connect to a PC connects to one.");
     }
 
@@ -127,10 +129,15 @@ internal sealed partial class MainForm : Form
         return c;
     }
 
-    async void ConnectPc()
+    void ConnectPc()
     {
         var answer = ConnectWizard.Run(this, _settings, () => SaveSettings());
-        if (answer == null) return;
+        if (answer != null) Connect(answer);
+    }
+
+    // The wizard's answer, or a saved PC the add-on's Connect command named.
+    async void Connect(ConnectWizard.Answer answer)
+    {
         if (_client != null) Disconnect();
         // Named as the list of saved PCs would name it.
         var shown = (answer.Saved ?? new SavedPc { Address = answer.Address, Port = answer.Port, Name = answer.Name }).ToString();
@@ -169,6 +176,7 @@ internal sealed partial class MainForm : Form
         _pcName = pc?.ToString() ?? shown;
         c.ClipboardReceived += text => OnUi(() => PutOnClipboard(text, null, _pcName));
         c.ClipboardFilesReceived += paths => OnUi(() => PutOnClipboard(null, paths, _pcName));
+        HearNvda(c);
         if (!c.CanTunnel) return;
         // Ports already open for this PC go over the new connection; those it keeps open again.
         _tunnels.Attach(_pc, c);

@@ -10,6 +10,11 @@ internal static partial class Native
     // is let go, and whether it is an extended key (the arrows beside the letters, right Ctrl...).
     public readonly record struct Key(ushort Vk, ushort Scan, bool Up, bool Extended);
 
+    // A key as the controller's window gets it, from WM_KEYDOWN, WM_KEYUP, WM_SYSKEYDOWN or
+    // WM_SYSKEYUP (the scan code in bits 16-23 of lParam, extended in bit 24); null for any other message.
+    public static Key? KeyOf(int msg, nint wParam, nint lParam) => msg is 0x100 or 0x101 or 0x104 or 0x105
+        ? new Key((ushort)wParam, (ushort)((lParam >> 16) & 0xFF), (msg & 1) != 0, (lParam & 0x1000000) != 0) : null;
+
     // The tests' seam: while set, keys go to it instead of the system, unless it answers false.
     public static volatile Func<ushort, ushort, bool, bool, bool>? KeySink;
 

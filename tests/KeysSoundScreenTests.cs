@@ -14,8 +14,9 @@ public class KeysSoundScreenTests
         using var c = Client.Connect("127.0.0.1", host.ListeningPort, "secret-password", new Player("-", _ => { }), _ => { }, new LoginTests.MemoryTrust(), 5000);
         using var l = Client.Connect("127.0.0.1", host.ListeningPort, "listen-password", new Player("-", _ => { }), _ => { }, new LoginTests.MemoryTrust(), 5000);
         var keys = new ConcurrentQueue<(ushort, bool)>();
+        var scans = new ConcurrentQueue<Native.Key>();
         var heard = new ConcurrentQueue<uint>();
-        Native.KeySink = (vk, scan, up, ext) => { keys.Enqueue((vk, up)); return true; };
+        Native.KeySink = (vk, scan, up, ext) => { if (scan == 0) keys.Enqueue((vk, up)); else scans.Enqueue(new(vk, scan, up, ext)); return true; };
         MicIn.TestHeard = (seq, ticks) => heard.Enqueue(seq);
         try
         {
@@ -23,6 +24,14 @@ public class KeysSoundScreenTests
             for (ushort i = 0; i < 10; i++) { c.SendKey((ushort)(0x30 + i), 0, false, false); c.SendKey((ushort)(0x30 + i), 0, true, false); }
             Assert.True(TunnelTest.Until(() => keys.Count >= 20, 3000));
             Assert.Equal(Enumerable.Range(0, 20).Select(i => ((ushort)(0x30 + i / 2), i % 2 == 1)), keys);
+
+            // Right Ctrl and then A, as the controller's window gets them (WM_KEYDOWN, WM_SYSKEYUP),
+            // arrive with their scan codes and whether they are extended; WM_CHAR is no key.
+            Assert.Null(Native.KeyOf(0x102, 0x41, 0x1E0001));
+            foreach (var (msg, vk, lParam) in new[] { (0x100, 0xA3, 0x11D0001L), (0x105, 0x41, unchecked((long)0xFFFFFFFFC01E0001)) })
+                if (Native.KeyOf(msg, vk, (nint)lParam) is { } k) c.SendKey(k.Vk, k.Scan, k.Up, k.Extended);
+            Assert.True(TunnelTest.Until(() => scans.Count >= 2, 3000));
+            Assert.Equal([new(0xA3, 0x1D, false, true), new Native.Key(0x41, 0x1E, true, false)], scans);
 
             c.SetMic(true);
             Assert.True(TunnelTest.Until(() => heard.Count >= 10, 5000));

@@ -36,6 +36,9 @@ internal sealed class Client : IDisposable
     IOpusEncoder? _encoder;
     uint _micSeq;
     volatile int _micStep = 4;
+    // The host's sound, decoded into the player.
+    readonly IOpusDecoder _decoder = OpusCodecFactory.CreateDecoder(48000, 2);
+    readonly short[] _pcm = new short[11520];
 
     public long UdpBytesReceived => Interlocked.Read(ref _udpBytes);
     // The last round trip of a ping, or -1 before one came back.
@@ -78,6 +81,7 @@ internal sealed class Client : IDisposable
         int timeout, byte[] identity, (byte[] Key, ulong Id) lanes, (byte[] Key, byte[]? RelayLink) udp, Auth.Role role, Auth.Offer offers, string version, string shown)
     {
         _tcp = tcp; _stream = stream; _link = link; _player = player; _status = status;
+        Wasapi.NotLooped(player);
         _dial = dial; _timeout = timeout; _identity = identity; (_laneKey, _id) = lanes;
         _udpKey = new AesGcm(udp.Key, Protocol.DatagramTag);
         // Through a relay, datagrams go to the relay with the link's id in front.
@@ -342,7 +346,17 @@ internal sealed class Client : IDisposable
             Interlocked.Add(ref _udpBytes, n);
             if (what[0] == Protocol.Pong && what.Length == 9)
                 Interlocked.Exchange(ref _lastPing, _clock.ElapsedMilliseconds - BitConverter.ToInt64(what, 1));
+            // Text-only mode holds the sound back: it is not played.
+            else if (what[0] == Protocol.Sound && what.Length > 6 && !_paused) Sound(BitConverter.ToUInt32(what, 1), what[5], what.AsSpan(6));
         }
+    }
+
+    void Sound(uint seq, int ticks, ReadOnlySpan<byte> opus)
+    {
+        int n;
+        try { n = _decoder.Decode(opus, _pcm, _pcm.Length / 2, false); }
+        catch { return; }
+        if (n > 0) _player.Push(seq, _pcm.AsSpan(0, n * 2), ticks, false, Player.Now);
     }
 
     void Send(byte[] m)

@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using Concentus;
+using Concentus.Enums;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -39,6 +41,13 @@ internal sealed class Host : IDisposable
     readonly Socket _udp;
     readonly Lazy<ScreenSource> _screen = new(() => new ScreenSource());
     readonly List<RelayHost> _relays = new();
+    // This PC's sound as its output device plays it, for every controller and listener.
+    readonly Wasapi.Loopback? _sound;
+    readonly IOpusEncoder _soundEncoder = OpusCodecFactory.CreateEncoder(48000, 2, OpusApplication.OPUS_APPLICATION_AUDIO);
+    uint _soundSeq;
+
+    // The device chosen in Settings for the controlling PC's microphone; empty: MicIn's hints find one.
+    public volatile string? MicChosen;
 
     public int ListeningPort { get; }
 
@@ -89,6 +98,9 @@ internal sealed class Host : IDisposable
         _udp.Bind(new IPEndPoint(v6 ? IPAddress.IPv6Any : IPAddress.Any, relayOnly ? 0 : ListeningPort));
         new Thread(Datagrams) { IsBackground = true, Name = "Melvofen host datagrams" }.Start();
         new Thread(Accept) { IsBackground = true, Name = "Melvofen host" }.Start();
+        // The device whose sound is sent is the one MicIn keeps the microphone away from.
+        try { _sound = new Wasapi.Loopback(Wasapi.DefaultOutputId(), Sound); }
+        catch (IOException e) { DiagLog.Write("This PC's sound is not sent: " + e.Message); }
         // This PC's NVDA, through the Melvofen Helper add-on, and whether the secure screen shows.
         _nvda = new NvdaHelper.Server(DiagLog.Write);
         _nvda.Event += NvdaEventNow;
@@ -337,6 +349,22 @@ internal sealed class Host : IDisposable
         }
     }
 
+    // 20 ms of this PC's sound, as Opus, to every session; silence is not sent, but its time is
+    // counted, so the sequence keeps the sound's own pace.
+    void Sound(short[] pcm)
+    {
+        uint seq = _soundSeq;
+        _soundSeq += Wasapi.Loopback.FrameSamples / 240;
+        if (_sessions.IsEmpty || pcm.AsSpan().IndexOfAnyExcept((short)0) < 0) return;
+        // A PC's sound is more than speech, so it goes at one of the richer steps.
+        _soundEncoder.Bitrate = Protocol.OpusSteps[2];
+        var opus = new byte[1275];
+        int n = _soundEncoder.Encode(pcm, Wasapi.Loopback.FrameSamples, opus, opus.Length);
+        if (n <= 0) return;
+        byte[] what = [Protocol.Sound, .. BitConverter.GetBytes(seq), (byte)(Wasapi.Loopback.FrameSamples / 240), .. opus.AsSpan(0, n)];
+        foreach (var s in _sessions.Values) s.Datagram(_udp, what);
+    }
+
     // What this PC's NVDA said, as lines, to the controllers that asked for it.
     public void NvdaLines(IReadOnlyList<string> lines)
     {
@@ -406,6 +434,7 @@ internal sealed class Host : IDisposable
         foreach (var s in _sessions.Values) s.End();
         lock (_relays) foreach (var r in _relays) r.Dispose();
         _secureWatch.Dispose();
+        _sound?.Dispose();
         _nvda.Dispose();
         try { _udp.Dispose(); } catch { }
         if (_screen.IsValueCreated) _screen.Value.Dispose();
@@ -458,8 +487,10 @@ internal sealed class Host : IDisposable
             {
                 lock (_out)
                 {
+                    // Read again with every packet, so a choice made meanwhile is taken.
+                    _mic?.Chosen = host.MicChosen;
                     if (_mic != null) return _mic;
-                    _mic = new MicIn(Wasapi.DefaultOutputId, DiagLog.Write);
+                    _mic = new MicIn(Wasapi.DefaultOutputId, DiagLog.Write) { Chosen = host.MicChosen };
                     _micTick = new System.Threading.Timer(_ =>
                     {
                         if (_mic.Tick(Tell) is int step and >= 0) Queue([Protocol.MicStep, (byte)step]);

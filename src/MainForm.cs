@@ -45,14 +45,17 @@ internal sealed partial class MainForm : Form
             Item("Send &files...", SendFiles),
             Item("Send c&lipboard", SendClipboard),
             Item("&Get the remote clipboard", GetClipboard),
+            _micItem,
+            _soundItem,
             Item("&Disconnect", Disconnect),
             new ToolStripSeparator(),
             Item("E&xit", Close),
         });
+        SoundSwitches(file);
         var settings = new ToolStripMenuItem("&Settings");
         _hostItem.Click += (_, _) => HostOrStop();
         _helperItem.Click += (_, _) => Helper();
-        settings.DropDownItems.AddRange(new ToolStripItem[] { _hostItem, _helperItem, Item("Install the helper on the &remote PC...", HelperRemote) });
+        settings.DropDownItems.AddRange(new ToolStripItem[] { _hostItem, Item("Play the controlling PC's &microphone into...", MicInto), _helperItem, Item("Install the helper on the &remote PC...", HelperRemote) });
         // Asked each time the menu opens, since NVDA and its add-ons change without Melvofen.
         settings.DropDownOpening += (_, _) =>
         {
@@ -313,6 +316,7 @@ internal sealed partial class MainForm : Form
         try { _host = new Host(port, password, listen, Say); }
         catch (Exception e) { Say($"This PC could not host on port {port}: {e.Message}"); return; }
         _hostPort = port;
+        _host.MicChosen = _settings.MicDevice;
         _host.ClipboardReceived += text => OnUi(() => PutOnClipboard(text, null, "the controlling PC"));
         _host.ClipboardFilesReceived += paths => OnUi(() => PutOnClipboard(null, paths, "the controlling PC"));
         AddClipboardFormatListener(Handle);

@@ -116,6 +116,7 @@ internal static class Protocol
     // A datagram of a session, either way: its id, a counter, then what it carries sealed with the
     // session's datagram key (the counter and the way it goes are the nonce).
     public const byte Ping = 1, Pong = 2, Mic = 3;
+    public const byte Sound = 4;            // host to controller and listener: its sound, as the microphone's is sent
     public const int DatagramHead = 16, DatagramTag = 16;
 
     public static byte[] Seal(AesGcm key, ulong id, ulong counter, bool fromHost, ReadOnlySpan<byte> what)

@@ -17,6 +17,8 @@ internal sealed class Settings : IHostTrust
     public string RelayAddress { get; set; } = "";
     public int RelayPort { get; set; } = 47200;
     public List<int> KnownPorts { get; set; } = new();
+    // The device a controlling PC's microphone plays into while this PC hosts; empty: found by itself.
+    public string? MicDevice { get; set; }
 
     // By Client.TrustKey: the host's identity (base64) and its device ticket (protected).
     [JsonInclude] Dictionary<string, KnownHost> Hosts { get; set; } = new();

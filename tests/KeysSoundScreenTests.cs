@@ -36,6 +36,67 @@ public class KeysSoundScreenTests
         finally { Native.KeySink = null; MicIn.TestHeard = null; }
     }
 
+    // The controller plays into the very device the host sends from: the host's sound comes out of
+    // it, not while text-only mode holds it back, and never goes round again; silence is not sent.
+    [Fact]
+    public void TheHostsSoundIsPlayedHereButNotItsSilence()
+    {
+        using var identity = HostIdentity.Create();
+        using var host = new Host(0, "secret-password", null, _ => { }, null, identity);
+        var player = new Player("", _ => { });
+        using var c = Client.Connect("127.0.0.1", host.ListeningPort, "secret-password", player, _ => { }, new LoginTests.MemoryTrust(), 5000);
+        int loud = 0;
+        Wasapi.TestPlayed = (from, tick) => { if (from == player && tick.Any(s => Math.Abs((int)s) > 1000)) Interlocked.Increment(ref loud); };
+        var tone = new short[48000];
+        for (int i = 0; i < tone.Length; i++) tone[i] = (short)(Math.Sin(2 * Math.PI * 440 * (i / 2) / 48000) * 12000);
+        // Nothing but pongs comes while nothing plays.
+        bool Quiet() { long was = c.UdpBytesReceived; Thread.Sleep(1500); return c.UdpBytesReceived - was < 200; }
+        try
+        {
+            Assert.True(TunnelTest.Until(() => c.LastPingMs >= 0, 3000));
+            Assert.True(Quiet());
+
+            host.TestHelperConnected = true;
+            c.SoundOff = true;
+            c.NvdaText = true;
+            Assert.True(TunnelTest.Until(() => c.SoundPausedForTest, 3000));
+            Wasapi.Play(tone, 48000);
+            Thread.Sleep(1000);
+            Assert.Equal(0, Volatile.Read(ref loud));
+
+            c.SoundOff = false;
+            Wasapi.Play(tone, 48000);
+            Assert.True(TunnelTest.Until(() => Volatile.Read(ref loud) >= 40, 5000), loud + " ticks of the tone played");
+            Thread.Sleep(500);
+            Assert.True(Quiet());
+        }
+        finally { Wasapi.TestPlayed = null; }
+    }
+
+    // The microphone is played into the virtual cable MicIn finds; the device chosen on the host
+    // for it is refused in MicIn's words when it is the one whose sound is sent.
+    [Fact]
+    public void TheMicrophoneGoesIntoTheCableAndNotIntoWhatIsSent()
+    {
+        using var identity = HostIdentity.Create();
+        using var host = new Host(0, "secret-password", null, _ => { }, null, identity);
+        var said = new ConcurrentQueue<string>();
+        using var c = Client.Connect("127.0.0.1", host.ListeningPort, "secret-password", new Player("-", _ => { }), said.Enqueue, new LoginTests.MemoryTrust(), 5000);
+        int loud = 0;
+        using var cable = new Wasapi.Loopback(Wasapi.OutputDevices().Single(d => d.Name.Contains("CABLE")).Id,
+            f => { if (f.Any(s => Math.Abs((int)s) > 1000)) Interlocked.Increment(ref loud); });
+        try
+        {
+            c.SetMic(true);
+            Assert.True(TunnelTest.Until(() => Volatile.Read(ref loud) >= 10, 5000), loud + " frames of the microphone in the cable");
+            Assert.Contains(said, s => s.Contains("can use CABLE Output (VB-Audio Virtual Cable) as their microphone"));
+
+            host.MicChosen = Wasapi.DefaultOutputId();
+            Assert.True(TunnelTest.Until(() => said.Any(s => s.Contains("Speakers, is also what it sends you")), 5000));
+        }
+        finally { c.SetMic(false); }
+    }
+
     [Fact]
     public void AWatchedScreenShowsTheHostsPicture()
     {

@@ -17,6 +17,8 @@ internal sealed class Settings : IHostTrust
     public string RelayAddress { get; set; } = "";
     public int RelayPort { get; set; } = 47200;
     public List<int> KnownPorts { get; set; } = new();
+    // The device a controlling PC's microphone plays into while this PC hosts; empty: found by itself.
+    public string? MicDevice { get; set; }
 
     // The relay this PC hosts through, as it is typed: relay[:port], or "" for none.
     [JsonIgnore] public string HostRelay => RelayAddress.Length == 0 ? "" : new Relay.Target("x", RelayAddress, RelayPort).ToString()[2..];

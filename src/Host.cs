@@ -197,13 +197,15 @@ internal sealed class Host : IDisposable
 
     // This PC's screen as pictures, for as long as the viewer wants them: a picture goes when the
     // screen changed, at most two on the way at once; the viewer may pause, ask again, or choose
-    // another screen.
+    // another screen. While nothing goes, an empty message every 5 seconds keeps the viewer, which
+    // drops a lane silent for 15, from taking a still or paused screen for a lost lane.
     void Screen(Session session, TcpClient tcp, NetworkStream s, SecureLink link)
     {
         var source = _screen.Value;
         int screen = 0, onTheWay = 0, asked = -1;
         bool paused = false, again = true;
         uint number = 0;
+        long sent = Environment.TickCount64;
         var gate = new object();
         s.ReadTimeout = Timeout.Infinite;
         void Tell(bool refused = false)
@@ -244,16 +246,20 @@ internal sealed class Host : IDisposable
             {
                 int which;
                 bool force;
+                if (Environment.TickCount64 - sent >= 5000) { link.Send(s, []); sent = Environment.TickCount64; }
                 lock (gate)
                 {
                     if (paused || onTheWay >= 2) { Monitor.Wait(gate, 500); continue; }
                     which = screen; force = again; again = false;
                 }
                 var frame = source.Take(1920, which, 100, out bool changed);
+                // A picture asked for and not taken is still owed.
+                if (frame == null && force) lock (gate) again = true;
                 if (frame == null || !(changed || force)) { if (!changed) Thread.Sleep(30); continue; }
                 byte[] picture = [129, .. BitConverter.GetBytes(++number), .. VideoCanvas.Still(frame)];
                 lock (gate) onTheWay++;
                 link.Send(s, picture);
+                sent = Environment.TickCount64;
             }
         }
         catch { }

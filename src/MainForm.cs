@@ -45,6 +45,7 @@ internal sealed partial class MainForm : Form
             Item("Send &files...", SendFiles),
             Item("Send c&lipboard", SendClipboard),
             Item("&Get the remote clipboard", GetClipboard),
+            Item("&Watch the remote screen...", ShowScreen),
             Item("&Disconnect", Disconnect),
             new ToolStripSeparator(),
             Item("E&xit", Close),
@@ -257,6 +258,13 @@ internal sealed partial class MainForm : Form
         // The host sends what is copied there; this PC takes it only while it expects it.
         files.ExpectClipboard();
         Say($"Copy something on {_pcName} within two minutes, and it comes onto this PC's clipboard.");
+    }
+
+    void ShowScreen()
+    {
+        if (_client?.WatchScreen() is not { } stream) { Say("Not connected. File, Connect to a PC comes first."); return; }
+        using var form = new ScreenForm(stream, _pcName, Say);
+        form.ShowDialog(this);
     }
 
     void PutOnClipboard(string? text, string[]? paths, string from)

@@ -139,6 +139,18 @@ internal sealed class VideoCanvas : IDisposable
             return _picture is null || x < 0 || y < 0 || x >= _picture.Width || y >= _picture.Height ? Color.Empty : _picture.GetPixel(x, y);
     }
 
+    // The picture as big as fits into an area of a window, its shape kept; nothing while there is none.
+    public void Draw(Graphics g, Rectangle into)
+    {
+        lock (_gate)
+        {
+            if (_picture is null) return;
+            float scale = Math.Min((float)into.Width / _picture.Width, (float)into.Height / _picture.Height);
+            int w = (int)(_picture.Width * scale), h = (int)(_picture.Height * scale);
+            g.DrawImage(_picture, into.X + (into.Width - w) / 2, into.Y + (into.Height - h) / 2, w, h);
+        }
+    }
+
     // The host's side: a screen as one still picture, whole, in strips of 64 rows, each a PNG.
     public static unsafe byte[] Still(Frame f)
     {

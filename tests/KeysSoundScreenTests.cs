@@ -37,7 +37,7 @@ public class KeysSoundScreenTests
     }
 
     [Fact]
-    public void AWatchedScreenShowsTheHostsPicture()
+    public void AWatchedScreenShowsTheHostsPictureAndKeepsItsOneLane()
     {
         using var identity = HostIdentity.Create();
         using var host = new Host(0, "secret-password", null, _ => { }, null, identity);
@@ -53,5 +53,12 @@ public class KeysSoundScreenTests
         watch.ChooseScreen(2);
         var other = new TestScreens().All[2];
         Assert.True(TunnelTest.Until(() => watch.Chosen == 2 && TestScreen.Near(watch.Canvas.At(other.SquareX + 5, other.SquareY + 5), other.At(other.SquareX + 5, other.SquareY + 5), 8), 10000));
+
+        // The test screens never change, so no picture comes now; the viewer drops a lane that is
+        // silent for 15 seconds, and a new lane would bring the picture again.
+        int pictures = watch.Pictures;
+        Thread.Sleep(17000);
+        Assert.Equal(0, watch.Reconnects);
+        Assert.Equal(pictures, watch.Pictures);
     }
 }

@@ -16,12 +16,9 @@ internal static class Wasapi
 {
     const string TestDevice = "-", Speakers = "speakers", Cable = "cable";
 
-    public static int Played;
-
     // Played into the default device from now on, as 48 kHz.
     public static void Play(short[] stereo, int rate)
     {
-        Interlocked.Increment(ref Played);
         var at48 = new short[(int)((long)stereo.Length / 2 * 48000 / rate) * 2];
         for (int i = 0; i < at48.Length; i++) at48[i] = stereo[(int)((long)(i / 2) * rate / 48000) * 2 + i % 2];
         Into(DefaultOutputId(), Now, at48);

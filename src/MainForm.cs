@@ -135,7 +135,7 @@ internal sealed partial class MainForm : Form
 
     void ConnectPc()
     {
-        var answer = ConnectWizard.Run(this, _settings, SavedChanged());
+        var answer = ConnectWizard.Run(this, _settings, SavedChanged(_settings, _tunnels, () => SaveSettings()));
         if (answer != null) Connect(answer);
     }
 
@@ -188,18 +188,6 @@ internal sealed partial class MainForm : Form
         _tunnels.Attach(_pc, c);
         foreach (var kept in pc?.Tunnels ?? [])
             if (_tunnels.Find(_pc, kept.RemotePort) == null) OpenTunnel(kept.RemotePort, kept.LocalPort);
-    }
-
-    // What the wizard calls when it changed the saved PCs: they are saved, and the ports kept open
-    // for a PC that is no longer saved close.
-    Action SavedChanged()
-    {
-        var saved = _settings.SavedPcs.Select(p => Client.TrustKey(p.Address, p.Port)).ToHashSet();
-        return () =>
-        {
-            SaveSettings();
-            _tunnels.CloseWhere(pc => saved.Contains(pc) && SavedFor(pc) == null);
-        };
     }
 
     // The wake cards the host tells are kept with its saved PC, to wake it when it does not answer.

@@ -1,7 +1,7 @@
 namespace ValdaLia;
 
-// The main window's words that need no window, kept apart from it so that the Linux build and the
-// tests have them too.
+// The main window's words and rules that need no window, kept apart from it so that the Linux build
+// and the tests have them too.
 internal sealed partial class MainForm
 {
     // How long, as a person says it: "45 seconds", "2 minutes 5 seconds", "1 hour 20 minutes",
@@ -14,5 +14,18 @@ internal sealed partial class MainForm
         int first = Array.FindIndex(all, u => u.N > 0);
         if (first < 0) return "0 seconds";
         return string.Join(" ", all.Skip(first).Take(2).Where(u => u.N > 0).Select(u => u.N + " " + u.Unit + (u.N == 1 ? "" : "s")));
+    }
+
+    // What the wizard calls when it changed the saved PCs: they are saved, and the ports kept open
+    // for a PC that is no longer saved close.
+    public static Action SavedChanged(Settings settings, TunnelBook tunnels, Action save)
+    {
+        static string Key(SavedPc p) => Client.TrustKey(p.Address, p.Port);
+        var saved = settings.SavedPcs.Select(Key).ToHashSet();
+        return () =>
+        {
+            save();
+            tunnels.CloseWhere(pc => saved.Contains(pc) && !settings.SavedPcs.Any(p => Key(p) == pc));
+        };
     }
 }

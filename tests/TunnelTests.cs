@@ -12,19 +12,23 @@ public class TunnelTests
         Assert.Null(TunnelTest.Full(c, () => host.TestTunnels, 2));
     }
 
-    // The connect wizard's deleted PC takes the ports kept open for it along; another PC's stay.
+    // The connect wizard's deleted PC takes the ports kept open for it along, through the main
+    // window's own rule; another PC's stay.
     [Fact]
     public void ADeletedSavedPcsTunnelsClose()
     {
         SavedPc gone = new() { Address = "pc1" }, kept = new() { Address = "pc2" };
-        List<SavedPc> savedPcs = [gone, kept];
+        // Never saved: the main window's saving is counted instead.
+        var settings = Settings.Load(Path.Combine(Path.GetTempPath(), "melvofen-unsaved-" + Guid.NewGuid().ToString("N"), "settings.json"));
+        settings.SavedPcs.AddRange([gone, kept]);
         using var book = new TunnelBook();
         var closing = book.Open(Client.TrustKey(gone.Address, gone.Port), "pc1", 80, FreePort());
         var staying = book.Open(Client.TrustKey(kept.Address, kept.Port), "pc2", 80, FreePort());
-        // As the main window does when the wizard says the saved PCs changed.
-        var saved = savedPcs.Select(p => Client.TrustKey(p.Address, p.Port)).ToHashSet();
-        savedPcs.Remove(gone);
-        book.CloseWhere(pc => saved.Contains(pc) && !savedPcs.Any(p => Client.TrustKey(p.Address, p.Port) == pc));
+        int saves = 0;
+        var changed = MainForm.SavedChanged(settings, book, () => saves++);
+        settings.SavedPcs.Remove(gone);
+        changed();
+        Assert.Equal(1, saves);
         Assert.Equal([staying], book.All);
         Assert.True(TunnelBook.LocalFree(closing.LocalPort));
         Assert.False(TunnelBook.LocalFree(staying.LocalPort));

@@ -29,7 +29,7 @@ internal sealed class Host : IDisposable
     readonly Auth.Failures _failures = new();
     readonly ConcurrentDictionary<ulong, Session> _sessions = new();
     volatile bool _stop;
-    int _tunnels;
+    int _tunnels, _viewers;
 
     // The add-on's connection and the secure screen as this PC sees them, unless a test says.
     public bool? TestHelperConnected { get => _testHelper; set { _testHelper = value; TellHelperState(); } }
@@ -123,7 +123,8 @@ internal sealed class Host : IDisposable
         {
             if (_settle.Next(TestSecureScreen ?? NativeService.InputDesktopIsSecure()) is bool secure) SetSecureScreen(secure);
         }, null, 500, 500);
-        if (!relayOnly) status($"Hosting on port {ListeningPort}. Other PCs can connect with this PC's address and the password.");
+        // The fingerprint lets a controller told that this PC's identity changed compare it by eye.
+        if (!relayOnly) status($"Hosting on port {ListeningPort} as {HostIdentity.Fingerprint(_identity.Public)}. Other PCs can connect with this PC's address and the password.");
     }
 
     void Accept()
@@ -226,7 +227,9 @@ internal sealed class Host : IDisposable
     // This PC's screen as pictures, for as long as the viewer wants them: a picture goes when the
     // screen changed, at most two on the way at once; the viewer may pause, ask again, or choose
     // another screen. While nothing goes, an empty message every 5 seconds keeps the viewer, which
-    // drops a lane silent for 15, from taking a still or paused screen for a lost lane.
+    // drops a lane silent for 15, from taking a still or paused screen for a lost lane. A screen
+    // that is no more is told as gone, and the first is shown instead. Capture lets go of its
+    // screens when the last viewer's lane ends.
     void Screen(Session session, TcpClient tcp, NetworkStream s, SecureLink link)
     {
         var source = _screen.Value;
@@ -236,9 +239,9 @@ internal sealed class Host : IDisposable
         long sent = Environment.TickCount64;
         var gate = new object();
         s.ReadTimeout = Timeout.Infinite;
-        void Tell(bool refused = false)
+        void Tell(bool refused = false, bool gone = false)
         {
-            var told = new ScreenChoice { Screens = source.Screens(), Shown = screen, Asked = asked, Refused = refused };
+            var told = new ScreenChoice { Screens = source.Screens(), Shown = screen, Asked = asked, Refused = refused, Gone = gone };
             link.Send(s, [132, .. told.Body()]);
         }
         new Thread(() =>
@@ -267,6 +270,7 @@ internal sealed class Host : IDisposable
             }
             catch { try { tcp.Dispose(); } catch { } }
         }) { IsBackground = true, Name = "Melvofen screen asks" }.Start();
+        Interlocked.Increment(ref _viewers);
         try
         {
             lock (gate) Tell();
@@ -278,6 +282,7 @@ internal sealed class Host : IDisposable
                 lock (gate)
                 {
                     if (paused || onTheWay >= 2) { Monitor.Wait(gate, 500); continue; }
+                    if (screen > 0 && screen >= source.Screens().Count) { screen = 0; again = true; Tell(gone: true); }
                     which = screen; force = again; again = false;
                 }
                 var frame = source.Take(1920, which, 100, out bool changed);
@@ -291,6 +296,7 @@ internal sealed class Host : IDisposable
             }
         }
         catch { }
+        finally { if (Interlocked.Decrement(ref _viewers) == 0) source.Idle(); }
     }
 
     // Only a controller's tunnel reaches a port, and only to a port of this PC's own loopback.

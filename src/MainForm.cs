@@ -154,6 +154,7 @@ internal sealed partial class MainForm : Form
         {
             player.Dispose();
             if (e is TimeoutException && Woken(answer.Saved)) { Say($"No answer from {shown}, so it was sent a wake-up. Try again in a minute."); return; }
+            if (e is HostChangedException changed && TrustAgain(changed)) { Connect(answer); return; }
             // Melvofen's own refusals are whole sentences; anything else is named as a failure.
             Say(e is InvalidOperationException or TimeoutException ? e.Message : $"Could not connect to {shown}: {e.Message}");
             return;
@@ -188,6 +189,16 @@ internal sealed partial class MainForm : Form
         _tunnels.Attach(_pc, c);
         foreach (var kept in pc?.Tunnels ?? [])
             if (_tunnels.Find(_pc, kept.RemotePort) == null) OpenTunnel(kept.RemotePort, kept.LocalPort);
+    }
+
+    // A PC that answered with another identity is trusted only when the person says so, No unless
+    // they do, having compared the fingerprints.
+    bool TrustAgain(HostChangedException changed)
+    {
+        if (MessageBox.Show(this, changed.Message + " Compare the new one with what Melvofen on that PC says when it starts hosting. Trust its new identity and connect?",
+            "Identity changed", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return false;
+        TrustNewIdentity(_settings, changed);
+        return true;
     }
 
     // The wake cards the host tells are kept with its saved PC, to wake it when it does not answer.
@@ -331,17 +342,18 @@ internal sealed partial class MainForm : Form
         var (pwLabel, pwBox) = WizardForm.Field("Pass&word", "", true, "what a PC types to control this one.");
         var (listenLabel, listenBox) = WizardForm.Field("&Listen password", "", true, "optional: what a PC types to only listen.");
         var (relayLabel, relayBox) = WizardForm.Field("&Relay", _settings.HostRelay, help: "optional: a Melvofen Relay to host through as well, for PCs that cannot reach this one. Add a colon and the port number only if it is not the usual one.");
+        var relayOnly = new CheckBox { Text = "Host through the relay &only, with no port open on this PC", AutoSize = true, Checked = _settings.RelayOnly };
         int port = 0;
         var page = new WizardForm.Page
         {
             Question = "Host this PC",
-            Controls = [portLabel, portBox, pwLabel, pwBox, listenLabel, listenBox, WizardForm.ShowPassword(pwBox, listenBox), relayLabel, relayBox],
+            Controls = [portLabel, portBox, pwLabel, pwBox, listenLabel, listenBox, WizardForm.ShowPassword(pwBox, listenBox), relayLabel, relayBox, relayOnly],
             NextText = () => "&Start hosting",
             Check = () => Task.FromResult<(string, bool)?>(
                 Protocol.PortProblem(portBox.Text, out port) is { } problem ? (problem, false)
                 : pwBox.Text.Length == 0 ? ("Choose the password that other PCs control this one with.", false)
                 : listenBox.Text == pwBox.Text ? ("The listen password has to differ from the password.", false)
-                : _settings.KeepRelay(relayBox.Text) is { } relayProblem ? (relayProblem, false)
+                : _settings.KeepRelay(relayBox.Text, relayOnly.Checked) is { } relayProblem ? (relayProblem, false)
                 : null),
         };
         string password, listen;
@@ -350,7 +362,7 @@ internal sealed partial class MainForm : Form
             if (form.ShowDialog(this) != DialogResult.OK) return;
             (password, listen) = (pwBox.Text, listenBox.Text);
         }
-        try { _host = new Host(port, password, listen, Say); }
+        try { _host = new Host(port, password, listen, Say, relayOnly: _settings.HostsRelayOnly); }
         catch (Exception e) { Say($"This PC could not host on port {port}: {e.Message}"); return; }
         _hostPort = port;
         _host.MicChosen = _settings.MicDevice;
@@ -363,7 +375,7 @@ internal sealed partial class MainForm : Form
         AddClipboardFormatListener(Handle);
         // Remembered, so that the firewall's rule for the port is kept while it is in use.
         var ports = MelvofenFirewall.Book(_settings);
-        if (!ports.Remember(port)) Tell(ports);
+        if (!_settings.HostsRelayOnly && !ports.Remember(port)) Tell(ports);
     }
 
     void StopHosting()

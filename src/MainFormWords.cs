@@ -16,6 +16,10 @@ internal sealed partial class MainForm
         return string.Join(" ", all.Skip(first).Take(2).Where(u => u.N > 0).Select(u => u.N + " " + u.Unit + (u.N == 1 ? "" : "s")));
     }
 
+    // A PC that answered with another identity, trusted as the person chose: its new identity is
+    // remembered with no ticket, so the old identity's ticket is dropped.
+    public static void TrustNewIdentity(IHostTrust trust, HostChangedException changed) => trust.Remember(changed.Pc, changed.NewIdentity, null);
+
     // What the wizard calls when it changed the saved PCs: they are saved, and the ports kept open
     // for a PC that is no longer saved close.
     public static Action SavedChanged(Settings settings, TunnelBook tunnels, Action save)

@@ -16,6 +16,8 @@ internal sealed class Settings : IHostTrust
     public int Port { get; set; } = 47120;
     public string RelayAddress { get; set; } = "";
     public int RelayPort { get; set; } = 47200;
+    // Whether this PC hosts through that relay alone, with no port of its own.
+    public bool RelayOnly { get; set; }
     public List<int> KnownPorts { get; set; } = new();
     // The device a controlling PC's microphone plays into while this PC hosts; empty: found by itself.
     public string? MicDevice { get; set; }
@@ -23,13 +25,17 @@ internal sealed class Settings : IHostTrust
     // The relay this PC hosts through, as it is typed: relay[:port], or "" for none.
     [JsonIgnore] public string HostRelay => RelayAddress.Length == 0 ? "" : new Relay.Target("x", RelayAddress, RelayPort).ToString()[2..];
 
-    // Keeps the relay typed to host through, or says why it cannot be one.
-    public string? KeepRelay(string typed)
+    // Whether a host started now goes through the relay alone: when that is asked for and a relay is named.
+    [JsonIgnore] public bool HostsRelayOnly => Relay.OnlyUsable(RelayOnly, HostRelay.Length > 0, HostRelay, RelayPort);
+
+    // Keeps the relay typed to host through, and whether through it alone, or says why they cannot be kept.
+    public string? KeepRelay(string typed, bool only)
     {
-        if (typed.Trim().Length == 0) { RelayAddress = ""; return null; }
-        if (Relay.Parse("x@" + typed, MelvofenRelayWire.Wire.DefaultPort, out var why) is not { } at) return why;
-        (RelayAddress, RelayPort) = (at.RelayHost, at.RelayPort);
-        return null;
+        if (typed.Trim().Length == 0) RelayAddress = "";
+        else if (Relay.Parse("x@" + typed, MelvofenRelayWire.Wire.DefaultPort, out var why) is not { } at) return why;
+        else (RelayAddress, RelayPort) = (at.RelayHost, at.RelayPort);
+        RelayOnly = only;
+        return only && !HostsRelayOnly ? "To host through the relay only, type the Melvofen Relay to host through." : null;
     }
 
     // By Client.TrustKey: the host's identity (base64) and its device ticket (protected).

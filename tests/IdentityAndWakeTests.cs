@@ -23,6 +23,42 @@ public class IdentityAndWakeTests
         Assert.Matches("^[0-9A-F]{4} [0-9A-F]{4} [0-9A-F]{4} [0-9A-F]{4}$", HostIdentity.Fingerprint(host.Public));
     }
 
+    // A PC set up again answers at its address with a new identity, which its first status line
+    // names: it is refused until trusted as the main window trusts it, then its ticket is its own.
+    [Fact]
+    public void APcSetUpAgainIsRefusedUntilItsNewIdentityIsTrusted()
+    {
+        var dir = Directory.CreateTempSubdirectory("melvofen-settings-").FullName;
+        try
+        {
+            var trust = Settings.Load(Path.Combine(dir, "settings.json"));
+            using var before = HostIdentity.Create();
+            using var after = HostIdentity.Create();
+            int port;
+            using (var first = new Host(0, "secret-password", null, _ => { }, null, before))
+            {
+                port = first.ListeningPort;
+                Connect(port, trust).Dispose();
+            }
+            var said = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            using var again = new Host(port, "secret-password", null, said.Enqueue, null, after);
+            Assert.Contains(HostIdentity.Fingerprint(after.Public), said.First());
+            var changed = Assert.Throws<HostChangedException>(() => Connect(port, trust));
+            Assert.EndsWith($"It was {HostIdentity.Fingerprint(before.Public)} and is now {HostIdentity.Fingerprint(after.Public)}.", changed.Message);
+            Assert.Throws<HostChangedException>(() => Connect(port, trust));
+
+            MainForm.TrustNewIdentity(trust, changed);
+            Connect(port, trust).Dispose();
+            var (identity, ticket) = trust.Known(Client.TrustKey("127.0.0.1", port));
+            Assert.Equal(after.Public, identity);
+            Assert.True(after.TicketOk(ticket));
+        }
+        finally { Directory.Delete(dir, true); }
+
+        static Client Connect(int port, IHostTrust trust) =>
+            Client.Connect("127.0.0.1", port, "secret-password", new Player("-", _ => { }), _ => { }, trust, 5000);
+    }
+
     [Fact]
     public void WakeCardsGetADirectedBroadcastOnlyOnAPrivateNetwork()
     {

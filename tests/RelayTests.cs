@@ -46,8 +46,8 @@ public sealed class RelayTests : IDisposable
         {
             var file = Path.Combine(dir, "settings.json");
             var s = Settings.Load(file);
-            Assert.NotNull(s.KeepRelay("127.0.0.1:port"));
-            Assert.Null(s.KeepRelay(" 127.0.0.1:" + _port));
+            Assert.NotNull(s.KeepRelay("127.0.0.1:port", false));
+            Assert.Null(s.KeepRelay(" 127.0.0.1:" + _port, false));
             Assert.True(s.Save(1));
             s = Settings.Load(file);
             Assert.Equal(["127.0.0.1:" + _port], Route.KnownRelays(s));
@@ -67,4 +67,29 @@ public sealed class RelayTests : IDisposable
         finally { Directory.Delete(dir, true); }
     }
 
+    // Host this PC's relay-only box is refused with no relay; with one, the host has no port of its
+    // own, and is reached through the relay alone.
+    [Fact]
+    public void AHostThroughTheRelayOnlyIsDecidedFromTheSettings()
+    {
+        var dir = Directory.CreateTempSubdirectory("melvofen-settings-").FullName;
+        try
+        {
+            var s = Settings.Load(Path.Combine(dir, "settings.json"));
+            Assert.StartsWith("To host through the relay only", s.KeepRelay(" ", true));
+            Assert.False(s.HostsRelayOnly);
+            Assert.Null(s.KeepRelay("127.0.0.1:" + _port, true));
+            Assert.True(s.HostsRelayOnly);
+
+            int port = Enumerable.Range(0, 100).Select(_ => Random.Shared.Next(20000, 30000)).First(TunnelBook.LocalFree);
+            using var identity = HostIdentity.Create();
+            using var host = new Host(port, "secret-password", null, _ => { }, null, identity, s.HostsRelayOnly);
+            Assert.Null(host.UseRelay("@" + s.HostRelay));
+            for (int i = 0; i < 250 && !host.RelayRegistered; i++) Thread.Sleep(20);
+            Assert.True(TunnelBook.LocalFree(port));
+            using var c = Connect("@" + s.HostRelay, 47120, "secret-password");
+            Assert.False(c.ListenOnly);
+        }
+        finally { Directory.Delete(dir, true); }
+    }
 }

@@ -334,9 +334,10 @@ static class RelayTest
                 var junk = new List<TcpClient>();
                 for (int i = 0; i < 300; i++)
                 {
+                    TcpClient? tc = null;
                     try
                     {
-                        var tc = new TcpClient(new IPEndPoint(IPAddress.Parse("127.0.0." + (10 + i % 40)), 0));
+                        tc = new TcpClient(new IPEndPoint(IPAddress.Parse("127.0.0." + (10 + i % 40)), 0));
                         tc.Connect(IPAddress.Loopback, relayPort);
                         fastopened++;
                         var ns = tc.GetStream();
@@ -347,7 +348,7 @@ static class RelayTest
                         else if (i % 3 == 1) ns.Write(Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\n\r\n"));
                         junk.Add(tc);
                     }
-                    catch { refused++; }
+                    catch { tc?.Dispose(); refused++; }
                 }
 
                 using (var u = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.99"), 0)))

@@ -147,6 +147,8 @@ static class SecTestMedia {
     // not block the loader.
     if (!NativeLibrary.TryLoad(located, out nint lib)) return "the shipped controller DLL would not load while held open";
     if (!NativeLibrary.TryGetExport(lib, "nvdaController_speakText", out _)) return "the shipped controller DLL has no speakText";
+    // A loaded DLL is kept from writing by itself, so it is freed before the trust check's hold is tried.
+    NativeLibrary.Free(lib);
     // Opening for writing while the file is held must fail with one of these two exceptions. If
     // the open succeeds, the file could be swapped after it was checked.
     try { using var held = new FileStream(located, FileMode.Open, FileAccess.Write, FileShare.ReadWrite);
@@ -186,9 +188,9 @@ static class SecTestMedia {
     // A pitch near int.MaxValue times 65,535 rows overflows 32-bit arithmetic, so the size sum has
     // to stay correct at that scale.
     if (Mf.Nv12Fits(int.MaxValue, int.MaxValue, ushort.MaxValue, w, h)) return "a huge pitch overflowed the check";
-    // Taken at face value, 1081 rows need 1920 * 1081 * 1.5 = 3,113,280 bytes. One byte less must
-    // be refused, and rounding the odd count up needs more still.
-    if (Mf.Nv12Fits(3_113_279, w, h + 1, w, h)) return "an odd row count was not rounded up";
+    // Taken at face value, 1081 rows need 1920 * 1081 * 1.5 = 3,113,280 bytes. That much must be
+    // refused, because rounding the odd count up needs 1920 * (1081 + 541) = 3,114,240.
+    if (Mf.Nv12Fits(3_113_280, w, h + 1, w, h)) return "an odd row count was not rounded up";
     return null;
   }
 

@@ -174,13 +174,13 @@ internal static class SecTestTunnels
                 var lane = c.TestTunnelLane(echo.Port);
                 if (lane is null) return $"tunnel lane {i + 1} could not be opened";
                 var (d, l) = lane.Value;
+                open.Add(lane.Value);
                 var s = d.GetStream();
                 s.ReadTimeout = 6000;
                 byte[] f = l.Receive(s);
                 // Each lane's status is read before the next one opens, so the host never holds
                 // unanswered lanes.
                 if (f.Length < 2 || f[1] != (byte)FileChannel.Status.Ok) return $"tunnel lane {i + 1} of {48} was refused";
-                open.Add(lane.Value);
             }
             if (host.TestTunnels != 48) return $"the host counted {host.TestTunnels} tunnel connections, not {48}";
             if (Answer(c.TestTunnelLane(echo.Port)) != (int)FileChannel.Status.TooMany)

@@ -1,3 +1,5 @@
+using System.Diagnostics;
+
 namespace ValdaLia.Tests;
 
 // What the controller says of the remote PC's NVDA: cleaned, split and held to its flood limit.
@@ -35,8 +37,10 @@ public class SpeechTests
         Assert.False(dropped);
     }
 
+    // The speech log is also what securitytest nvda live latency reads: the time from each line's
+    // stamp to its arrival.
     [Fact]
-    public void OnlyAnOrdinaryCopyWritesTheSpeechLog()
+    public void OnlyAnOrdinaryCopyWritesTheSpeechLogAndItsStampedLinesGiveTheLatency()
     {
         var log = Path.Combine(Path.GetTempPath(), "melvofen-test-speechlog-" + Guid.NewGuid().ToString("N") + ".txt");
         Environment.SetEnvironmentVariable("MELVOFEN_SPEECH_LOG", log);
@@ -51,6 +55,9 @@ public class SpeechTests
             Speech.ReloadTestLogForTest();
             Speech.Remote(["ordinary \u202Eremote line"]);
             Assert.Contains("remote NVDA: ordinary remote line", File.ReadAllText(log));
+            Speech.Remote(["melvofen latency " + DateTime.Now.AddMilliseconds(-150).ToString("HH:mm:ss.fff")]);
+            using var latency = Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "Melvofen.dll"), "securitytest", "nvda", "live", "latency", log]) { RedirectStandardOutput = true })!;
+            Assert.Equal("passed", latency.StandardOutput.ReadToEnd().Trim());
         }
         finally
         {

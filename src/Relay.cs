@@ -27,7 +27,7 @@ static class Relay
         /// taken for a port, and no port when it is the default 47200.
         /// </summary>
         public override string ToString() =>
-            Name + "@" + (RelayHost.Contains(':') ? "[" + RelayHost + "]" : RelayHost) + (RelayPort == 47200 ? "" : ":" + RelayPort);
+            Name + "@" + (RelayHost.Contains(':') ? "[" + RelayHost + "]" : RelayHost) + (RelayPort == Wire.DefaultPort ? "" : ":" + RelayPort);
     }
 
     public sealed record CheckResult(bool Up, bool? HostHere, string Said);
@@ -237,7 +237,7 @@ static class Relay
             s.ReadTimeout = timeoutMs;
             s.WriteTimeout = timeoutMs;
 
-            byte[] greeting = new byte[36];
+            byte[] greeting = new byte[Wire.ServerHelloBytes];
             try { Wire.ReadExactly(s, greeting); }
             catch (IOException) { throw new InvalidOperationException("That is not a Melvofen Relay, or its port is wrong."); }
             // Any 36 bytes arrive from something that merely answers TCP, so the magic is what
@@ -260,11 +260,11 @@ static class Relay
     {
         // With no name, "x" stands in so the relay part can be parsed; the name is not sent in
         // that case.
-        Target? t = Parse((string.IsNullOrWhiteSpace(name) ? "x" : name.Trim()) + "@" + relayAddress, 47200, out string? why);
+        Target? t = Parse((string.IsNullOrWhiteSpace(name) ? "x" : name.Trim()) + "@" + relayAddress, Wire.DefaultPort, out string? why);
         if (t is null)
             return new CheckResult(false, null, why ?? "That is not a relay address.");
 
-        string voice = t.RelayHost + (t.RelayPort == 47200 ? "" : ", port " + t.RelayPort);
+        string voice = t.RelayHost + (t.RelayPort == Wire.DefaultPort ? "" : ", port " + t.RelayPort);
         try
         {
             var (c, s, _) = Open(Resolve(t), 6000);
@@ -272,18 +272,18 @@ static class Relay
             {
                 // Asked with no name at all is the pairing dialog asking whether a relay is
                 // there - it has no PC to look for, and the answer is about the relay alone.
-                Wire.WriteFrame(s, (byte)'P', string.IsNullOrWhiteSpace(name) ? ReadOnlySpan<byte>.Empty : Wire.NameBody(t.Name));
+                Wire.WriteFrame(s, Wire.Ping, string.IsNullOrWhiteSpace(name) ? ReadOnlySpan<byte>.Empty : Wire.NameBody(t.Name));
                 var (kind, answer) = Wire.ReadFrame(s);
 
                 // A relay that declines this particular question is still a relay.
-                if (kind == (byte)'X')
+                if (kind == Wire.Refused)
                     return answer.Length >= 1 && (Wire.Reason)answer[0] != Wire.Reason.WrongVersion
                         ? new CheckResult(true, null, $"The relay {voice} is reachable, but declined the check: {Explain((Wire.Reason)answer[0], t.Name)}")
                         : new CheckResult(true, null, $"The relay {voice} is reachable. It runs an older version of Melvofen Relay, so it cannot report which PCs are connected.");
 
                 // An answer that is neither a refusal nor a usable ping still came from something
                 // past the magic check, so the relay counts as up with no word on the host.
-                if (kind != (byte)'O' || answer.Length < 1)
+                if (kind != Wire.Ok || answer.Length < 1)
                     return new CheckResult(true, null, $"The relay {voice} is reachable.");
 
                 return (Wire.PingAnswer)answer[0] switch
@@ -318,19 +318,19 @@ static class Relay
         var (c, s, _) = Open(relay, timeoutMs);
         try
         {
-            Wire.WriteFrame(s, (byte)'C', Wire.NameBody(name));
+            Wire.WriteFrame(s, Wire.Connect, Wire.NameBody(name));
 
             // The relay now waits for the named host, so the read gets ten seconds more.
-            s.ReadTimeout = 10000 + timeoutMs;
+            s.ReadTimeout = Wire.PairWaitMs + timeoutMs;
 
             (byte type, byte[] answer) ans;
             try { ans = Wire.ReadFrame(s); }
             catch (Exception ex) when (ex is IOException or InvalidDataException)
             { throw new InvalidOperationException($"The relay closed the connection before {(IsChannel(name) ? "the PC" : name)} answered. Try again."); }
 
-            if (ans.type == (byte)'X' && ans.answer.Length >= 1)
+            if (ans.type == Wire.Refused && ans.answer.Length >= 1)
                 throw new InvalidOperationException(Explain((Wire.Reason)ans.answer[0], name));
-            if (ans.type != (byte)'O' || ans.answer.Length != 8)
+            if (ans.type != Wire.Ok || ans.answer.Length != Wire.IdBytes)
                 throw new InvalidOperationException("The relay answered with something Melvofen does not understand. Update Melvofen Relay.");
 
             id = ans.answer;

@@ -102,16 +102,16 @@ internal sealed class RelayHost : IDisposable
                         refused = why is Wire.Reason.NameTaken or Wire.Reason.NameReserved or Wire.Reason.TooManyNames;
                         throw new InvalidOperationException(Relay.Explain(why, _target.Name));
                     }
-                    // The 8 bytes of RegOk become bytes 2..9 of the UDP announce datagram, after
-                    // the Melvofen1 marker and 'R'.
-                    if (type != Wire.Ok || reply.Length != 8)
+                    // The 8 bytes of the Ok reply become bytes 2..9 of the UDP announce datagram,
+                    // after the Udp0 and Udp1 markers.
+                    if (type != Wire.Ok || reply.Length != Wire.IdBytes)
                         throw new InvalidOperationException("The relay answered with something Melvofen does not understand. Update Melvofen Relay.");
                     _relay = relay;
                     // Mapped, or the socket, which is dual-mode, sends these without a word.
                     _relayUdp = relay.AddressFamily == AddressFamily.InterNetwork
                         ? new IPEndPoint(relay.Address.MapToIPv6(), relay.Port) : relay;
                     var announce = new byte[10];
-                    announce[0] = Wire.Udp0; announce[1] = (byte)'R';
+                    announce[0] = Wire.Udp0; announce[1] = Wire.Udp1;
                     reply.CopyTo(announce, 2);
                     _announce = announce;
                     AnnounceUdp();
@@ -233,7 +233,7 @@ internal sealed class RelayHost : IDisposable
             var s = tcp.GetStream();
             s.ReadTimeout = 8000; s.WriteTimeout = 8000;
             // Four bytes of magic, then the rest of the relay's hello.
-            var hello = new byte[36];
+            var hello = new byte[Wire.ServerHelloBytes];
             Wire.ReadExactly(s, hello);
             if (!hello.AsSpan(0, 4).SequenceEqual(Wire.Magic))
                 throw new InvalidOperationException("That is not a Melvofen Relay, or its port is wrong.");
@@ -260,7 +260,7 @@ internal sealed class RelayHost : IDisposable
             long silent = Environment.TickCount64 - Volatile.Read(ref lastHeard);
             // Until the relay has answered a heartbeat with 2 it is given 35 s of silence; once it
             // has shown it answers, 15 s is enough to give up on it.
-            if (silent > (Volatile.Read(ref answers) ? 15_000 : 35_000))
+            if (silent > (Volatile.Read(ref answers) ? Wire.ProbedDeadAfterMs : Wire.SilentDeadAfterMs))
             {
                 DiagLog.Write($"relay: no word from the relay for {silent / 1000} s; connecting again");
                 // Disposing the client makes the blocked ReadFrame in Serve throw, which ends
@@ -274,14 +274,14 @@ internal sealed class RelayHost : IDisposable
             catch { try { tcp.Dispose(); } catch { } }
             // Every other beat, remind the relay of this host's UDP address.
             if (Interlocked.Increment(ref beats) % 2 == 0) AnnounceUdp();
-        }, null, 5000, 5000);
+        }, null, Wire.ProbeMs, Wire.ProbeMs);
         while (!_stop)
         {
             var (type, body) = Wire.ReadFrame(s);
             Volatile.Write(ref lastHeard, Environment.TickCount64);
             // A heartbeat body of 2 marks a relay that answers heartbeats; any frame at all,
             // heartbeats included, resets the silence clock.
-            if (type == Wire.KeepAlive) { if (body.Length >= 1 && body[0] == 2) Volatile.Write(ref answers, true); continue; }
+            if (type == Wire.KeepAlive) { if (body.Length >= 1 && body[0] == Wire.ProbeAnswer) Volatile.Write(ref answers, true); continue; }
             if (type == Wire.Refused && body.Length >= 1 && (Wire.Reason)body[0] == Wire.Reason.Replaced)
                 throw new ReplacedException();
             // Incoming body: 8-byte id, 16-byte token, a one-byte length n, then n ASCII bytes of
@@ -330,7 +330,7 @@ internal sealed class RelayHost : IDisposable
             id.CopyTo(body, 0); token.CopyTo(body, 8);
             Wire.WriteFrame(s, Wire.Accept, body);
             var (type, _) = Wire.ReadFrame(s);
-            // Any answer but Linked means the relay would not pair this line; the finally clause
+            // Any answer but Ok means the relay would not pair this line; the finally clause
             // frees the id so a retry can be offered.
             if (type != Wire.Ok) { tcp.Dispose(); return; }
             answered = true;
@@ -347,7 +347,7 @@ internal sealed class RelayHost : IDisposable
         catch { try { tcp?.Dispose(); } catch { } }
         finally { if (completed) Relay.Forget(id, stand, this);
             // An id the relay never linked may be offered again.
-            if (!answered) { long _v; _offered.TryRemove(key, out _v); } }
+            if (!answered) _offered.TryRemove(key, out _); }
     }
 
     /// <summary>Tells the relay which UDP address this host's datagrams come from.</summary>
@@ -358,7 +358,7 @@ internal sealed class RelayHost : IDisposable
         try { _sendUdp(a, a.Length, r); } catch { }
     }
 
-    private static readonly byte[] Probe = { 1 };
+    private static readonly byte[] Probe = { Wire.ProbeAsk };
     // Reused per thread to frame outgoing datagrams.
     [ThreadStatic] private static byte[]? _udpOut;
 
@@ -370,9 +370,9 @@ internal sealed class RelayHost : IDisposable
         var r = _relayUdp;
         // Data is capped at 1500 bytes so the framed datagram, 1510 bytes at most, fits the
         // per-thread buffer.
-        if (r == null || length > 1500) return;     // never as IP fragments
+        if (r == null || length > Wire.MaxUdpPayload) return;     // never as IP fragments
         var f = _udpOut ?? (_udpOut = new byte[1510]);
-        f[0] = Wire.Udp0; f[1] = (byte)'R';
+        f[0] = Wire.Udp0; f[1] = Wire.Udp1;
         // The id is written in the machine's byte order, the same order Unwrap reads it back with
         // BitConverter.ToUInt64.
         BitConverter.TryWriteBytes(f.AsSpan(2), id);
@@ -398,10 +398,10 @@ internal sealed class RelayHost : IDisposable
         if (!farEnd) return true;                   // not from the relay: dispatch as always
         // A datagram from the relay's address that is not a tunnel frame with data after the
         // header is swallowed, not dispatched.
-        if (d.Length <= 10 || d[0] != Wire.Udp0 || d[1] != (byte)'R') return false;
-        var key = Relay.RouteOfId(BitConverter.ToUInt64(d, 2));
-        if (key == null) return false;              // Still a tunnel packet whatever it was bound for.
-        from = new IPEndPoint(key.Value.Item2, 1);
+        if (d.Length <= 10 || d[0] != Wire.Udp0 || d[1] != Wire.Udp1) return false;
+        var route = Relay.RouteOfId(BitConverter.ToUInt64(d, 2));
+        if (route == null) return false;            // Still a tunnel packet whatever it was bound for.
+        from = new IPEndPoint(route.Value.Stand, 1);
         d = d[10..];
         return true;
     }

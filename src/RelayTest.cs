@@ -8,6 +8,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using MelvofenRelayWire;
 
 namespace ValdaLia;
 
@@ -171,7 +172,7 @@ static class RelayTest
             // This allows up to 1200 × 50 ms = 60 s for the 24 MB file before it counts as not
             // arrived.
             for (int i = 0; i < 1200 && landedHost == null; i++) Thread.Sleep(50);
-            long s1 = sw.ElapsedMilliseconds;
+            long toHostMs = sw.ElapsedMilliseconds;
 
             client.Files.ExpectClipboard();
             host.ControllerFiles!.SendFiles(new string[] { out2 }, true, null, null);
@@ -179,9 +180,9 @@ static class RelayTest
 
             bool file1 = landedHost != null && File.ReadAllBytes(landedHost[0]).AsSpan().SequenceEqual(big);
             bool file2 = landedClient != null && File.ReadAllBytes(landedClient[0]).AsSpan().SequenceEqual(small);
-            // Speed uses 24000 / s1: a 24 MB file over s1 milliseconds gives MB per second, so
-            // 2000 ms reads as 12. It reports 0 when s1 is 0, to avoid dividing by zero.
-            check(file1 && file2, $"a 24 MB file to the host and an 8 MB file back, through the relay, byte for byte ({(s1 > 0 ? 24000 / s1 : 0)} MB a second to the host)");
+            // Speed uses 24000 / toHostMs: a 24 MB file over toHostMs milliseconds gives MB per
+            // second, so 2000 ms reads as 12. It reports 0 when toHostMs is 0, to avoid dividing by zero.
+            check(file1 && file2, $"a 24 MB file to the host and an 8 MB file back, through the relay, byte for byte ({(toHostMs > 0 ? 24000 / toHostMs : 0)} MB a second to the host)");
 
             // ---------------- NVDA text
             string? heard = null;
@@ -237,16 +238,16 @@ static class RelayTest
 
             // Nothing is expected to listen on relayPort + 57, so the check there has to report
             // the relay as not up.
-            var relayErr = Relay.Check("127.0.0.1:" + (relayPort + 57), null);
-            check(!relayErr.Up, "the relay check says a relay that is not running is not up (" + relayErr.Said + ")");
+            var notRunning = Relay.Check("127.0.0.1:" + (relayPort + 57), null);
+            check(!notRunning.Up, "the relay check says a relay that is not running is not up (" + notRunning.Said + ")");
 
             // Thirty checks in a row are all answered, and the PC can still log in afterwards.
-            int cantVerify = 0;
+            int answered = 0;
             // Bare checks carry no name. All 30 must report Up, and the connect that follows
             // proves they did not get this address blocked.
-            for (int i = 0; i < 30; i++) if (Relay.Check("127.0.0.1:" + relayPort, null).Up) cantVerify++;
+            for (int i = 0; i < 30; i++) if (Relay.Check("127.0.0.1:" + relayPort, null).Up) answered++;
             using (var still = Client.Connect(target, relayPort, "relay-test-password", new Player("-", s => { }), s => { }))
-                check(cantVerify == 30 && !still.ListenOnly, $"30 relay checks in a row are all answered and never get this PC blocked ({cantVerify})");
+                check(answered == 30 && !still.ListenOnly, $"30 relay checks in a row are all answered and never get this PC blocked ({answered})");
 
             // The same question asked many times is not counted as many guesses.
             string absentChannel = Relay.Channel("a-pc-that-restarts");
@@ -312,7 +313,7 @@ static class RelayTest
                 // A relay-only host must not take the port it was given. Its own port must answer
                 // on IPv6 loopback, yet stay closed on IPv4 loopback and on up to three of this
                 // PC's other addresses.
-                check(relayOnlyPort != hostPort + 2 && TestIn(IPAddress.IPv6Loopback, relayOnlyPort), $"the relay-only host took a free port of its own ({relayOnlyPort}), open on this PC itself");
+                check(relayOnlyPort != hostPort + 2 && PortOpen(IPAddress.IPv6Loopback, relayOnlyPort), $"the relay-only host took a free port of its own ({relayOnlyPort}), open on this PC itself");
                 var addresses = new List<IPAddress> { IPAddress.Loopback };
                 try
                 {
@@ -322,7 +323,7 @@ static class RelayTest
                 }
                 catch { }
                 foreach (var at in addresses)
-                    check(!TestIn(at, relayOnlyPort), $"the relay-only host cannot be reached directly at {at}, port {relayOnlyPort}");
+                    check(!PortOpen(at, relayOnlyPort), $"the relay-only host cannot be reached directly at {at}, port {relayOnlyPort}");
             }
 
             // ---------------- junk at the relay's own port does not end it
@@ -330,7 +331,7 @@ static class RelayTest
             // garbage, and 200 junk UDP datagrams. The relay has to close or ignore all of them,
             // answer none, and still let a real controlling PC in afterwards.
             {
-                int fastopened = 0, refused = 0;
+                int opened = 0, refused = 0;
                 var junk = new List<TcpClient>();
                 for (int i = 0; i < 300; i++)
                 {
@@ -339,7 +340,7 @@ static class RelayTest
                     {
                         tc = new TcpClient(new IPEndPoint(IPAddress.Parse("127.0.0." + (10 + i % 40)), 0));
                         tc.Connect(IPAddress.Loopback, relayPort);
-                        fastopened++;
+                        opened++;
                         var ns = tc.GetStream();
                         // The cases rotate by i % 3: a short binary fragment, an HTTP request
                         // line, or nothing at all. That gives 100 of each kind, silent ones
@@ -354,7 +355,7 @@ static class RelayTest
                 using (var u = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.99"), 0)))
                 {
                     for (int i = 0; i < 200; i++)
-                        u.Send(new byte[] { (byte)'K', (byte)'R', 1, 2, 3, 4, 5, 6, 7, (byte)i, 9 }, 11, new IPEndPoint(IPAddress.Loopback, relayPort));
+                        u.Send(new byte[] { Wire.Udp0, Wire.Udp1, 1, 2, 3, 4, 5, 6, 7, (byte)i, 9 }, 11, new IPEndPoint(IPAddress.Loopback, relayPort));
                     u.Client.ReceiveTimeout = 1500;
                     var from = new IPEndPoint(IPAddress.Any, 0);
                     bool got = true;
@@ -383,7 +384,7 @@ static class RelayTest
                     catch { }
                     tc.Dispose();
                 }
-                check(still == 0, $"300 junk connections ({fastopened} opened, {refused} refused at once) were all closed by the relay within its deadline ({still} still open)");
+                check(still == 0, $"300 junk connections ({opened} opened, {refused} refused at once) were all closed by the relay within its deadline ({still} still open)");
 
                 using (var c = Client.Connect(target, relayPort, "relay-test-password", new Player("-", s => { }), s => { }))
                     check(!c.ListenOnly, "after the flood, a real controlling PC still gets in through the relay");
@@ -417,7 +418,7 @@ static class RelayTest
     }
 
     /// <summary>Whether something is open on a port of this PC itself, which is all a relay-only host claims for itself.</summary>
-    private static bool TestIn(IPAddress at, int port)
+    private static bool PortOpen(IPAddress at, int port)
     {
         try
         {

@@ -11,7 +11,7 @@ namespace ValdaLia;
 // hear the host is used, otherwise the host itself when it answers, otherwise the relay with its reason.
 internal static class Route
 {
-    private const int DefaultRelayPort = 47200;
+    private const int DefaultRelayPort = MelvofenRelayWire.Wire.DefaultPort;
     private const int HostPort = 47120;
 
     public static List<string> KnownRelays(Settings s)

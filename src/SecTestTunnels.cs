@@ -94,9 +94,9 @@ internal static class SecTestTunnels
         if (listener.CanTunnel) return "a listen-only connection was offered tunnels";
         // Answers alone cannot show whether a refused lane still dialled the echo port. The echo's
         // accept count is read before each refused lane and compared after it.
-        int atListener = Settled(echo);
+        int acceptedBefore = Settled(echo);
         if (Answer(listener.TestTunnelLane(echo.Port)) != -1) return "a listen-only connection's tunnel lane was answered";
-        if (Volatile.Read(ref echo.Accepted) != atListener) return "a listen-only connection reached a port on the host";
+        if (Volatile.Read(ref echo.Accepted) != acceptedBefore) return "a listen-only connection reached a port on the host";
 
         // A lane whose proof or port was changed on the way is refused.
         if (Answer(c.TestTunnelLane(echo.Port, (n, _) => n[47] ^= 1)) != -1) return "a tunnel lane with a wrong proof was answered";
@@ -115,7 +115,7 @@ internal static class SecTestTunnels
             n[20] = (byte)Auth.LaneFlag.Key;
             Protocol.LaneProof(key, nonce, n.AsSpan(12, 16), n.AsSpan(28, 16), 'T').CopyTo(n.AsSpan(44));
         })) != -1) return "a tunnel lane with something after its port was answered";
-        if (Volatile.Read(ref echo.Accepted) != atListener) return $"a refused tunnel lane still reached the port ({echo.Accepted - atListener})";
+        if (Volatile.Read(ref echo.Accepted) != acceptedBefore) return $"a refused tunnel lane still reached the port ({echo.Accepted - acceptedBefore})";
 
         // Given a proof of its own, made as a tunnel lane, it comes through, so the rejections above are not a lane that never carried any.
         if (Answer(c.TestTunnelLane(echo.Port, (n, nonce) =>
@@ -123,7 +123,7 @@ internal static class SecTestTunnels
             return "a tunnel lane with its proof made again was not carried (check 4 proves nothing)";
         // The proven lane above was accepted by the echo, so the baseline is read again here. The
         // same happens after the lock check.
-        atListener = Settled(echo);
+        acceptedBefore = Settled(echo);
 
         // A file lane's proof, made about the same port with the same key, does not open a tunnel.
         if (Answer(c.TestTunnelLane(echo.Port, (n, nonce) =>
@@ -139,7 +139,7 @@ internal static class SecTestTunnels
         if (asFile is var (dd, dl)) { dd.Dispose(); dl.Dispose(); }
         if (before is not null && !ReferenceEquals(host.ControllerFiles, before))
             return "a tunnel lane relabelled as a file lane replaced the PC's file channel";
-        if (Volatile.Read(ref echo.Accepted) != atListener) return $"a refused tunnel lane still reached the port ({echo.Accepted - atListener})";
+        if (Volatile.Read(ref echo.Accepted) != acceptedBefore) return $"a refused tunnel lane still reached the port ({echo.Accepted - acceptedBefore})";
 
         // A tunnel lane is still carried while the remote PC is locked.
         Host.TestLocked = true;
@@ -149,7 +149,7 @@ internal static class SecTestTunnels
                 return "a tunnel lane was refused while the remote PC was locked";
         }
         finally { Host.TestLocked = false; }
-        atListener = Settled(echo);
+        acceptedBefore = Settled(echo);
 
         // A lane to port 0 is not even tried by the client, and not answered by the host even when properly proven.
         if (c.TestTunnelLane(0) is not null) return "a tunnel lane to port 0 was even tried";
@@ -160,7 +160,7 @@ internal static class SecTestTunnels
             n[12] = n[13] = 0;
             Protocol.LaneProof(key, nonce, n.AsSpan(12, 16), n.AsSpan(28, 16), 'T').CopyTo(n.AsSpan(44));
         })) != -1) return "a properly proven tunnel lane to port 0 was answered";
-        if (Volatile.Read(ref echo.Accepted) != atListener) return $"a refused tunnel lane still reached the port ({echo.Accepted - atListener})";
+        if (Volatile.Read(ref echo.Accepted) != acceptedBefore) return $"a refused tunnel lane still reached the port ({echo.Accepted - acceptedBefore})";
 
         // The host carries tunnel lanes up to its limit, and refuses one more as too many.
         var open = new List<(TcpClient, SecureLink)>();
@@ -169,7 +169,7 @@ internal static class SecTestTunnels
             // The earlier lanes must drain first, so that the count reaches exactly 48 only from
             // this loop.
             if (!TunnelTest.Until(() => host.TestTunnels == 0, 5000)) return $"the host still counted {host.TestTunnels} tunnel connections after the ones above closed";
-            for (int i = 0; i < 48; i++)
+            for (int i = 0; i < Host.MaxTunnels; i++)
             {
                 var lane = c.TestTunnelLane(echo.Port);
                 if (lane is null) return $"tunnel lane {i + 1} could not be opened";
@@ -180,9 +180,9 @@ internal static class SecTestTunnels
                 byte[] f = l.Receive(s);
                 // Each lane's status is read before the next one opens, so the host never holds
                 // unanswered lanes.
-                if (f.Length < 2 || f[1] != (byte)FileChannel.Status.Ok) return $"tunnel lane {i + 1} of {48} was refused";
+                if (f.Length < 2 || f[1] != (byte)FileChannel.Status.Ok) return $"tunnel lane {i + 1} of {Host.MaxTunnels} was refused";
             }
-            if (host.TestTunnels != 48) return $"the host counted {host.TestTunnels} tunnel connections, not {48}";
+            if (host.TestTunnels != Host.MaxTunnels) return $"the host counted {host.TestTunnels} tunnel connections, not {Host.MaxTunnels}";
             if (Answer(c.TestTunnelLane(echo.Port)) != (int)FileChannel.Status.TooMany)
                 return "a tunnel lane past the limit was not refused as too many";
 
@@ -192,7 +192,7 @@ internal static class SecTestTunnels
             // connection behind them, must then end.
             c.Dispose();
             if (!TunnelTest.Until(() => host.TestTunnels == 0, 15_000)) return $"the host still holds {host.TestTunnels} tunnel connections after the controller's session ended";
-            if (!TunnelTest.Until(() => Volatile.Read(ref echo.Ended) - ended >= 48, 5000))
+            if (!TunnelTest.Until(() => Volatile.Read(ref echo.Ended) - ended >= Host.MaxTunnels, 5000))
                 return "connections to the host's port stayed open after the session ended";
 
             // Each held lane has to fail when read, either by closing or by timing out after 3000
@@ -215,9 +215,9 @@ internal static class SecTestTunnels
         }
 
         // After the session ended, no tunnel lane is answered and none reaches the port.
-        atListener = Volatile.Read(ref echo.Accepted);
+        acceptedBefore = Volatile.Read(ref echo.Accepted);
         if (Answer(c.TestTunnelLane(echo.Port)) != -1) return "a tunnel lane was answered after its session ended";
-        if (Volatile.Read(ref echo.Accepted) != atListener) return "a tunnel lane reached the port after its session ended";
+        if (Volatile.Read(ref echo.Accepted) != acceptedBefore) return "a tunnel lane reached the port after its session ended";
 
         // The host's end dials this PC's own loopback.
         using (var probe = TunnelPipe.ConnectHere(echo.Port))

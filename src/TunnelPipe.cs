@@ -56,7 +56,7 @@ internal sealed class TunnelPipe
         var left = 2;
         void Done()
         {
-            // The second way to end only marks the pipe half closed, which lets Stale find it once
+            // The first way to end only marks the pipe half closed, which lets Stale find it once
             // traffic stops.
             if (Interlocked.Decrement(ref left) == 0) Close();
             else _half = true;
@@ -110,11 +110,11 @@ internal sealed class TunnelPipe
             {
                 first = false;
                 // The answer is passed on before it is checked, so a failure is reported too.
-                if (buf[0] != 129 || n < 2) throw new InvalidOperationException("The host did not say whether it reached the port.");
+                if (buf[0] != (byte)FileChannel.Status.Tunnel || n < 2) throw new InvalidOperationException("The host did not say whether it reached the port.");
                 opened!(buf[1], Encoding.UTF8.GetString(buf, 2, n - 2));
                 // Any status but zero means the far port was not reached, so the pipe ends after
                 // reporting it.
-                if (buf[1] != 0) throw new InvalidOperationException("The host did not reach the port.");
+                if (buf[1] != (byte)FileChannel.Status.Ok) throw new InvalidOperationException("The host did not reach the port.");
                 continue;
             }
             switch (buf[0])
@@ -158,14 +158,14 @@ internal sealed class TunnelPipe
             catch { }
         }
         Socket? win = null;
-        var give = Environment.TickCount64 + 3000;
+        var deadline = Environment.TickCount64 + 3000;
         // Stops on a winner, when every try has finished, or after three seconds; each wait lasts
         // at most 50 ms, so the deadline is checked often.
-        while ((win = Win(ref tries)) is null && tries.Any(t => !t.Task.IsCompleted) && Environment.TickCount64 < give)
+        while ((win = Win(tries)) is null && tries.Any(t => !t.Task.IsCompleted) && Environment.TickCount64 < deadline)
             try { Task.WaitAny(tries.Where(t => !t.Task.IsCompleted).Select(t => t.Task).ToArray(), 50); }
             catch { }
         // A try that connected between the loop's two checks still wins.
-        win ??= Win(ref tries);
+        win ??= Win(tries);
         foreach (var (socket, task) in tries) if (!ReferenceEquals(socket, win))
         {
             try { socket.Dispose(); } catch { }
@@ -176,6 +176,6 @@ internal sealed class TunnelPipe
     }
 
     /// <summary>The first attempt that has connected, if any.</summary>
-    private static Socket? Win(ref List<(Socket Socket, Task Task)> tries) =>
+    private static Socket? Win(List<(Socket Socket, Task Task)> tries) =>
         tries.Where(t => t.Task.IsCompletedSuccessfully && t.Socket.Connected).Select(t => t.Socket).FirstOrDefault();
 }

@@ -81,8 +81,8 @@ internal static class TunnelTest
         tb.Attach("test-pc:1", c);
         if (!c.CanTunnel) return "the host did not offer tunnels";
 
-        var was = c.ProbeTunnelAsync(echo.Port).GetAwaiter().GetResult();
-        if (was != null) return "a probe of the echo port said: " + was;
+        var problem = c.ProbeTunnelAsync(echo.Port).GetAwaiter().GetResult();
+        if (problem != null) return "a probe of the echo port said: " + problem;
         // A port nothing listens on must be reported as such.
         var dead = TunnelBook.FreeNear(40000 + Random.Shared.Next(9000));
         var lost = c.ProbeTunnelAsync(dead).GetAwaiter().GetResult();

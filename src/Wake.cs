@@ -111,9 +111,9 @@ internal static class Wake
             if (a != null && IsPrivate(a) && targets.Count < 9) targets.Add(a);
         // Local subnets are added without the private filter and without the count limit on
         // `also`. Parse still caps them at MaxCards lines.
-        foreach (var dig in Parse(Describe(), false))
+        foreach (var card in Parse(Describe(), false))
         {
-            if (dig.directed != null) targets.Add(dig.directed);
+            if (card.directed != null) targets.Add(card.directed);
         }
         int sent = 0;
         using var udp = new System.Net.Sockets.UdpClient(System.Net.Sockets.AddressFamily.InterNetwork) { EnableBroadcast = true };

@@ -264,7 +264,7 @@ internal sealed class Server
         {
             lock (_gate)
             {
-                if (_hosts.TryGetValue(reg.Key, out var now) && now == reg) _hosts.Remove(reg.Key);
+                if (_hosts.TryGetValue(reg.Key, out var current) && current == reg) _hosts.Remove(reg.Key);
                 _registrations.Remove(reg.Id);
             }
         }

@@ -320,7 +320,7 @@ internal sealed class NvdaEvent
 		var joined = _batch.ToString();
 		_batch.Clear();
 		_lastFlush = Environment.TickCount64;
-		var lines = Chunks(joined, 1000);
+		var lines = Chunks(joined, Speech.MaxLine);
 		// The seam for tests. PerformedForTest is called before this point, so
 		// tests still see one event per announcement.
 		var capture = RemoteLinesForTest;

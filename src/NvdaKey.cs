@@ -26,10 +26,10 @@ internal readonly record struct NvdaKey(NvdaKeyCommand Command, int Number = 0)
 		{
 			NvdaKeyCommand.ConnectSaved when number >= 1 && number <= 9 => new(command, number),
 
-			NvdaKeyCommand.NavigateBackward or NvdaKeyCommand.NavigateForward or
-			NvdaKeyCommand.ReadAll or NvdaKeyCommand.ReadLine or
-			NvdaKeyCommand.Disconnect or NvdaKeyCommand.SelectLink or
-			NvdaKeyCommand.RequestInfo or NvdaKeyCommand.ShowMenu or NvdaKeyCommand.SendClipboard when number == 0 => new(command),
+			NvdaKeyCommand.Control or NvdaKeyCommand.SendClipboard or
+			NvdaKeyCommand.GetClipboard or NvdaKeyCommand.Disconnect or
+			NvdaKeyCommand.Status or NvdaKeyCommand.ListSaved or
+			NvdaKeyCommand.Show when number == 0 => new(command),
 
 			// An out of range saved PC number, or a command this build does not know.
 			_ => null,
@@ -40,5 +40,5 @@ internal readonly record struct NvdaKey(NvdaKeyCommand Command, int Number = 0)
 	/// The body is the last two bytes. For ConnectSaved with 3, the frame ends in the command byte,
 	/// then 3.
 	/// </summary>
-	public byte[] Frame() => [2, 0, 0, 0, (byte)Command, (byte)Number];
+	public byte[] Frame() => [BodyBytes, 0, 0, 0, (byte)Command, (byte)Number];
 }

@@ -2,8 +2,7 @@ namespace ValdaLia;
 
 // The command byte of an NVDA key, as the Melvofen Helper add-on writes it on the keys pipe. The
 // add-on's scripts are Connect 1 to 9, Control, SendClipboard, GetClipboard, Disconnect, Status,
-// ListPcs and Show, in that order from 1; 0 and 9 are no command. NvdaKey.Parse names some of the
-// same bytes by what the key does on the controlling end, so those names stand beside them.
+// ListPcs and Show, in that order from 1; 0 and 9 are no command.
 internal enum NvdaKeyCommand : byte
 {
 	ConnectSaved = 1,
@@ -14,12 +13,4 @@ internal enum NvdaKeyCommand : byte
 	Status = 6,
 	ListSaved = 7,
 	Show = 8,
-
-	SelectLink = Control,
-	ReadLine = GetClipboard,
-	RequestInfo = Status,
-	ReadAll = ListSaved,
-	ShowMenu = Show,
-	NavigateBackward = ListSaved,
-	NavigateForward = Show,
 }

@@ -280,21 +280,21 @@ print('done')
                 // People, and files, and leftover bits, can't do any of these to the add-on.
                 (string, byte[], int)[] junk =
                 {
-                    ("a zero length", Hello(0), 0),
-                    ("a length of 1", Hello(1, 6), 0),
-                    ("a length of 3", Hello(3, 6, 0, 0), 0),
-                    ("a negative length", Hello(-2, 6, 0), 0),
-                    ("a huge length", Hello(1073741824, 6, 0), 0),
-                    ("an unknown command", Hello(2, 9, 0), 0),
-                    ("command 0", Hello(2, 0, 0), 0),
-                    ("saved PC 0", Hello(2, 1, 0), 0),
-                    ("saved PC 10", Hello(2, 1, 10), 0),
-                    ("a number on Status", Hello(2, 6, 1), 0),
+                    ("a zero length", Framed(0), 0),
+                    ("a length of 1", Framed(1, 6), 0),
+                    ("a length of 3", Framed(3, 6, 0, 0), 0),
+                    ("a negative length", Framed(-2, 6, 0), 0),
+                    ("a huge length", Framed(1073741824, 6, 0), 0),
+                    ("an unknown command", Framed(2, 9, 0), 0),
+                    ("command 0", Framed(2, 0, 0), 0),
+                    ("saved PC 0", Framed(2, 1, 0), 0),
+                    ("saved PC 10", Framed(2, 1, 10), 0),
+                    ("a number on Status", Framed(2, 6, 1), 0),
                     ("two commands in one", new NvdaKey(NvdaKeyCommand.Status).Frame().Concat(new NvdaKey(NvdaKeyCommand.Show).Frame()).ToArray(), 0),
-                    ("a byte after the command", Hello(2, 6, 0).Concat(new byte[] { 0 }).ToArray(), 0),
-                    ("half a command, then nothing", Hello(2, 6), 2500),
-                    ("a command held open", Hello(2, 6, 0), 2500),
-                    ("64 KB", Hello(65536).Concat(new byte[65536]).ToArray(), 0),
+                    ("a byte after the command", Framed(2, 6, 0).Concat(new byte[] { 0 }).ToArray(), 0),
+                    ("half a command, then nothing", Framed(2, 6), 2500),
+                    ("a command held open", Framed(2, 6, 0), 2500),
+                    ("64 KB", Framed(65536).Concat(new byte[65536]).ToArray(), 0),
                 };
                 foreach ((var name, var bytes, var hold) in junk)
                 {
@@ -357,9 +357,7 @@ print('done')
             {
                 // TestHelperConnected is set before the client connects, so the controller meets a
                 // host whose add-on counts as there.
-                var privateOut = new Host(47701, "secret-password", null, _ => { }, null, null);
-                privateOut.TestHelperConnected = true;
-                using var host = privateOut;
+                using var host = new Host(47701, "secret-password", null, _ => { }, null, null) { TestHelperConnected = true };
                 using var client = Client.Connect("127.0.0.1", 47701, "secret-password", new Player("-", _ => { }), _ => { }, timeout: 8000);
                 // This waits up to 2 seconds (100 × 20 ms) for the client to be able to take NVDA
                 // events.
@@ -391,9 +389,7 @@ print('done')
             // On a secure screen a controller in text-only mode hears the remote PC's sound instead, and is told so once.
             private static string SecureScreen()
             {
-                var privateOut = new Host(47700, "secret-password", null, _ => { }, null, null);
-                privateOut.TestHelperConnected = true;
-                using var host = privateOut;
+                using var host = new Host(47700, "secret-password", null, _ => { }, null, null) { TestHelperConnected = true };
                 using var client = Client.Connect("127.0.0.1", 47700, "secret-password", new Player("-", _ => { }), _ => { }, timeout: 8000);
                 for (var i = 0; i < 100 && !client.CanNvda; i++) Thread.Sleep(20);
                 var notes = new System.Collections.Concurrent.ConcurrentQueue<string>();
@@ -536,10 +532,10 @@ print('done')
 
             /// <summary>
             /// This is a 4-byte little-endian length followed by the body bytes. For example,
-            /// Hello(2, 6, 0) gives 02 00 00 00 06 00. The length need not match the body, which is
+            /// Framed(2, 6, 0) gives 02 00 00 00 06 00. The length need not match the body, which is
             /// how the junk cases lie about it.
             /// </summary>
-            internal static byte[] Hello(int n, params byte[] body) => BitConverter.GetBytes(n).Concat(body).ToArray();
+            internal static byte[] Framed(int length, params byte[] body) => BitConverter.GetBytes(length).Concat(body).ToArray();
 
             // A speech event with one part, as the add-on encodes it.
             internal static byte[] Sequence(int flags, int pitch, byte[] text) =>
@@ -549,7 +545,7 @@ print('done')
             /// Messages that start with 0x90 carry an NVDA event after that byte. Any other first
             /// byte is shown as "other" and its number, so 0x91 shows as "other 145".
             /// </summary>
-            internal static string Part(byte[] m) => m[0] != 0x90 || m.Length < 2 ? "other " + m[0] : NvdaEvent.Decode(m.AsSpan(1))?.ToString() ?? "bad";
+            internal static string Describe(byte[] m) => m[0] != 0x90 || m.Length < 2 ? "other " + m[0] : NvdaEvent.Decode(m.AsSpan(1))?.ToString() ?? "bad";
 
             // The controller's side: lines from the remote PC are gathered into few calls into NVDA, and a cut-off
             // drops what has not been said yet.
@@ -647,7 +643,7 @@ print('done')
                     NvdaEvent.Message(Words("three")),
                     NvdaEvent.Message(NvdaEvent.Cancel()),
                     NvdaEvent.Message(Words("four")),
-                    new byte[] { 0x91, 1 },
+                    new byte[] { Protocol.HelperState, 1 },
                     NvdaEvent.Message(Words("five")),
                     NvdaEvent.Message(NvdaEvent.Braille("b2")),
                     NvdaEvent.Message(NvdaEvent.Beep(440, 10, 50, 50)),
@@ -658,7 +654,7 @@ print('done')
                 // "two" and "three" become one message. Here b1 is not kept, but b2 is kept,
                 // because a beep comes after it.
                 var merged = NvdaEvent.Merge(msgs);
-                var got = merged.Select(Part).ToArray();
+                var got = merged.Select(Describe).ToArray();
                 var whole = new[] { "speak: one two three", "cancel", "speak: four", "other 145", "speak: five", "braille: b2", "beep 440 Hz 10 ms 50/50", "speak: six seven" };
                 if (!got.AsSpan().SequenceEqual(whole))
                     return "a burst was merged wrongly: " + string.Join(" | ", got);
@@ -680,13 +676,13 @@ print('done')
                 if (string.Join(" ", parts.Select(p => p.SpokenText)) != string.Join(" ", long_.Select(m => NvdaEvent.Decode(m.AsSpan(1)).SpokenText)))
                     return "a long burst lost words when merged";
                 // The byte in front plus the message must not exceed 65536.
-                if (back.Any(m => 1 + m.Length > 65536)) return "a merged message is too big for the controller";
+                if (back.Any(m => 1 + m.Length > SecureLink.MainMax)) return "a merged message is too big for the controller";
 
                 // A slow PC drops whole individual events; a cut-off or the add-on's state never.
                 if (!Host.IsDroppableNvda(NvdaEvent.Message(Words("x"))) || !Host.IsDroppableNvda(NvdaEvent.Message(NvdaEvent.Beep(440, 10, 50, 50)))
                     || !Host.IsDroppableNvda(NvdaEvent.Message(NvdaEvent.Wave("error"))) || !Host.IsDroppableNvda(NvdaEvent.Message(NvdaEvent.Braille("b"))))
                     return "an NVDA event a slow PC may lose was kept";
-                if (Host.IsDroppableNvda(NvdaEvent.Message(NvdaEvent.Cancel())) || Host.IsDroppableNvda(new byte[] { 0x91, 2 }))
+                if (Host.IsDroppableNvda(NvdaEvent.Message(NvdaEvent.Cancel())) || Host.IsDroppableNvda(new byte[] { Protocol.HelperState, 2 }))
                     return "a cut-off or the add-on's state could be dropped from a slow PC's queue";
                 return null;
             }
@@ -755,11 +751,11 @@ print('done')
 
             private static string Perform()
             {
-                var tiered = NvdaEvent.Ssml(new NvdaSpeechPart("cap <a&b>"), new NvdaSpeechPart("A", 30, true), new NvdaSpeechPart("x", 0, false, true));
+                var ssml = NvdaEvent.Ssml(new NvdaSpeechPart("cap <a&b>"), new NvdaSpeechPart("A", 30, true), new NvdaSpeechPart("x", 0, false, true));
                 // Text goes inside CDATA rather than as entities, so & and < reach the voice as
                 // they are.
-                if (tiered != "<speak><![CDATA[cap <a&b>]]><prosody pitch=\"160%\"><![CDATA[A]]></prosody><say-as interpret-as=\"characters\"><![CDATA[x]]></say-as></speak>")
-                    return "the SSML was " + tiered;
+                if (ssml != "<speak><![CDATA[cap <a&b>]]><prosody pitch=\"160%\"><![CDATA[A]]></prosody><say-as interpret-as=\"characters\"><![CDATA[x]]></say-as></speak>")
+                    return "the SSML was " + ssml;
                 // A control or a reversal in speech's text would silence every word of it, and none of what Melvofen speaks is.
                 if (NvdaEvent.Ssml(new NvdaSpeechPart("\u202Eevil\u0007")) != "<speak><![CDATA[evil]]></speak>")
                     return "text in SSML was not cleaned";
@@ -892,7 +888,7 @@ print('done')
                 try
                 {
                     var zip = NvdaHelper.Package();
-                    var carrier = NvdaHelper.CarriedVersion;
+                    var carried = NvdaHelper.CarriedVersion;
                     var addons = Path.Combine(home, "addons");
                     var installed = Path.Combine(addons, "melvofenHelper");
 
@@ -904,7 +900,7 @@ print('done')
 
                     var err = NvdaHelper.InstallInto(home, zip);
                     if (err != null) return "installing failed: " + err;
-                    if (NvdaHelper.InstalledVersion(home) != carrier) return "after installing, the version was " + NvdaHelper.InstalledVersion(home);
+                    if (NvdaHelper.InstalledVersion(home) != carried) return "after installing, the version was " + NvdaHelper.InstalledVersion(home);
                     if (!File.Exists(Path.Combine(installed, "globalPlugins", "melvofenHelper", "__init__.py")))
                         return "the plugin was not unpacked";
                     var after = Directory.GetDirectories(addons).Select(Path.GetFileName).OrderBy(x => x).ToArray();
@@ -916,12 +912,12 @@ print('done')
                     File.WriteAllText(Path.Combine(installed, "stale.py"), "x");
                     // The manifest was just rewritten to 0.9.0, so the installed version is now
                     // older than the one carried.
-                    var before = new NvdaHelperState(home, NvdaHelper.InstalledVersion(home), carrier, true, false);
+                    var before = new NvdaHelperState(home, NvdaHelper.InstalledVersion(home), carried, true, false);
                     if (!before.UpdateAvailable || before.Offer != NvdaHelperAction.Update || NvdaHelper.MenuText(before) != "Update the Melvofen Helper NVDA add-on...")
                         return "an older add-on was not offered an update";
                     var err2 = NvdaHelper.InstallInto(home, zip);
                     if (err2 != null) return "updating failed: " + err2;
-                    if (NvdaHelper.InstalledVersion(home) != carrier || File.Exists(Path.Combine(installed, "stale.py"))) return "updating did not replace the old copy";
+                    if (NvdaHelper.InstalledVersion(home) != carried || File.Exists(Path.Combine(installed, "stale.py"))) return "updating did not replace the old copy";
 
                     // This copies the state with only Installed changed. Everything else stays as
                     // before.
@@ -942,10 +938,10 @@ print('done')
                         var evil = new MemoryStream();
                         using (var pkg = new System.IO.Compression.ZipArchive(evil, System.IO.Compression.ZipArchiveMode.Create, true))
                         using (var w = new StreamWriter(pkg.CreateEntry(bad).Open())) w.Write("x");
-                        var bad_ = Path.Combine(home, "unpack-" + Guid.NewGuid().ToString("N").Substring(0, 6));
+                        var unpackDir = Path.Combine(home, "unpack-" + Guid.NewGuid().ToString("N").Substring(0, 6));
                         // Extract returns null on success, so a non-null value here means the
                         // package was refused.
-                        if (NvdaHelper.Extract(evil.ToArray(), bad_) == null) return "a package entry named " + bad + " was unpacked";
+                        if (NvdaHelper.Extract(evil.ToArray(), unpackDir) == null) return "a package entry named " + bad + " was unpacked";
                         // Both the test folder and the temp folder are checked, because these
                         // paths could land in either.
                         if (File.Exists(Path.Combine(home, "evil.txt")) || File.Exists(Path.Combine(Path.GetTempPath(), "evil.txt"))) return "a package entry climbed out: " + bad;
@@ -1166,10 +1162,10 @@ print('done')
                     using var p = Process.Start(psi)!;
                     // Both streams are read while the process runs, so a full output pipe cannot
                     // stall it before it exits.
-                    var o = p.StandardOutput.ReadToEndAsync();
-                    var e = p.StandardError.ReadToEndAsync();
+                    var stdout = p.StandardOutput.ReadToEndAsync();
+                    var stderr = p.StandardError.ReadToEndAsync();
                     if (!p.WaitForExit(30000)) { try { p.Kill(); } catch { } return "the add-on's Python test did not finish"; }
-                    var log = o.Result + e.Result;
+                    var log = stdout.Result + stderr.Result;
                     // A non-zero exit is the driver's own failure code (2 to 6). Its printed
                     // reason is in the log.
                     if (p.ExitCode != 0) return "the add-on's Python test failed: " + log.Trim();

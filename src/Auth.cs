@@ -39,9 +39,9 @@ internal static class Auth
     public static (byte[] Proof, byte[]? Ticket)? ReadLogin(ReadOnlySpan<byte> m)
     {
         if (m.Length < 2 + ProofBytes || m[0] != Login) return null;
-        int t = m[1 + ProofBytes];
-        if (m.Length != 2 + ProofBytes + t || t is not (0 or HostIdentity.TicketBytes)) return null;
-        return (m.Slice(1, ProofBytes).ToArray(), t == 0 ? null : m[(2 + ProofBytes)..].ToArray());
+        int ticketLength = m[1 + ProofBytes];
+        if (m.Length != 2 + ProofBytes + ticketLength || ticketLength is not (0 or HostIdentity.TicketBytes)) return null;
+        return (m.Slice(1, ProofBytes).ToArray(), ticketLength == 0 ? null : m[(2 + ProofBytes)..].ToArray());
     }
 
     public static byte[] WelcomeMessage(Role role, Offer offers, byte[]? ticket, string version) =>

@@ -134,13 +134,13 @@ internal sealed class Client : IDisposable
             }
         }
         bool byPassword = Relay.IsByPassword(address);
-        var t = Relay.Parse(byPassword ? Relay.Channel(password) + "@" + Relay.Shown(address) : address, Wire.DefaultPort, out var why)
+        var target = Relay.Parse(byPassword ? Relay.Channel(password) + "@" + Relay.Shown(address) : address, Wire.DefaultPort, out var why)
             ?? throw new InvalidOperationException(why ?? "That address cannot be used.");
-        var relay = Relay.Resolve(t);
-        var shown = byPassword ? "the PC through the relay " + Relay.Shown(address) : t.Name;
+        var relay = Relay.Resolve(target);
+        var shown = byPassword ? "the PC through the relay " + Relay.Shown(address) : target.Name;
         return Login(address, port, password, player, status, trust, timeout, shown, () =>
         {
-            var tcp = Relay.Dial(relay, t.Name, timeout, out var link);
+            var tcp = Relay.Dial(relay, target.Name, timeout, out var link);
             return (tcp, link);
         });
     }
@@ -228,15 +228,15 @@ internal sealed class Client : IDisposable
             s.ReadExactly(raw);
             var hello = Protocol.ReadHello(raw);
             if (!hello.Identity.AsSpan().SequenceEqual(_identity)) throw new InvalidOperationException("another host answered");
-            var n = new byte[Protocol.LaneBytes];
-            magic.CopyTo(n, 0);
-            BitConverter.TryWriteBytes(n.AsSpan(4), _id);
-            what.CopyTo(n, 12);
-            RandomNumberGenerator.Fill(n.AsSpan(28, 16));
-            Protocol.LaneProof(_laneKey, hello.Nonce, n.AsSpan(12, 16), n.AsSpan(28, 16), kind).CopyTo(n, 44);
-            change?.Invoke(n, hello.Nonce);
-            s.Write(n);
-            var (up, down) = Protocol.LaneKeys(_laneKey, hello.Nonce, n.AsSpan(28, 16), kind);
+            var request = new byte[Protocol.LaneBytes];
+            magic.CopyTo(request, 0);
+            BitConverter.TryWriteBytes(request.AsSpan(4), _id);
+            what.CopyTo(request, 12);
+            RandomNumberGenerator.Fill(request.AsSpan(28, 16));
+            Protocol.LaneProof(_laneKey, hello.Nonce, request.AsSpan(12, 16), request.AsSpan(28, 16), kind).CopyTo(request, 44);
+            change?.Invoke(request, hello.Nonce);
+            s.Write(request);
+            var (up, down) = Protocol.LaneKeys(_laneKey, hello.Nonce, request.AsSpan(28, 16), kind);
             return (tcp, new SecureLink(up, down, max));
         }
         catch { tcp?.Dispose(); return null; }

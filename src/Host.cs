@@ -208,20 +208,20 @@ internal sealed class Host : IDisposable
     // is still logged in; anything else is closed without a word.
     void Lane(TcpClient tcp, NetworkStream s, byte[] nonce, byte first)
     {
-        var n = new byte[Protocol.LaneBytes];
-        n[0] = first;
-        s.ReadExactly(n, 1, n.Length - 1);
-        char kind = n.AsSpan(0, 4).SequenceEqual(Protocol.TunnelMagic) ? 'T' : n.AsSpan(0, 4).SequenceEqual(Protocol.FileMagic) ? 'L'
-            : n.AsSpan(0, 4).SequenceEqual(Protocol.ScreenMagic) ? 'V' : '\0';
-        if (kind == '\0' || !_sessions.TryGetValue(BitConverter.ToUInt64(n, 4), out var session)) return;
-        var proof = Protocol.LaneProof(session.LaneKey, nonce, n.AsSpan(12, 16), n.AsSpan(28, 16), kind);
-        if (!CryptographicOperations.FixedTimeEquals(proof, n.AsSpan(44))) return;
-        var (up, down) = Protocol.LaneKeys(session.LaneKey, nonce, n.AsSpan(28, 16), kind);
+        var request = new byte[Protocol.LaneBytes];
+        request[0] = first;
+        s.ReadExactly(request, 1, request.Length - 1);
+        char kind = request.AsSpan(0, 4).SequenceEqual(Protocol.TunnelMagic) ? 'T' : request.AsSpan(0, 4).SequenceEqual(Protocol.FileMagic) ? 'L'
+            : request.AsSpan(0, 4).SequenceEqual(Protocol.ScreenMagic) ? 'V' : '\0';
+        if (kind == '\0' || !_sessions.TryGetValue(BitConverter.ToUInt64(request, 4), out var session)) return;
+        var proof = Protocol.LaneProof(session.LaneKey, nonce, request.AsSpan(12, 16), request.AsSpan(28, 16), kind);
+        if (!CryptographicOperations.FixedTimeEquals(proof, request.AsSpan(44))) return;
+        var (up, down) = Protocol.LaneKeys(session.LaneKey, nonce, request.AsSpan(28, 16), kind);
         using var link = new SecureLink(down, up, kind == 'V' ? Protocol.ScreenMax : SecureLink.MainMax);
-        if (kind == 'T') Tunnel(session, tcp, s, link, n);
+        if (kind == 'T') Tunnel(session, tcp, s, link, request);
         else if (kind == 'V') Screen(session, tcp, s, link);
         // A file lane asks for nothing more than to be one.
-        else if (kind == 'L' && session.Files is { } files && n.AsSpan(12, 16).IndexOfAnyExcept((byte)0) < 0) files.Attach(tcp, link);
+        else if (kind == 'L' && session.Files is { } files && request.AsSpan(12, 16).IndexOfAnyExcept((byte)0) < 0) files.Attach(tcp, link);
     }
 
     // This PC's screen as pictures, for as long as the viewer wants them: a picture goes when the
@@ -300,10 +300,10 @@ internal sealed class Host : IDisposable
     }
 
     // Only a controller's tunnel reaches a port, and only to a port of this PC's own loopback.
-    void Tunnel(Session session, TcpClient tcp, NetworkStream s, SecureLink link, byte[] n)
+    void Tunnel(Session session, TcpClient tcp, NetworkStream s, SecureLink link, byte[] request)
     {
-        int port = BitConverter.ToUInt16(n, 12);
-        if (session.Role != Auth.Role.Controller || port == 0 || n.AsSpan(14, 14).IndexOfAnyExcept((byte)0) >= 0) return;
+        int port = BitConverter.ToUInt16(request, 12);
+        if (session.Role != Auth.Role.Controller || port == 0 || request.AsSpan(14, 14).IndexOfAnyExcept((byte)0) >= 0) return;
         try
         {
             if (Interlocked.Increment(ref _tunnels) > MaxTunnels)

@@ -70,8 +70,8 @@ internal sealed class HostIdentity : IDisposable
         try
         {
             var p = new ECParameters { Curve = ECCurve.NamedCurves.nistP256, Q = new ECPoint {
-                X = publicKey.Slice(1, TicketBytes).ToArray(),
-                Y = publicKey.Slice(33, TicketBytes).ToArray() } };
+                X = publicKey.Slice(1, 32).ToArray(),
+                Y = publicKey.Slice(33, 32).ToArray() } };
             using var k = ECDsa.Create(p);
             return k.VerifyData(data, sig, HashAlgorithmName.SHA256,
                 DSASignatureFormat.IeeeP1363FixedFieldConcatenation);

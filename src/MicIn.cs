@@ -14,7 +14,7 @@ internal sealed class MicIn : IDisposable
     private uint _next;
     private bool _haveNext;
     private long _lastPacket;
-    private int _cleanSeconds, _badSeconds;
+    private int _cleanCalls, _starvedCalls;
 
     public int Step { get; private set; } = 4;
     public volatile string? Chosen;
@@ -22,7 +22,7 @@ internal sealed class MicIn : IDisposable
     // What we decided to do with a device. Deciding again twice a second means
     // asking the system for every device it has, which it does not enjoy during
     // a game, and would print a refusal to the log twice a second.
-    private (string? Id, string? Name, string? Heard) _resolved;
+    private (string? Id, string? Name, string? Why) _resolved;
     /// <summary>
     /// Half of long.MinValue, so that "now minus this" cannot overflow and the first time check
     /// always passes.
@@ -37,7 +37,7 @@ internal sealed class MicIn : IDisposable
     }
 
     // The device chosen, found among every device there may be.
-    public (string? Id, string? Name, string? Heard) Resolve()
+    public (string? Id, string? Name, string? Why) Resolve()
     {
         var play = Wasapi.OutputDevices();
         string? cap = _capturedId();
@@ -215,7 +215,7 @@ internal sealed class MicIn : IDisposable
         _player = new Player(id, m => _log("Microphone: " + m)) { RideOut = false };
         _playingOn = id;
         _playingName = name;
-        _cleanSeconds = _badSeconds = 0;
+        _cleanCalls = _starvedCalls = 0;
         _log("Playing the controlling PC's microphone into " + name + ".");
         // Reopening on the same device does not repeat the message; Stop clears this.
         if (_toldOn != id)
@@ -242,7 +242,7 @@ internal sealed class MicIn : IDisposable
     {
         // Looked up before the lock is taken, because it asks the system
         // about every device there is.
-        (string? Id, string? Name, string? Heard) decided = default;
+        (string? Id, string? Name, string? Why) decided = default;
         bool open;
         // Resolving continues for 10 seconds after the last packet even while closed, so Open
         // finds a fresh answer.
@@ -259,38 +259,38 @@ internal sealed class MicIn : IDisposable
             if (Environment.TickCount64 - _lastPacket > 10000) { Close(); return -1; }
             if (TestHeard is null)
             {
-                var (id, _, heard) = decided;
+                var (id, _, why) = decided;
                 if (id != _playingOn)
                 {
-                    _log("Microphone: its device changed; " + (heard ?? "reopening."));
+                    _log("Microphone: its device changed; " + (why ?? "reopening."));
                     Close();
                     // Storing the refusal makes Open wait and stay quiet; without a reason, the
                     // next packet reopens on the new device.
-                    if (heard is not null) { tell?.Invoke(heard); _refusedWhy = heard; _refusedAt = Environment.TickCount64; }
+                    if (why is not null) { tell?.Invoke(why); _refusedWhy = why; _refusedAt = Environment.TickCount64; }
                     return -1;
                 }
             }
             var (ticks, under, _) = _player.TakeStats();
             if (ticks == 0) return -1;
             // Share of ticks the player starved, e.g. 12 of 100 is 0.12.
-            double low = (double)under / Math.Max(1, ticks);
+            double starvedShare = (double)under / Math.Max(1, ticks);
             int before = Step;
-            if (low > 0.1)
+            if (starvedShare > 0.1)
             {
-                _cleanSeconds = 0;
+                _cleanCalls = 0;
                 // Two starved calls in a row (about a second) move the step up, to the last step
                 // at most.
-                if (++_badSeconds >= 2 && Step < Protocol.OpusSteps.Length - 1)
-                { Step++; _badSeconds = 0; }
+                if (++_starvedCalls >= 2 && Step < Protocol.OpusSteps.Length - 1)
+                { Step++; _starvedCalls = 0; }
             }
-            else if (low < 0.02)
+            else if (starvedShare < 0.02)
             {
-                _badSeconds = 0;
+                _starvedCalls = 0;
                 // Ten clean calls in a row (about five seconds) move it down, never below 4.
-                if (++_cleanSeconds >= 10 && Step > 4)
-                { Step--; _cleanSeconds = 0; }
+                if (++_cleanCalls >= 10 && Step > 4)
+                { Step--; _cleanCalls = 0; }
             }
-            else { _badSeconds = 0; _cleanSeconds = 0; }
+            else { _starvedCalls = 0; _cleanCalls = 0; }
             return Step != before ? Step : -1;
         }
     }

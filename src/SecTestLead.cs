@@ -73,11 +73,11 @@ namespace ValdaLia
 
         static string UnsignedHello()
         {
-            var (list, got) = FakeHost(Port, () =>
+            var (listener, got) = FakeHost(Port, () =>
             {
-                using var epk = Protocol.NewExchange();
+                using var exchange = Protocol.NewExchange();
                 using var id = HostIdentity.Create();
-                var h = Protocol.MakeHello(RandomNumberGenerator.GetBytes(16), RandomNumberGenerator.GetBytes(16), epk, id);
+                var h = Protocol.MakeHello(RandomNumberGenerator.GetBytes(16), RandomNumberGenerator.GetBytes(16), exchange, id);
                 // A single bit is flipped after signing, and the check is added afterwards. The
                 // frame still passes its integrity check, so the only reason left to reject it is
                 // the signature.
@@ -103,7 +103,7 @@ namespace ValdaLia
             }
             finally
             {
-                list.Stop();
+                listener.Stop();
             }
         }
 
@@ -115,11 +115,11 @@ namespace ValdaLia
             // host signs with. The hello is properly signed, so only the identity mismatch can
             // reject it.
             trust.Remember(Client.TrustKey("127.0.0.1", 47362), ours.Public, null);
-            var (list, got) = FakeHost(47362, () =>
+            var (listener, got) = FakeHost(47362, () =>
             {
-                using var epk = Protocol.NewExchange();
+                using var exchange = Protocol.NewExchange();
                 using var id = HostIdentity.Create();
-                return Protocol.MakeHello(RandomNumberGenerator.GetBytes(16), RandomNumberGenerator.GetBytes(16), epk, id);
+                return Protocol.MakeHello(RandomNumberGenerator.GetBytes(16), RandomNumberGenerator.GetBytes(16), exchange, id);
             });
             try
             {
@@ -136,7 +136,7 @@ namespace ValdaLia
             }
             finally
             {
-                list.Stop();
+                listener.Stop();
             }
         }
 
@@ -150,8 +150,8 @@ namespace ValdaLia
             var key = Client.TrustKey("127.0.0.1", 47363);
             using (Client.Connect("127.0.0.1", 47363, "secret-password", Silent(), _ => { }, trust: trust))
                 for (var i = 0; i < 50 && trust.Known(key).Ticket == null; i++) Thread.Sleep(20);
-            var (know, ticket) = trust.Known(key);
-            if (know == null || !know.AsSpan().SequenceEqual(identity.Public)) return "the host's identity was not remembered after logging in";
+            var (remembered, ticket) = trust.Known(key);
+            if (remembered == null || !remembered.AsSpan().SequenceEqual(identity.Public)) return "the host's identity was not remembered after logging in";
             if (ticket == null || !identity.TicketOk(ticket)) return "no valid device ticket was kept after logging in";
 
             // A saved identity reads back as the same host.
@@ -283,7 +283,7 @@ namespace ValdaLia
             var big = NvdaEvent.Speak(parts).Encode();
             // The extra 1 is for the byte in front of the event in the controller's frame. The
             // total must stay at or under 65536.
-            if (1 + big.Length > 65536) return $"the biggest NVDA event ({big.Length} bytes) would be refused by the controller";
+            if (1 + big.Length > SecureLink.MainMax) return $"the biggest NVDA event ({big.Length} bytes) would be refused by the controller";
 
             // And a future kind (or rubbish) is dropped rather than misread:
             return NvdaEvent.Decode(new byte[] { 99, 0, 0 }) != null ? "a malformed NVDA event was taken" : null;
@@ -292,10 +292,10 @@ namespace ValdaLia
         // The service tells a file users cannot change from one they can.
         static string ServiceLocation()
         {
-            var kernel = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "notepad.exe");
+            var notepad = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "notepad.exe");
             // This is skipped when notepad.exe is missing, so a system without it doesn't fail the
             // check.
-            if (File.Exists(kernel) && !ServiceHost.ProtectedFromUsers(kernel)) return "System32's notepad.exe was not taken as protected";
+            if (File.Exists(notepad) && !ServiceHost.ProtectedFromUsers(notepad)) return "System32's notepad.exe was not taken as protected";
 
             // And a folder the user can write to is not protected.
             var temp = Path.Combine(Path.GetTempPath(), "melvofen-sectest-" + Guid.NewGuid().ToString("N") + ".exe");
@@ -354,11 +354,11 @@ namespace ValdaLia
             if (Relay.Parse("bad name@relay", 47200, out problem) is not null || problem is null) return "a name with a space was taken";
             if (Relay.Parse("plain.address", 47200, out _) is not null) return "an address without @ was read as a relay address";
             var first = Relay.Stand("203.0.113.5", new byte[] { 1, 0, 0, 0, 0, 0, 0, 0 });
-            var sixteenth = Relay.Stand("203.0.113.5", new byte[] { 2, 0, 0, 0, 0, 0, 0, 0 });
+            var second = Relay.Stand("203.0.113.5", new byte[] { 2, 0, 0, 0, 0, 0, 0, 0 });
             var another = Relay.Stand("203.0.113.6", new byte[] { 1, 0, 0, 0, 0, 0, 0, 0 });
             // The first eight bytes of a stand-in are where a PC through the relay is counted.
-            if (Aif(first) != Aif(sixteenth)) return "two connections from one PC through the relay were not counted together";
-            if (Aif(first) == Aif(another)) return "two PCs through the relay were counted as one";
+            if (PcPart(first) != PcPart(second)) return "two connections from one PC through the relay were not counted together";
+            if (PcPart(first) == PcPart(another)) return "two PCs through the relay were counted as one";
             if (!Relay.IsStand(first) || Relay.IsStand(IPAddress.Parse("fd6b::1"))) return "relayed stand-in addresses are not told apart";
             return null;
         }
@@ -366,7 +366,7 @@ namespace ValdaLia
         /// Returns the first 8 bytes of the address as hex, which is the part compared when
         /// counting per PC.
         /// </summary>
-        internal static string Aif(IPAddress ip) => Convert.ToHexString(ip.GetAddressBytes(), 0, 8);
+        internal static string PcPart(IPAddress ip) => Convert.ToHexString(ip.GetAddressBytes(), 0, 8);
 
         // A trust store kept in memory.
         sealed class MemoryTrust : IHostTrust

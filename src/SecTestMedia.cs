@@ -53,34 +53,34 @@ static class SecTestMedia {
     t += 10_000;                                   // and well clear of that group too, before the flood
     // Forty 10-line messages arrive 10 ms apart, 400 lines in 0.4 s. The limit must let 100 lines
     // through alone and 20 as joined lines, and drop 10 whole messages.
-    int spoke = 0, joined = 0, dropped2 = 0;
+    int spoke = 0, joined = 0, droppedMessages = 0;
     for (int i = 0; i < 40; i++) {
       var got = Speech.PrepareRemote([.. Enumerable.Range(0, 10).Select(j => "flood " + i + "." + j)], t + i * 10L, out bool d);
-      if (d) dropped2++;
+      if (d) droppedMessages++;
       // A flood line holds one space ("flood i.j"), so splitting on spaces gives more than two
       // parts only for a joined line.
       foreach (string l in got) if (l.Contains(' ') && l.Split(' ').Length > 2) joined++; else spoke++;
     }
-    if (spoke != 100 || joined != 20 || dropped2 != 10)
-      return "the flood limit let through " + spoke + " lines and " + joined + " joined lines, dropping " + dropped2 + " messages";
+    if (spoke != 100 || joined != 20 || droppedMessages != 10)
+      return "the flood limit let through " + spoke + " lines and " + joined + " joined lines, dropping " + droppedMessages + " messages";
     // 1.5 s after the flood started, speech must flow again.
-    var again = Speech.PrepareRemote(["after a second"], t + 1500, out bool d3);
-    if (again.Count != 1 || d3) return "speech did not come back a second after a flood";
+    var again = Speech.PrepareRemote(["after a second"], t + 1500, out bool droppedAfter);
+    if (again.Count != 1 || droppedAfter) return "speech did not come back a second after a flood";
     // Cost per line on a normal stream, measured so a grossly slow regression shows up in the log. The budget is
     // deliberately generous, since a busy machine takes many times the measured cost.
     var sample = Enumerable.Range(0, 20).Select(i => "Typical NVDA line number " + i + ", button, Save").ToArray();   // built once - it is input, not the work being measured
     var clock = Stopwatch.StartNew();
-    int lines2 = 0;
+    int timedLines = 0;
     // Each pass moves 1000 ms on, so the limit never trips and every one of the 40,000 lines is
     // timed.
-    for (int i = 0; i < 2000; i++) lines2 += Speech.PrepareRemote(sample, t + 100_000 + i * 1000L, out _).Count;
+    for (int i = 0; i < 2000; i++) timedLines += Speech.PrepareRemote(sample, t + 100_000 + i * 1000L, out _).Count;
     clock.Stop();
     // Milliseconds times 1000 over the line count gives microseconds per line. For example, 80 ms
     // over 40,000 lines gives 2 microseconds.
-    double perLine = clock.Elapsed.TotalMilliseconds * 1000 / lines2;
+    double perLine = clock.Elapsed.TotalMilliseconds * 1000 / timedLines;
     // The timing file is only for the log, so a write failure must not fail the test.
     try { File.WriteAllText(Path.Combine(Path.GetTempPath(), "melvofen-securitytest-media-timing.txt"),
-      "remote NVDA line prepared in " + perLine.ToString("0.000") + " microseconds on average over " + lines2 + " lines" + Environment.NewLine); } catch { }
+      "remote NVDA line prepared in " + perLine.ToString("0.000") + " microseconds on average over " + timedLines + " lines" + Environment.NewLine); } catch { }
     if (perLine > 100) return "preparing a remote NVDA line took " + perLine + " microseconds";
     return null;
   }
@@ -121,7 +121,7 @@ static class SecTestMedia {
     string good = arm ? "c7f83cb2e23aad0df0ac1176e317069c6e7af26edc2494c6ad24c2ec10d81a40" : "796b9342eff8ab3f99a9c551ca0d615ab7de4944f99a69ce055f93a3abeaf377";
 
     // First: a file in a folder of its own, holding the right name but the wrong bytes. It must be refused.
-    string here = Path.GetTempPath(), dir = Path.Combine(here, "melvofen-sectest-dll-" + Environment.ProcessId);
+    string dir = Path.Combine(Path.GetTempPath(), "melvofen-sectest-dll-" + Environment.ProcessId);
     try {
       Directory.CreateDirectory(dir);
       string squat = Path.Combine(dir, name);
@@ -134,13 +134,13 @@ static class SecTestMedia {
 
     // Second: the DLL this build actually ships. It must be where the loader will find it, must pass, must load
     // with its speakText, and must not be writable while it is held open.
-    const string unset = "NATIVE_DLL_SEARCH_DIRECTORIES";
-    string? located = null, dirs = AppContext.GetData(unset) as string;
+    const string searchDirsKey = "NATIVE_DLL_SEARCH_DIRECTORIES";
+    string? located = null, dirs = AppContext.GetData(searchDirsKey) as string;
     // The runtime's native search folders come as one string separated by the path separator.
     // Relative entries are skipped, because they would resolve against the current folder.
     if (dirs != null) foreach (string d in dirs.Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
       if (Path.IsPathFullyQualified(d) && File.Exists(Path.Combine(d, name))) { located = Path.Combine(d, name); break; }
-    if (located == null) return "the shipped controller DLL is not in any native library folder (" + AppContext.GetData(unset) + ")";
+    if (located == null) return "the shipped controller DLL is not in any native library folder (" + AppContext.GetData(searchDirsKey) + ")";
     using var open = Speech.OpenTrustedController(located, good, out string reason);
     if (open == null) return "the shipped controller DLL was refused: " + reason;
     // The load is tried while the trust check still holds the file open, so that holding it does
@@ -217,8 +217,8 @@ static class SecTestMedia {
     }
     using var canvas = new VideoCanvas();
     // 8192 rows in strips of 64 make 128 rectangles.
-    if (canvas.Apply(All(true), 0) != 128) return "a whole 8K picture was not applied";
-    var changed = All(false);                                     // the same strips again, as a change to the picture
+    if (canvas.Apply(EightK(true), 0) != 128) return "a whole 8K picture was not applied";
+    var changed = EightK(false);                                  // the same strips again, as a change to the picture
     // Collecting first keeps garbage from the strip encoding and the first apply out of the
     // baseline.
     GC.Collect(); GC.WaitForPendingFinalizers(); GC.Collect();
@@ -242,10 +242,10 @@ static class SecTestMedia {
 
     // One strip's PNG, encoded once and reused for all 128 strips of the 8K picture; the flag marks the update
     // as the whole picture.
-    byte[] All(bool all) {
+    byte[] EightK(bool whole) {
       using var ms = new MemoryStream();
       using (var w = new BinaryWriter(ms)) {
-        w.Write((byte)1); w.Write((ushort)8192); w.Write((ushort)8192); w.Write((byte)(all ? 1 : 0));
+        w.Write((byte)1); w.Write((ushort)8192); w.Write((ushort)8192); w.Write((byte)(whole ? 1 : 0));
         w.Write((ushort)128);
         // Strip i covers rows i * 64 to i * 64 + 63 across the full 8192-pixel width.
         for (int i = 0; i < 128; i++) {

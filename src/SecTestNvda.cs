@@ -46,8 +46,8 @@ static class SecTestNvda {
     // Signatures of real files: a Microsoft-signed file is not signed by NV Access, and an installed NVDA is. Skipped where a file is missing.
     string notepad = Path.Combine(win, "notepad.exe");
     if (File.Exists(notepad) && NvdaTrust.SignedByNvAccess(notepad)) return "Notepad was taken for signed by NV Access";
-    string instalNvda = Path.Combine(pf, "NVDA", "nvda.exe");
-    if (File.Exists(instalNvda) && !NvdaTrust.SignedByNvAccess(instalNvda)) return "the installed NVDA's signature was not recognised as NV Access's";
+    string installedNvda = Path.Combine(pf, "NVDA", "nvda.exe");
+    if (File.Exists(installedNvda) && !NvdaTrust.SignedByNvAccess(installedNvda)) return "the installed NVDA's signature was not recognised as NV Access's";
     // And the whole decision against a real path: a nvda.exe sitting in the temp folder is not NVDA.
     string fake = Path.Combine(Path.GetTempPath(), "melvofen-sectest-nvda", "nvda.exe");
     try {
@@ -59,12 +59,12 @@ static class SecTestNvda {
     return null;
   }
 
-  static string? Live(string[] a) {
-    string mode = a.Length >= 1 ? a[0] : "speak";
+  static string? Live(string[] args) {
+    string mode = args.Length >= 1 ? args[0] : "speak";
     switch (mode) {
       case "speak":
         // By default this sends 20 lines 700 ms apart. A non-number throws.
-        int count = a.Length > 1 ? int.Parse(a[1]) : 20, gap = a.Length > 2 ? int.Parse(a[2]) : 700;
+        int count = args.Length > 1 ? int.Parse(args[1]) : 20, gap = args.Length > 2 ? int.Parse(args[2]) : 700;
         Speech.Init();
         for (int i = 0; i < count; i++) {
           // Each line carries its send time, so the receiving log can be matched against it later.
@@ -76,8 +76,8 @@ static class SecTestNvda {
         Note("spoke " + count + " lines");
         return null;
       case "latency":
-        if (a.Length <= 1) return Latency(Path.Combine(Path.GetTempPath(), "melvofen-testcontrol.txt"));
-        return Latency(a[1]);
+        if (args.Length <= 1) return Latency(Path.Combine(Path.GetTempPath(), "melvofen-testcontrol.txt"));
+        return Latency(args[1]);
     }
     return "unknown live mode " + mode;
   }

@@ -18,12 +18,12 @@ internal sealed class TestScreen
         for (int y = 0; y < Height; y++) for (int x = 0; x < Width; x++)
         {
             int i = (y * Width + x) * 4;
-            bool s = x >= SquareX && x < SquareX + Square && y >= SquareY && y < SquareY + Square;
+            bool inSquare = x >= SquareX && x < SquareX + Square && y >= SquareY && y < SquareY + Square;
             // Bytes go blue, green, red, which is why the square writes 255 last and At reports it
             // as red. At x 320 of 640, blue is 127.
-            px[i] = (byte)(s ? 0 : x * 255 / Width);
-            px[i + 1] = (byte)(s ? 0 : y * 255 / Height);
-            px[i + 2] = (byte)(s ? 255 : 128);
+            px[i] = (byte)(inSquare ? 0 : x * 255 / Width);
+            px[i + 1] = (byte)(inSquare ? 0 : y * 255 / Height);
+            px[i + 2] = (byte)(inSquare ? 255 : 128);
         }
         return new() { Width = Width, Height = Height, Pixels = px };
     }

@@ -26,8 +26,8 @@ internal sealed class VideoStream : IDisposable
         {
             lock (_times)
             {
-                long c = Environment.TickCount64;
-                while (_times.Count > 0 && c - _times.Peek() > 1000) _times.Dequeue();
+                long now = Environment.TickCount64;
+                while (_times.Count > 0 && now - _times.Peek() > 1000) _times.Dequeue();
                 return _times.Count;
             }
         }
@@ -121,11 +121,11 @@ internal sealed class VideoStream : IDisposable
                             if (len < 5) continue;
                             uint taken = BitConverter.ToUInt32(frame, 1);
                             int n = len - 5;
-                            var off = Canvas.Apply(frame, 5, n);
+                            var drawn = Canvas.Apply(frame, 5, n);
                             // Only pictures whose first byte is 2 count as video; only those reset
                             // the failure count or add to VideoFrames.
                             bool counts = n > 0 && frame[5] == 2;
-                            if (off < 0)
+                            if (drawn < 0)
                             {
                                 // The picture could not be applied: after repeated failures on key
                                 // frames, or when video cannot be decoded at all, ask for pictures
@@ -142,10 +142,10 @@ internal sealed class VideoStream : IDisposable
                                 Send(new byte[] { 3 });
                                 // Keeps LastStrips at zero rather than a negative value for a
                                 // picture that was not applied.
-                                off = 0;
+                                drawn = 0;
                             }
-                            else if (counts && off > 0) _videoFailures = 0;
-                            LastStrips = off;
+                            else if (counts && drawn > 0) _videoFailures = 0;
+                            LastStrips = drawn;
                             if (counts) Interlocked.Increment(ref VideoFrames);
                             lock (_times)
                             {
@@ -158,9 +158,9 @@ internal sealed class VideoStream : IDisposable
                             Interlocked.Add(ref Bytes, len);
                             Updated?.Invoke();
                             // Tells the other end which picture was taken in.
-                            var l = new byte[5]; l[0] = 2;
-                            BitConverter.TryWriteBytes(l.AsSpan(1), taken);
-                            Send(l);
+                            var ack = new byte[5]; ack[0] = 2;
+                            BitConverter.TryWriteBytes(ack.AsSpan(1), taken);
+                            Send(ack);
                             break;
                         case 130:
                             heard = true;

@@ -59,7 +59,7 @@ internal static class ConnectWizard
                     ?? ((select == null && settings.SavedPcs.Count > 0) ? radios[0].Button : radios[^1].Button);
                 chosen.Checked = true;
                 // Handlers are attached only after the initial Checked is set, so that set does
-                // not run them. Line 58 applies the button visibility once by hand.
+                // not run them. The showActions call after the loop applies the button visibility once by hand.
                 foreach (var (b, _) in radios) { b.CheckedChanged += (_, _) => { form?.UpdateNext(); showActions(null, EventArgs.Empty); }; list.Controls.Add(b); }
                 showActions(null, EventArgs.Empty);
             }

@@ -124,13 +124,13 @@ internal static class SoakTest
         // Whether a count moved more than the line it is held to, from where it was near the start of
         // the run to where it ended — not from the first sample, which is taken while
         // a connection is still coming up and everything is still warming.
-        string Compare(string what, Sample start, long a, long b, long allowed, string unit = "")
+        string Compare(string what, Sample start, long before, long after, long allowed, string unit = "")
         {
-            var bad = b - a > allowed;
+            var bad = after - before > allowed;
             // Each allowance that is exceeded counts as a failure next to the rounds that failed,
             // so the exit code is 1 if either kind occurred.
             if (bad) failures++;
-            return $"{(bad ? "FAIL  " : "ok    ")}{what}: {a}{unit} after round {start.Round}, {b}{unit} after round {end.Round} (allowed growth {allowed}{unit})";
+            return $"{(bad ? "FAIL  " : "ok    ")}{what}: {before}{unit} after round {start.Round}, {after}{unit} after round {end.Round} (allowed growth {allowed}{unit})";
         }
     }
 
@@ -145,12 +145,12 @@ internal static class SoakTest
             // Two connections are made with different passwords, one per password the host was
             // started with.
             using var ctrl = Client.Connect("127.0.0.1", Port, Password, here, _ => { });
-            using var dev = Client.Connect("127.0.0.1", Port, ListenPassword, there, _ => { });
+            using var listener = Client.Connect("127.0.0.1", Port, ListenPassword, there, _ => { });
             string[]? atHost = null, atClient = null;
-            void a(string[] p) => atHost = p;
-            void b(string[] p) => atClient = p;
-            host.ClipboardFilesReceived += a;
-            ctrl.ClipboardFilesReceived += b;
+            void OnHostFiles(string[] p) => atHost = p;
+            void OnClientFiles(string[] p) => atClient = p;
+            host.ClipboardFilesReceived += OnHostFiles;
+            ctrl.ClipboardFilesReceived += OnClientFiles;
             try
             {
                 if (!Wait(() => ctrl.Files != null && host.ControllerFiles != null, 10000)) return "the file connection never opened";
@@ -166,8 +166,8 @@ internal static class SoakTest
             {
                 // Handlers are removed whatever happens, so the host does not keep a reference to
                 // this round's closures and show up as growth in later rounds.
-                host.ClipboardFilesReceived -= a;
-                ctrl.ClipboardFilesReceived -= b;
+                host.ClipboardFilesReceived -= OnHostFiles;
+                ctrl.ClipboardFilesReceived -= OnClientFiles;
             }
 
             using (var watch = ctrl.WatchScreen())

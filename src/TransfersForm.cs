@@ -147,12 +147,12 @@ internal sealed class TransfersForm : Form
         }
         // The rows are kept in place only when the same transfers and entries sit at the same
         // places; any addition, removal or reordering rebuilds the whole list.
-        var why = _list.Items.Count == wanted.Count && _states.Count == wanted.Count &&
+        var same = _list.Items.Count == wanted.Count && _states.Count == wanted.Count &&
                   wanted.Select((x, k) => _list.Items[k].Tag is Row r && r == x.Row).All(y => y);
         // Read before the rebuild clears the items, so the focus can go back to the same transfer
         // or entry afterwards.
         var focused = Selected;
-        if (!why)
+        if (!same)
         {
             _list.BeginUpdate();
             try
@@ -202,14 +202,14 @@ internal sealed class TransfersForm : Form
     {
         var row = Selected;
         if (row is null) { _say("Nothing is being sent or received."); return; }
-        if (row.T.Finished) { _say("That one has already ended."); return; }
+        if (row.Transfer.Finished) { _say("That one has already ended."); return; }
         // The index is checked against the entries, since the list may have shrunk since the row
         // was shown.
-        if (row.Item >= 0 && row.Item < row.T.Items.Count && row.T.Items[row.Item].Stopped) { _say(row.T.Items[row.Item].Name + " is already stopped."); return; }
-        var name = row.Item >= 0 && row.Item < row.T.Items.Count ? row.T.Items[row.Item].Name : null;
-        _say(_stop(row.T, row.Item, name));
+        if (row.Item >= 0 && row.Item < row.Transfer.Items.Count && row.Transfer.Items[row.Item].Stopped) { _say(row.Transfer.Items[row.Item].Name + " is already stopped."); return; }
+        var name = row.Item >= 0 && row.Item < row.Transfer.Items.Count ? row.Transfer.Items[row.Item].Name : null;
+        _say(_stop(row.Transfer, row.Item, name));
         Fill();
     }
 
-    private sealed record Row(FileChannel.Transfer T, int Item);
+    private sealed record Row(FileChannel.Transfer Transfer, int Item);
 }

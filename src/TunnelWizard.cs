@@ -34,7 +34,7 @@ internal static class TunnelWizard
                 // localhost port it already has.
                 if (already(p) is { } taken) return ($"Port {p} on {pcName} is already at localhost {taken}. File, Remote ports open on this PC lists it.", false);
                 form!.ShowStatus($"Checking that something answers at port {p} there.", true);
-                var was = await probe(p);
+                var problem = await probe(p);
                 // Set only after the checks pass; Run returns null while it is still 0.
                 remote = p;
                 // The local port is offered as the same number when free, otherwise the nearest
@@ -46,9 +46,9 @@ internal static class TunnelWizard
                     : $"Port {p} is already used on this PC, so the next free one, {here}, is filled in.";
                 // A failed probe still lets the user go on, since the flag is true; only the
                 // message is shown.
-                return was is null
+                return problem is null
                     ? null
-                    : ($"{was}{(was.StartsWith("Nothing") ? " The program there may not be running yet." : "")}", true);
+                    : ($"{problem}{(problem.StartsWith("Nothing") ? " The program there may not be running yet." : "")}", true);
             }
         };
         var place = new WizardForm.Page

@@ -13,7 +13,7 @@ static class MelvofenFirewall
         ProcessNames = ["melvofen", "valdalia"], OwnExe = Names.OwnExe,
         ElevatedArgsPrefix = Names.InstanceArgs,
         ServiceExe = ServiceHost.ServiceExe,
-        PortInUse = () => ServiceHost.IsInstalled() && ServiceHost.LoadConfig() is { } cf ? cf.Port : null,
+        PortInUse = () => ServiceHost.IsInstalled() && ServiceHost.LoadConfig() is { } config ? config.Port : null,
         PortProblem = s => Protocol.PortProblem(s, out _),
         ListFile = "melvofen-firewall.txt"
     };

@@ -264,7 +264,7 @@ static class Relay
         if (t is null)
             return new CheckResult(false, null, why ?? "That is not a relay address.");
 
-        string voice = t.RelayHost + (t.RelayPort == Wire.DefaultPort ? "" : ", port " + t.RelayPort);
+        string shown = t.RelayHost + (t.RelayPort == Wire.DefaultPort ? "" : ", port " + t.RelayPort);
         try
         {
             var (c, s, _) = Open(Resolve(t), 6000);
@@ -278,21 +278,21 @@ static class Relay
                 // A relay that declines this particular question is still a relay.
                 if (kind == Wire.Refused)
                     return answer.Length >= 1 && (Wire.Reason)answer[0] != Wire.Reason.WrongVersion
-                        ? new CheckResult(true, null, $"The relay {voice} is reachable, but declined the check: {Explain((Wire.Reason)answer[0], t.Name)}")
-                        : new CheckResult(true, null, $"The relay {voice} is reachable. It runs an older version of Melvofen Relay, so it cannot report which PCs are connected.");
+                        ? new CheckResult(true, null, $"The relay {shown} is reachable, but declined the check: {Explain((Wire.Reason)answer[0], t.Name)}")
+                        : new CheckResult(true, null, $"The relay {shown} is reachable. It runs an older version of Melvofen Relay, so it cannot report which PCs are connected.");
 
                 // An answer that is neither a refusal nor a usable ping still came from something
                 // past the magic check, so the relay counts as up with no word on the host.
                 if (kind != Wire.Ok || answer.Length < 1)
-                    return new CheckResult(true, null, $"The relay {voice} is reachable.");
+                    return new CheckResult(true, null, $"The relay {shown} is reachable.");
 
                 return (Wire.PingAnswer)answer[0] switch
                 {
                     Wire.PingAnswer.HostHere => new CheckResult(true, true,
-                        IsChannel(t.Name) ? $"The relay {voice} is reachable, and a PC is hosting on it with this password." : $"The relay {voice} is reachable, and {t.Name} is connected to it."),
+                        IsChannel(t.Name) ? $"The relay {shown} is reachable, and a PC is hosting on it with this password." : $"The relay {shown} is reachable, and {t.Name} is connected to it."),
                     Wire.PingAnswer.HostAbsent => new CheckResult(true, false,
-                        IsChannel(t.Name) ? $"The relay {voice} is reachable, but no PC is hosting on it with this password right now." : $"The relay {voice} is reachable, but no PC called {t.Name} is connected to it right now."),
-                    _ => new CheckResult(true, null, $"The relay {voice} is reachable."),
+                        IsChannel(t.Name) ? $"The relay {shown} is reachable, but no PC is hosting on it with this password right now." : $"The relay {shown} is reachable, but no PC called {t.Name} is connected to it right now."),
+                    _ => new CheckResult(true, null, $"The relay {shown} is reachable."),
                 };
             }
         }
@@ -302,7 +302,7 @@ static class Relay
         }
         catch (Exception ex) when (ex is IOException or SocketException or AggregateException or InvalidDataException)
         {
-            return new CheckResult(false, null, $"The relay {voice} did not respond correctly. Check its address and port, and that Melvofen Relay is running there.");
+            return new CheckResult(false, null, $"The relay {shown} did not respond correctly. Check its address and port, and that Melvofen Relay is running there.");
         }
     }
 

@@ -58,7 +58,7 @@ internal sealed class RelayHost : IDisposable
 
     public bool Registered { get; private set; }
     public string Name => _target.Name;
-    public static string RealAddress(IPAddress a) => Relay.RealAddress(a);
+    public static string? RealAddress(IPAddress a) => Relay.RealAddress(a);
 
     private void Run()
     {
@@ -78,7 +78,7 @@ internal sealed class RelayHost : IDisposable
                 using (tcp)
                 {
                     if (_stop) break;
-                    byte[] public_ = _identity.SubjectPublicKeyInfo();
+                    byte[] publicKey = _identity.SubjectPublicKeyInfo();
                     // The signature covers the relay's hello as well as the name, so a signed
                     // registration fits only this connection.
                     byte[] proof = _identity.Sign(Wire.RegisterSignedBytes(hello, _target.Name));
@@ -86,12 +86,12 @@ internal sealed class RelayHost : IDisposable
                     // Layout: name body, a two-byte big-endian length of the public key, the
                     // public key, then the signature, which runs to the end of the body with no
                     // length of its own.
-                    byte[] body = new byte[name.Length + 2 + public_.Length + proof.Length];
+                    byte[] body = new byte[name.Length + 2 + publicKey.Length + proof.Length];
                     name.CopyTo(body, 0);
-                    body[name.Length] = (byte)(public_.Length >> 8);
-                    body[name.Length + 1] = (byte)public_.Length;
-                    public_.CopyTo(body, name.Length + 2);
-                    proof.CopyTo(body, name.Length + 2 + public_.Length);
+                    body[name.Length] = (byte)(publicKey.Length >> 8);
+                    body[name.Length + 1] = (byte)publicKey.Length;
+                    publicKey.CopyTo(body, name.Length + 2);
+                    proof.CopyTo(body, name.Length + 2 + publicKey.Length);
                     Wire.WriteFrame(s, Wire.Register, body);
                     var (type, reply) = Wire.ReadFrame(s);
                     if (type == Wire.Refused && reply.Length >= 1)

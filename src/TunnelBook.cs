@@ -27,7 +27,7 @@ internal sealed class TunnelBook : IDisposable
         /// Starts far in the past so that the first message from a tunnel always passes the
         /// 30-second limit in Tell.
         /// </summary>
-        internal long SaidAt = -4611686018427387904;
+        internal long SaidAt = long.MinValue / 2;
         /// <summary>
         /// Volatile because accept and carry threads read it without the lock to know when to stop.
         /// </summary>

@@ -16,7 +16,7 @@ internal sealed class SecureLink : IDisposable
     readonly int _max;
     readonly object _sendGate = new();
     ulong _sent, _received;
-    byte[]? _own;
+    byte[]? _sendBuffer;
 
     public SecureLink(byte[] sendKey, byte[] receiveKey, int maxMessage = MainMax)
     {
@@ -27,7 +27,7 @@ internal sealed class SecureLink : IDisposable
 
     public void Send(Stream s, byte[] message)
     {
-        lock (_sendGate) Send(s, message, ref _own);
+        lock (_sendGate) Send(s, message, ref _sendBuffer);
     }
 
     // The frame is built in buffer, grown as needed, and goes out in one write.

@@ -112,6 +112,8 @@ internal sealed class Host : IDisposable
         _udp.Bind(new IPEndPoint(v6 ? IPAddress.IPv6Any : IPAddress.Any, relayOnly ? 0 : ListeningPort));
         new Thread(Datagrams) { IsBackground = true, Name = "Melvofen host datagrams" }.Start();
         new Thread(Accept) { IsBackground = true, Name = "Melvofen host" }.Start();
+        // A PC's sound is more than speech, so it goes at one of the richer steps.
+        _soundEncoder.Bitrate = Protocol.OpusSteps[2];
         // The device whose sound is sent is the one MicIn keeps the microphone away from.
         try { _sound = new Wasapi.Loopback(Wasapi.DefaultOutputId(), Sound); }
         catch (IOException e) { DiagLog.Write("This PC's sound is not sent: " + e.Message); }
@@ -384,8 +386,6 @@ internal sealed class Host : IDisposable
         uint seq = _soundSeq;
         _soundSeq += Wasapi.Loopback.FrameSamples / 240;
         if (_sessions.IsEmpty || pcm.AsSpan().IndexOfAnyExcept((short)0) < 0) return;
-        // A PC's sound is more than speech, so it goes at one of the richer steps.
-        _soundEncoder.Bitrate = Protocol.OpusSteps[2];
         var opus = new byte[1275];
         int n = _soundEncoder.Encode(pcm, Wasapi.Loopback.FrameSamples, opus, opus.Length);
         if (n <= 0) return;

@@ -22,8 +22,9 @@ public class TunnelTests
         var settings = Settings.Load(Path.Combine(Path.GetTempPath(), "melvofen-unsaved-" + Guid.NewGuid().ToString("N"), "settings.json"));
         settings.SavedPcs.AddRange([gone, kept]);
         using var book = new TunnelBook();
-        var closing = book.Open(Client.TrustKey(gone.Address, gone.Port), "pc1", 80, FreePort());
-        var staying = book.Open(Client.TrustKey(kept.Address, kept.Port), "pc2", 80, FreePort());
+        // Local ports as the tunnel wizard offers them: the first free one from where it looks.
+        var closing = book.Open(Client.TrustKey(gone.Address, gone.Port), "pc1", 80, TunnelBook.FreeNear(40000));
+        var staying = book.Open(Client.TrustKey(kept.Address, kept.Port), "pc2", 80, TunnelBook.FreeNear(40000));
         int saves = 0;
         var changed = MainForm.SavedChanged(settings, book, () => saves++);
         settings.SavedPcs.Remove(gone);
@@ -32,14 +33,5 @@ public class TunnelTests
         Assert.Equal([staying], book.All);
         Assert.True(TunnelBook.LocalFree(closing.LocalPort));
         Assert.False(TunnelBook.LocalFree(staying.LocalPort));
-    }
-
-    static int FreePort()
-    {
-        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 }
